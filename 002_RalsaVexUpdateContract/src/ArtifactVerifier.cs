@@ -31,7 +31,7 @@ public static class ArtifactVerifier
         ArgumentNullException.ThrowIfNull(trustedKeys);
         // Descriptor validation runs before the file is touched, with arbitrary HTTPS disallowed,
         // so a descriptor outside policy fails even when the file on disk matches it.
-        SignedManifestVerifier.ValidateArtifact(descriptor, resourceKind, allowArbitraryHttps: false, allowedUriPredicate);
+        SignedManifestVerifier.ValidateArtifact(descriptor, resourceKind, allowedUriPredicate: allowedUriPredicate);
 
         var file = new FileInfo(artifactPath);
         // A missing file and a wrong length are rejected the same way, before the file is opened
@@ -108,7 +108,7 @@ public static class ArtifactVerifier
     {
         ArgumentNullException.ThrowIfNull(descriptor);
         ArgumentNullException.ThrowIfNull(trustedKeys);
-        SignedManifestVerifier.ValidateArtifact(descriptor, resourceKind, allowArbitraryHttps: false, allowedUriPredicate);
+        SignedManifestVerifier.ValidateArtifact(descriptor, resourceKind, allowedUriPredicate: allowedUriPredicate);
         // Size is checked before hashing so a wrong-length payload costs no hash work.
         if (payloadBytes.Length != descriptor.SizeBytes)
         {
