@@ -4,8 +4,6 @@ public static partial class TelemetryEvents
 {
     public static partial class Auth
     {
-        public sealed partial record BrowserPairingConsumed : ITelemetryEvent;
-
         /// <summary>
         /// The EventName strings are the keys reported for each event, so renaming a record leaves
         /// the stream unchanged, but editing a string changes what is reported. Payload returns the

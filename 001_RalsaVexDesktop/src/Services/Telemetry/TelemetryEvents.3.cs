@@ -75,18 +75,4 @@ public static partial class TelemetryEvents
             public object Payload => this;
         }
     }
-
-    // ── Strategy Tester instruction webview / wizard ──────────────────────
-    public static partial class StrategyTester
-    {
-        public sealed partial record PageShown() : ITelemetryEvent
-        {
-            public string EventName => "strategy_tester.page_shown";
-            /// <summary>
-            /// An empty record has no properties, so returning itself as the payload yields an
-            /// event with a name and no fields.
-            /// </summary>
-            public object Payload => this;
-        }
-    }
 }

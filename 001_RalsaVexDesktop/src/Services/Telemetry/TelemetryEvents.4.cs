@@ -101,6 +101,8 @@ public static partial class TelemetryEvents
             public string EventName => "strategy_tester.sets_install_started";
             /// <summary>
             /// Payload is this record, so ExpertName and TerminalHashShort are sent in the event.
+            /// Only a short terminal hash is sent; the field name is shared with SetsInstalled so
+            /// the start and success events can be paired.
             /// </summary>
             public object Payload => this;
         }

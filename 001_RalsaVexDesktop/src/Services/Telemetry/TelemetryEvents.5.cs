@@ -95,21 +95,6 @@ public static partial class TelemetryEvents
     // 전략 테스터 이벤트
     public static partial class StrategyTester
     {
-        /// <summary>세트파일 다중 설치가 승인되어 시작됨</summary>
-        public sealed partial record SetsInstallStarted(
-            int SelectedCount,
-            string ExpertName,
-            string TerminalHashShort
-        ) : ITelemetryEvent
-        {
-            /// <summary>
-            /// Only a short terminal hash is sent, not the full hash. The same field name is shared
-            /// with SetsInstalled so the start and success events can be paired.
-            /// </summary>
-            public string EventName => "strategy_tester.sets_install_started";
-            public object Payload => this;
-        }
-
         /// <summary>세트파일 다중 설치 성공</summary>
         public sealed record SetsInstalled(
             int Count,
@@ -137,6 +122,9 @@ public static partial class TelemetryEvents
     // 공통 상세보기 이벤트
     public static partial class Product
     {
+        /// <summary>
+        /// Emitted when the user opens a product's description page.
+        /// </summary>
         public sealed partial record DescriptionShown(
             string ProductId,
             string OpenedFrom

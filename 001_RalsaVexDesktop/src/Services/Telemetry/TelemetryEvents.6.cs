@@ -106,10 +106,6 @@ public static partial class TelemetryEvents
             public string EventName => "self_update.apply_failed";
             public object Payload => this;
         }
-
-        public sealed partial record StagedDiscarded(string Reason) : ITelemetryEvent
-        {
-        }
     }
 
     /// <summary>
@@ -141,13 +137,6 @@ public static partial class TelemetryEvents
             /// </summary>
             public string EventName => "product.description_closed";
             public object Payload => this;
-        }
-
-        /// <summary>
-        /// Emitted when the user opens a product's description page.
-        /// </summary>
-        public sealed partial record DescriptionShown : ITelemetryEvent
-        {
         }
     }
 }

@@ -91,22 +91,5 @@ public static partial class TelemetryEvents
             /// <summary>载荷。</summary>
             public object Payload => this;
         }
-
-        /// <summary>单个产品更新失败。</summary>
-        /// <param name="ProductId">产品 id。</param>
-        /// <param name="FromVersion">原版本。</param>
-        /// <param name="ToVersion">目标版本。</param>
-        /// <param name="ErrorSummary">归一化错误摘要(不含堆栈)。</param>
-        /// <param name="ErrorKind">错误类别。</param>
-        /// <param name="ProductInfoAvailable">ProductInfo 可用性。</param>
-        /// <param name="PackageHeadAvailable">Package v2 header 可用性。</param>
-        /// <param name="ManifestStatus">manifest 状态。</param>
-        public sealed partial record ProductFailed(string ProductId, string FromVersion, string ToVersion, string ErrorSummary, string ErrorKind, string ProductInfoAvailable, string PackageHeadAvailable, string ManifestStatus) : ITelemetryEvent
-        {
-            /// <summary>事件名。</summary>
-            public string EventName => "update.product_failed";
-            /// <summary>载荷。</summary>
-            public object Payload => this;
-        }
     }
 }

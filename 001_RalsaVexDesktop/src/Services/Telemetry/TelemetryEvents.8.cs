@@ -96,6 +96,10 @@ public static partial class TelemetryEvents
             public object Payload => this;
         }
 
+        /// <summary>
+        /// An admin bot swap could not be completed. No PII in the payload — only the bot name
+        /// and whether a hash mismatch was the cause.
+        /// </summary>
         public sealed partial record AdminBotSwapFailed(string BotName, bool HashMismatch) : ITelemetryEvent
         {
             public string EventName => "update.admin_bot_swap.failed";

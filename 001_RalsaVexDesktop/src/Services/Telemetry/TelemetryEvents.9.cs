@@ -15,14 +15,6 @@ public static partial class TelemetryEvents
     public static partial class Update
     {
         /// <summary>
-        /// An admin bot swap could not be completed. No PII in the payload — only the bot name
-        /// and whether a hash mismatch was the cause.
-        /// </summary>
-        public sealed partial record AdminBotSwapFailed : ITelemetryEvent
-        {
-        }
-
-        /// <summary>
         /// Canonical values for the <c>{reason}</c> payload key on an install-time
         /// <c>update.apply_failed</c>. Flat <c>string</c> constants so callers can't mistype them.
         /// </summary>
