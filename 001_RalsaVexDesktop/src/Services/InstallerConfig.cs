@@ -8,7 +8,7 @@ public static class InstallerConfig
     /// <summary>
     /// Location of the stable-channel release manifest that update checks read.
     /// </summary>
-    public const string ManifestUrl = "https://updates.installer.example/v2/channels/stable/manifest.json";
+    public const string ManifestUrl = UrlConfig.ManifestUrl;
 
     /// <summary>
     /// Company folder name; the app folder name sits beside it.

@@ -1,3 +1,4 @@
+using System.IO;
 using RalsaVex.Desktop.Models;
 
 namespace RalsaVex.Desktop.Services;

@@ -1,3 +1,4 @@
+using System.IO;
 using RalsaVex.UpdateContract;
 
 namespace RalsaVex.Desktop.Services;
@@ -41,6 +42,12 @@ public sealed class LicenseService
         // Resolves under the roaming application-data folder, giving the terminal's shared
         // Common\Files folder.
         CommonFilesDir = Path.Combine(appData, "Common", "Files");
+    }
+
+    /// <summary>Writes to another Common Files folder.</summary>
+    internal LicenseService(string commonFilesDir)
+    {
+        CommonFilesDir = commonFilesDir;
     }
 
     /// <summary>Whether a safely named licence file exists in Common Files.</summary>
@@ -89,9 +96,11 @@ public sealed class LicenseService
 
     /// <summary>Writes the licence file once the shared policy allows it. A replacement the policy asks
     /// about is written only when the wizard confirmed that name in <see cref="Context"/>.</summary>
-    public LicenseWriteDecision WriteLicenseFile(string licenseFileName,
-        string aiAccessId, string aiAccessKey, string? reason = null)
+    public LicenseWriteDecision WriteLicenseFile(string targetFileName,
+        string accountId, string licenseKey, string? reason = null, string? resolvedFileName = null)
     {
+        // A resolved name replaces the bot's own licence file name; null keeps the bot's name.
+        var licenseFileName = resolvedFileName ?? targetFileName;
         if (!ManifestPathPolicy.IsSafeLicenseFileName(licenseFileName))
             throw new InvalidDataException("License filename is unsafe.");
 
@@ -99,7 +108,7 @@ public sealed class LicenseService
         var current = ReadAccessId(licenseFileName);
         // With no context the policy receives a null list, the session case with no fresh licence
         // list.
-        var decision = LicenseFilePolicy.Decide(aiAccessId, aiAccessKey, current, ctx?.Licenses);
+        var decision = LicenseFilePolicy.Decide(accountId, licenseKey, current, ctx?.Licenses);
         // A replacement the policy would ask about goes ahead only when the wizard confirmed this
         // exact filename.
         if (decision == LicenseWriteDecision.AskBeforeReplacing
@@ -110,14 +119,14 @@ public sealed class LicenseService
             : ctx?.Licenses == null ? " (no licence list for this session: written without the policy check, as before rc6)" : "";
         AppLogger.Instance.Info(
             $"LicenseFile {licenseFileName}: {decision}; file {LicenseFilePolicy.Tail(current)}, " +
-            $"new {LicenseFilePolicy.Tail(aiAccessId)}{note}");
+            $"new {LicenseFilePolicy.Tail(accountId)}{note}");
         // The decision is logged before this return, so skipped writes are visible too; only key
         // tails are logged.
         if (decision != LicenseWriteDecision.Write) return decision;
 
         var destination = SafeDestinationPath.PrepareFile(CommonFilesDir, licenseFileName);
-        string payload = $"AIAccessID:{aiAccessId}{Environment.NewLine}" +
-                         $"AIAccessKey:{aiAccessKey}{Environment.NewLine}";
+        string payload = $"AIAccessID:{accountId}{Environment.NewLine}" +
+                         $"AIAccessKey:{licenseKey}{Environment.NewLine}";
 
         // Never publish a partially written licence: write a unique temporary sibling first, then
         // move it into place.

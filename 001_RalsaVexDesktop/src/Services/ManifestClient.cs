@@ -66,7 +66,7 @@ namespace RalsaVex.Desktop.Services
             _cacheReceiptPath = cacheReceiptPath ?? throw new ArgumentNullException(nameof(cacheReceiptPath));
         }
 
-        public async Task<Manifest> LoadAsync(CancellationToken ct)
+        public async Task<Manifest> LoadAsync(CancellationToken ct = default)
         {
             return (await LoadVerifiedAsync(ct).ConfigureAwait(false)).Desktop;
         }
@@ -130,9 +130,9 @@ namespace RalsaVex.Desktop.Services
                 AppLogger.Instance.Warn("Online signed manifest load failed. Trying verified cache...");
                 AppLogger.Instance.Error(ex, "Signed manifest online load error");
                 // Any exception on the online path ends up here, including one thrown after the
-                // cache was saved. allowStale lets an expired cached manifest through, but it
-                // still has to verify and meet the sequence floor.
-                verified = await cache.LoadAndVerifyAsync(minimumSequence, allowStale: true, ct).ConfigureAwait(false);
+                // cache was saved. enforceExpiry: false lets an expired cached manifest through,
+                // but it still has to verify and meet the sequence floor.
+                verified = await cache.LoadAndVerifyAsync(minimumSequence, enforceExpiry: false, ct).ConfigureAwait(false);
                 var manifest = DeserializeDesktopManifest(verified.ExactBytes.Span);
                 ValidatePublicManifest(manifest, verified);
                 // With allowDownload false, products whose image is not already cached with the
@@ -206,10 +206,10 @@ namespace RalsaVex.Desktop.Services
             }
         }
 
-        private static readonly Uri PrivateManifestUri = new("https://portal.example/api/v2/desktop/private-manifest");
-        private static readonly Uri PrivateManifestSignatureUri = new("https://portal.example/api/v2/desktop/private-manifest.sig");
-        private static readonly Uri PrivateAdminManifestUri = new("https://portal.example/api/v2/desktop/private-admin-manifest");
-        private static readonly Uri PrivateAdminManifestSignatureUri = new("https://portal.example/api/v2/desktop/private-admin-manifest.sig");
+        private static readonly Uri PrivateManifestUri = new(UrlConfig.ApiBaseUrl + "/v2/desktop/private-manifest");
+        private static readonly Uri PrivateManifestSignatureUri = new(UrlConfig.ApiBaseUrl + "/v2/desktop/private-manifest.sig");
+        private static readonly Uri PrivateAdminManifestUri = new(UrlConfig.ApiBaseUrl + "/v2/desktop/private-admin-manifest");
+        private static readonly Uri PrivateAdminManifestSignatureUri = new(UrlConfig.ApiBaseUrl + "/v2/desktop/private-admin-manifest.sig");
 
         private async Task MergePrivateCohortProductsAsync(Manifest manifest, long publicReleaseSequence, CancellationToken ct)
         {
@@ -230,9 +230,9 @@ namespace RalsaVex.Desktop.Services
                         PrivateManifestUri,
                         PrivateManifestSignatureUri,
                         _trustedKeys,
-                        maxBytes: 4L * 1024L * 1024L,
+                        maxPayloadBytes: 4L * 1024L * 1024L,
                         pairRetryCount: 1,
-                        ct: ct).ConfigureAwait(false);
+                        cancellationToken: ct).ConfigureAwait(false);
 
                 var privateManifest = DeserializeDesktopManifest(payload.ExactBytes.Span);
                 var now = _timeProvider.GetUtcNow();
@@ -393,9 +393,9 @@ namespace RalsaVex.Desktop.Services
                         PrivateAdminManifestUri,
                         PrivateAdminManifestSignatureUri,
                         _trustedKeys,
-                        maxBytes: 4L * 1024L * 1024L,
+                        maxPayloadBytes: 4L * 1024L * 1024L,
                         pairRetryCount: 1,
-                        ct: ct).ConfigureAwait(false);
+                        cancellationToken: ct).ConfigureAwait(false);
 
                 // The admin manifest uses the same strict JSON options as the desktop manifest.
                 var privateAdmin = DeserializePrivateAdminManifest(payload.ExactBytes.Span);

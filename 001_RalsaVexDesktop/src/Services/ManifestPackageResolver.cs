@@ -12,8 +12,8 @@ namespace RalsaVex.Desktop.Services;
 /// </summary>
 public static class ManifestPackageResolver
 {
-    private const string PublicUpdateHost = "updates.ralsavex.com";
-    private const string PrivateApiHost = "app.ralsavex.com";
+    private const string PublicUpdateHost = UpdateEndpoints.CanonicalHost;
+    private static readonly string PrivateApiHost = new Uri(UrlConfig.ApiBaseUrl).Host;
     private const string PrivatePackagePrefix = "/api/v2/desktop/private-packages/";
     private const string PrivateAdminPackagePrefix = "/api/v2/desktop/private-admin-packages/";
     /// <summary>
@@ -85,9 +85,9 @@ public static class ManifestPackageResolver
         // The endpoint hosts and ports are fixed here, so a signed manifest cannot redirect the
         // runtime control or AI traffic to another server.
         if (manifest.Endpoints is null ||
-            !string.Equals(manifest.Endpoints.Control.Host, "control.ralsavex.com", StringComparison.Ordinal) ||
+            !string.Equals(manifest.Endpoints.Control.Host, "control.vendor.example", StringComparison.Ordinal) ||
             manifest.Endpoints.Control.Port != 5560 ||
-            !string.Equals(manifest.Endpoints.Ai.Host, "ai.ralsavex.com", StringComparison.Ordinal) ||
+            !string.Equals(manifest.Endpoints.Ai.Host, "ai.vendor.example", StringComparison.Ordinal) ||
             manifest.Endpoints.Ai.Port != 5555)
         {
             throw new InvalidDataException("Runtime endpoint contract is invalid.");

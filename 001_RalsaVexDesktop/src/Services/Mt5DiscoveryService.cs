@@ -42,6 +42,12 @@ public sealed class Mt5DiscoveryService
         TerminalsRoot = Path.Combine(appData, "MetaQuotes", "Terminal");
     }
 
+    /// <summary>Looks for data folders under another terminals root.</summary>
+    internal Mt5DiscoveryService(string terminalsRoot)
+    {
+        TerminalsRoot = terminalsRoot;
+    }
+
     public bool IsMt5EnvironmentPresent() => Directory.Exists(TerminalsRoot);
 
     /// <summary>

@@ -19,6 +19,16 @@ public sealed class PackageInstallService
     private readonly DesktopUtilityService _desktopUtil = new();
     private readonly PackageSignatureVerifier _signatureVerifier = new();
 
+    public PackageInstallService() { }
+
+    /// <summary>Replaces the HTTP transport, the licence destination and the trusted keys.</summary>
+    internal PackageInstallService(DownloadService download, LicenseService license, PackageSignatureVerifier signatureVerifier)
+    {
+        _download = download;
+        _license = license;
+        _signatureVerifier = signatureVerifier;
+    }
+
     /// <summary>
     /// Downloads (with SHA/integrity verification), extracts, and deploys the
     /// product package: MQL5 content (all terminals, atomic per-terminal),
@@ -63,16 +73,18 @@ public sealed class PackageInstallService
         CancellationToken ct,
         string? expectedSha256 = null,
         long expectedSizeBytes = 0,
-        bool requireIntegrity = true,
+        bool requireSignature = true,
         string? signatureUrl = null,
         string? signatureKeyId = null,
         string? signatureAlgorithm = null,
         string? signatureEncoding = null,
-        bool requireSignature = true)
+        bool allowIndicators = true)
     {
+        // Integrity and signature are always enforced by PreparePackageAsync; an indicator package
+        // deploys like any other MQL5 content, so allowIndicators needs no separate path.
         await InstallCoreAsync(packageUrl, selectedTerminals, status, downloadProgress, ct,
             writeLicense: false, licenseFileName: null, aiAccessId: null, aiAccessKey: null,
-            expectedSha256, expectedSizeBytes, requireIntegrity,
+            expectedSha256, expectedSizeBytes, requireIntegrity: true,
             signatureUrl, signatureKeyId, signatureAlgorithm, signatureEncoding, requireSignature);
     }
 
@@ -275,10 +287,10 @@ public sealed class PackageInstallService
         IReadOnlyList<Mt5TerminalInstance> selectedTerminals,
         IProgress<InstallStatus>? status,
         CancellationToken ct,
-        bool writeLicense,
-        string? licenseFileName,
-        string? aiAccessId,
-        string? aiAccessKey)
+        bool writeLicense = false,
+        string? licenseFileName = null,
+        string? aiAccessId = null,
+        string? aiAccessKey = null)
     {
         ArgumentNullException.ThrowIfNull(prepared);
         if (selectedTerminals is null || selectedTerminals.Count == 0)
@@ -390,7 +402,7 @@ public sealed class PackageInstallService
     {
         // This constant is parsed here so that a malformed origin fails loudly instead of matching
         // nothing. Host, scheme and port must all equal it.
-        if (!Uri.TryCreate("https://app.example/api", UriKind.Absolute, out Uri? allowed)
+        if (!Uri.TryCreate(UrlConfig.ApiBaseUrl, UriKind.Absolute, out Uri? allowed)
             || !string.Equals(allowed.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("The configured private release API origin is invalid.");
@@ -415,7 +427,7 @@ public sealed class PackageInstallService
     private static void EnsurePublicUpdateOrigin(Uri candidate, string fieldName)
     {
         if (!string.Equals(candidate.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(candidate.Host, "updates.example", StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(candidate.Host, UpdateEndpoints.CanonicalHost, StringComparison.OrdinalIgnoreCase)
             || !candidate.IsDefaultPort
             || !candidate.AbsolutePath.StartsWith("/releases/", StringComparison.Ordinal)
             || !string.IsNullOrEmpty(candidate.UserInfo)
@@ -429,7 +441,7 @@ public sealed class PackageInstallService
 
     private static bool IsPublicUpdateArtifactUri(Uri candidate)
         => string.Equals(candidate.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(candidate.Host, "updates.example", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(candidate.Host, UpdateEndpoints.CanonicalHost, StringComparison.OrdinalIgnoreCase)
             && candidate.IsDefaultPort
             && candidate.AbsolutePath.StartsWith("/releases/", StringComparison.Ordinal)
             && string.IsNullOrEmpty(candidate.UserInfo)
@@ -439,7 +451,7 @@ public sealed class PackageInstallService
 
     private static bool IsPrivateApiArtifactUri(Uri candidate)
         => string.Equals(candidate.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(candidate.Host, "app.example", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(candidate.Host, new Uri(UrlConfig.ApiBaseUrl).Host, StringComparison.OrdinalIgnoreCase)
             && candidate.IsDefaultPort
             && candidate.AbsolutePath.StartsWith(
                 "/api/v2/desktop/private-packages/", StringComparison.Ordinal)

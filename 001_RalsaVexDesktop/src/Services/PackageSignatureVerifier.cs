@@ -102,14 +102,14 @@ internal sealed class PackageSignatureVerifier
             },
         };
 
-        // A redirect check is built only when the package URL is absolute and on
-        // downloads.example. Any other URL passes null and leaves redirects to the verifier's own
-        // handling.
+        // A URI check of its own is built only when the package URL is absolute and on the
+        // private API host. Any other URL passes null and leaves the check to the verifier's own
+        // update-server rules.
         Func<Uri, bool>? redirectValidator =
             Uri.TryCreate(packageUrl, UriKind.Absolute, out var initialUri) &&
             string.Equals(
                 initialUri.Host,
-                "downloads.example",
+                new Uri(UrlConfig.ApiBaseUrl).Host,
                 StringComparison.OrdinalIgnoreCase)
                 ? candidate =>
                     candidate.IsAbsoluteUri
@@ -119,7 +119,7 @@ internal sealed class PackageSignatureVerifier
                         StringComparison.OrdinalIgnoreCase)
                     && string.Equals(
                         candidate.Host,
-                        "downloads.example",
+                        new Uri(UrlConfig.ApiBaseUrl).Host,
                         StringComparison.OrdinalIgnoreCase)
                     && candidate.IsDefaultPort
                     && candidate.AbsolutePath.StartsWith(
@@ -145,7 +145,7 @@ internal sealed class PackageSignatureVerifier
             signature,
             _trustedKeys,
             ct,
-            UpdateResourceKind.Download,
+            UpdateResourceKind.Artifact,
             redirectValidator).ConfigureAwait(false);
     }
 }

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services.Telemetry;
-using RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Update;
+using static RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Update;
 
 namespace RalsaVex.Desktop.Services;
 
@@ -16,6 +16,15 @@ public sealed class ProductQuickUpdateService
     private readonly Mt5DiscoveryService _mt5 = new();
     private readonly PackageInstallService _installer = new();
     private readonly ProductInstallRegistry _registry = new();
+
+    public ProductQuickUpdateService() { }
+
+    /// <summary>Replaces terminal discovery and the package installer.</summary>
+    internal ProductQuickUpdateService(Mt5DiscoveryService mt5, PackageInstallService installer)
+    {
+        _mt5 = mt5;
+        _installer = installer;
+    }
 
     public async Task<ClassicUpdateOutcome> QuickUpdateAsync(
         Product product,
@@ -346,14 +355,11 @@ public sealed class ProductQuickUpdateService
         IProgress<DownloadProgress>? downloadProgress,
         CancellationToken ct)
     {
-        // No backup is taken on a quick update.
-        const bool backup = false;
-
         using var prepared = await PrepareModeAsync(mode, status, downloadProgress, ct);
 
         try
         {
-            _installer.DeployPrepared(prepared, targets, status, ct, backup);
+            _installer.DeployPrepared(prepared, targets, status, ct);
         }
         catch (Exception ex) when (PackageInstallService.IsFileLockedException(ex))
         {
@@ -364,7 +370,7 @@ public sealed class ProductQuickUpdateService
             await Task.Delay(1000, ct);
             // The retry deploys the same prepared package without downloading again; a second lock
             // failure propagates to the caller.
-            _installer.DeployPrepared(prepared, targets, status, ct, backup);
+            _installer.DeployPrepared(prepared, targets, status, ct);
         }
     }
 
@@ -413,12 +419,12 @@ public sealed class ProductQuickUpdateService
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("SHA-256"))
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, ShaMismatch: true));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: true));
                 throw;
             }
             catch
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, ShaMismatch: false));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: false));
                 throw;
             }
         }
@@ -442,12 +448,12 @@ public sealed class ProductQuickUpdateService
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("SHA-256"))
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, ShaMismatch: true));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: true));
                 throw;
             }
             catch
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, ShaMismatch: false));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: false));
                 throw;
             }
         }
