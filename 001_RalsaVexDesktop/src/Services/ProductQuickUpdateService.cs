@@ -29,9 +29,9 @@ public sealed class ProductQuickUpdateService
     public async Task<ClassicUpdateOutcome> QuickUpdateAsync(
         Product product,
         IReadOnlyDictionary<string, AdminBotInfo>? adminBots,
-        IProgress<InstallStatus>? status,
-        IProgress<DownloadProgress>? downloadProgress,
-        CancellationToken ct)
+        IProgress<InstallStatus>? status = null,
+        IProgress<DownloadProgress>? downloadProgress = null,
+        CancellationToken ct = default)
     {
         // The portable path does not check for null.
         if (product == null) throw new ArgumentNullException(nameof(product));
@@ -128,9 +128,9 @@ public sealed class ProductQuickUpdateService
     public async Task<PortableUpdateOutcome> QuickUpdatePortableAsync(
         Product product,
         IReadOnlyDictionary<string, AdminBotInfo>? adminBots,
-        IProgress<InstallStatus>? status,
-        IProgress<DownloadProgress>? downloadProgress,
-        CancellationToken ct)
+        IProgress<InstallStatus>? status = null,
+        IProgress<DownloadProgress>? downloadProgress = null,
+        CancellationToken ct = default)
     {
         // Changes to instances are saved through this same registry instance.
         var portableRegistry = new PortableInstanceRegistry();
