@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using RalsaVex.Desktop.Models;
@@ -16,17 +15,6 @@ namespace RalsaVex.Tests;
 internal sealed class ManifestWorld : IDisposable
 {
     public const string TerminalHash = "0123456789ABCDEF0123456789ABCDEF";
-
-    static ManifestWorld()
-    {
-        // AppPaths (install records, caches, logs) lives under one temp folder for the whole run.
-        var root = Path.Combine(Path.GetTempPath(), "rvx-localappdata-" + Guid.NewGuid().ToString("N"));
-        AppPaths.LocalAppDataOverride = root;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-        {
-            try { Directory.Delete(root, recursive: true); } catch (IOException) { }
-        };
-    }
 
     public ManifestWorld(string productId, string version = "1.0.0", byte[]? expert = null)
     {
@@ -83,6 +71,8 @@ internal sealed class ManifestWorld : IDisposable
     }
 }
 
+/// <summary>Install records, caches and logs live under AppPaths, which the API session moves to a temp folder.</summary>
+[Collection(ApiSessionCollection.Name)]
 public class ManifestTests
 {
     private static Task InstallAsync(ManifestWorld world, Product product, ProductMode mode,
@@ -212,8 +202,8 @@ public class ManifestTests
 }
 
 /// <summary>The private cohort merge reads the process-wide sign-in state.</summary>
-[Collection("AuthState")]
-public class ManifestCohortTests
+[Collection(ApiSessionCollection.Name)]
+public class ManifestCohortTests(ApiSession session)
 {
     [Fact]
     public async Task A_private_cohort_product_merges_in_for_a_signed_in_token()
@@ -225,14 +215,14 @@ public class ManifestCohortTests
         world.Release.Http.Add(UrlConfig.ApiBaseUrl + "/v2/desktop/private-manifest.sig", world.Keys.Envelope(privateJson));
 
         Manifest manifest;
-        SetSession(new AuthTokens { AccessToken = "token-1", Username = "u", Role = "user" });
+        await session.SignInAsync(session.Http());
         try
         {
             manifest = await world.Client().LoadAsync();
         }
         finally
         {
-            SetSession(null);
+            await AuthState.Instance.LogoutAsync();
         }
 
         Assert.Equal(new[] { "public-ai", "beta-ai" }, manifest.Products.Select(p => p.Id));
@@ -272,17 +262,9 @@ public class ManifestCohortTests
         }.ToJsonString());
     }
 
-    /// <summary>Signs in or out without the network or the token store (AuthState's own Apply/Clear).</summary>
-    private static void SetSession(AuthTokens? tokens)
-    {
-        var state = AuthState.Instance;
-        if (tokens is null)
-            typeof(AuthState).GetMethod("Clear", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(state, null);
-        else
-            typeof(AuthState).GetMethod("Apply", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(state, new object?[] { tokens, null });
-    }
 }
 
+[Collection(ApiSessionCollection.Name)]
 public class LicenseFilePolicyTests
 {
     private static readonly LicenseKeyFacts[] Account =
@@ -338,6 +320,7 @@ public class LicenseFilePolicyTests
     }
 }
 
+[Collection(ApiSessionCollection.Name)]
 public class SafeExtractionTests
 {
     [Theory]

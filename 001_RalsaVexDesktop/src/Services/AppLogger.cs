@@ -10,12 +10,13 @@ namespace RalsaVex.Desktop.Services;
 /// </summary>
 public sealed class AppLogger
 {
-    public static AppLogger Instance { get; } = new();
-
     /// <summary>
-    /// Static lock serialises appends from any thread so lines never interleave.
+    /// Static lock serialises appends from any thread so lines never interleave. Declared before
+    /// <see cref="Instance"/> so it exists when the constructor writes its first lines.
     /// </summary>
     private static readonly object _lock = new();
+
+    public static AppLogger Instance { get; } = new();
 
     public string LogsRoot { get; }
     public string CurrentLogPath { get; }

@@ -11,14 +11,9 @@ namespace RalsaVex.Desktop.Services;
 public static class AppPaths
 {
     /// <summary>Платформенная папка RalsaVex (общая для всех компонентов, напр. Bootstrapper).</summary>
-    public static string LocalCompanyRoot => LocalAppDataOverride is { } root
-        ? Path.Combine(root, "RalsaVex")
-        : Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "RalsaVex");
-
-    /// <summary>Stands in for %LOCALAPPDATA% when set (tests); null uses the real folder.</summary>
-    internal static string? LocalAppDataOverride { get; set; }
+    public static string LocalCompanyRoot => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "RalsaVex");
 
     /// <summary>Per-product папка установщика. State/cache/logs живут здесь.</summary>
     public static string LocalAppRoot => Path.Combine(LocalCompanyRoot, "Installer");
