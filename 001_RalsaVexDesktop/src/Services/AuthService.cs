@@ -62,7 +62,7 @@ public sealed class AuthService : IDisposable
     /// <summary>
     /// All request paths are appended to this base.
     /// </summary>
-    private static readonly string BaseUrl = "https://app.example/api";
+    private static readonly string BaseUrl = UrlConfig.ApiBaseUrl;
 
     /// <summary>
     /// Case-insensitive reads; null fields are left out of request bodies.
