@@ -19,9 +19,9 @@ public static class AppHttpClient
 {
     /// <summary>
     /// One handler for the whole process so every client shares its connection pool; it is never
-    /// disposed.
+    /// disposed. Tests replace it with an in-process handler.
     /// </summary>
-    private static readonly HttpMessageHandler SharedHandler = new HttpClientHandler();
+    internal static HttpMessageHandler SharedHandler = new HttpClientHandler();
 
     /// <summary>
     /// Stateless HttpClient с пулом соединений, без авторизации. Используется

@@ -34,7 +34,7 @@ public sealed class BrokerProfilesApi : IDisposable
     {
         // Only the first page of at most 100 companies is requested, and later pages are never
         // read.
-        string url = ApiClient.BaseUrl.TrimEnd('/') + "/v2/brokers?per_page=100";
+        string url = UrlConfig.ApiBaseUrl.TrimEnd('/') + "/v2/brokers?per_page=100";
         using var resp = await _http.GetAsync(url, ct).ConfigureAwait(false);
         // A non-success status returns an empty list instead of throwing, so it looks the same as
         // "no brokers".
@@ -49,7 +49,7 @@ public sealed class BrokerProfilesApi : IDisposable
     public async Task<IReadOnlyList<string>> FetchServersAsync(string slug, CancellationToken ct = default)
     {
         // The slug is escaped so a slash or '?' in it stays inside one path segment.
-        string url = ApiClient.BaseUrl.TrimEnd('/') + "/v2/brokers/" + Uri.EscapeDataString(slug);
+        string url = UrlConfig.ApiBaseUrl.TrimEnd('/') + "/v2/brokers/" + Uri.EscapeDataString(slug);
         using var resp = await _http.GetAsync(url, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode) return Array.Empty<string>();
         await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);

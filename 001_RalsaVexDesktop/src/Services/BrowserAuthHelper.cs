@@ -11,7 +11,7 @@ namespace RalsaVex.Desktop.Services;
 /// </summary>
 internal static class BrowserAuthHelper
 {
-    internal const string AppWebBase = "https://app.vendor.example";
+    internal const string AppWebBase = UrlConfig.WebBaseUrl;
 
     internal static async Task<string?> RequestBrowserTokenAsync()
     {
@@ -19,7 +19,7 @@ internal static class BrowserAuthHelper
         // as "no token".
         if (!AuthState.Instance.IsAuthenticated) return null;
         using HttpClient http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(10));
-        HttpResponseMessage response = await http.PostAsync(AppWebBase + "/api/v2/auth/browser-token", null);
+        HttpResponseMessage response = await http.PostAsync(UrlConfig.ApiBaseUrl + "/v2/auth/browser-token", null);
         // A non-success status throws here, and a body without "token" throws from GetProperty.
         response.EnsureSuccessStatusCode();
         using JsonDocument doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());

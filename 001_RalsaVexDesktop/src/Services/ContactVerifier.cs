@@ -178,7 +178,7 @@ public static class ContactVerifier
             return Escalate(CandidateKind.Website, host, display, invisible);
         }
 
-        if (host.Equals("app.ralsavex.example", StringComparison.OrdinalIgnoreCase))
+        if (host.Equals(OfficialChannels.LicensingHost, StringComparison.OrdinalIgnoreCase))
         {
             return new VerificationResult(
                 Verdict.Ours, OfficialChannel.Licensing,
@@ -211,7 +211,7 @@ public static class ContactVerifier
         // confirmed as one of ours.
         if (ConfusableFolder.IsPureAscii(handle) && hostIsExactTelegram && !retired)
         {
-            if (handle.Equals("dorrenixbot", StringComparison.OrdinalIgnoreCase))
+            if (handle.Equals(OfficialChannels.TelegramBotHandle, StringComparison.OrdinalIgnoreCase))
             {
                 return new VerificationResult(
                     Verdict.Ours, OfficialChannel.TelegramBot,
@@ -220,7 +220,7 @@ public static class ContactVerifier
                     invisible, false, false);
             }
 
-            if (handle.Equals("ralsavex", StringComparison.OrdinalIgnoreCase))
+            if (handle.Equals(OfficialChannels.TelegramChannelHandle, StringComparison.OrdinalIgnoreCase))
             {
                 return new VerificationResult(
                     Verdict.Ours, OfficialChannel.TelegramChannel,
@@ -241,7 +241,7 @@ public static class ContactVerifier
         {
             Verdict = Verdict.Impersonation,
             IsRetiredHandle = true,
-            MostSimilarOfficial = "https://t.me/ralsavex",
+            MostSimilarOfficial = OfficialChannels.TelegramChannelUrl,
         };
     }
 
@@ -252,7 +252,7 @@ public static class ContactVerifier
         // Both sides must be ASCII, so a Cyrillic letter in the address cannot pass the
         // case-insensitive Equals.
         if (ConfusableFolder.IsPureAscii(normalized) &&
-            normalized.Equals("support@ralsavex.example", StringComparison.OrdinalIgnoreCase))
+            normalized.Equals(OfficialChannels.SupportEmail, StringComparison.OrdinalIgnoreCase))
         {
             return new VerificationResult(
                 Verdict.Ours, OfficialChannel.SupportEmail,
@@ -261,8 +261,8 @@ public static class ContactVerifier
                 invisible, false, false);
         }
 
-        // This yields "ralsavex.example", the domain part of the support address.
-        var officialDomain = "support@ralsavex.example"[("support@ralsavex.example".IndexOf('@') + 1)..];
+        // This yields the domain part of the support address.
+        var officialDomain = OfficialChannels.SupportEmail[(OfficialChannels.SupportEmail.IndexOf('@') + 1)..];
         if (ConfusableFolder.IsPureAscii(domain) &&
             domain.Equals(officialDomain, StringComparison.OrdinalIgnoreCase))
         {
@@ -270,7 +270,7 @@ public static class ContactVerifier
             // support alias. Blocked without any skeleton overlap being required.
             return new VerificationResult(
                 Verdict.Impersonation, OfficialChannel.None,
-                CandidateKind.Email, normalized, "support@ralsavex.example",
+                CandidateKind.Email, normalized, OfficialChannels.SupportEmail,
                 Array.Empty<ConfusableFolder.Substitution>(),
                 invisible, false, true);
         }
@@ -332,7 +332,7 @@ public static class ContactVerifier
         }
 
         // This applies when no pinned value contains the token.
-        return "ralsavex";
+        return OfficialChannels.TelegramChannelHandle;
     }
 
     // -- helpers --------------------------------------------------------------------
@@ -428,11 +428,11 @@ public static class ContactVerifier
 
     private static string OfficialFor(OfficialChannel channel) => channel switch
     {
-        OfficialChannel.TelegramBot => "https://t.me/dorrenixbot",
-        OfficialChannel.TelegramChannel => "https://t.me/ralsavex",
-        OfficialChannel.SupportEmail => "support@ralsavex.example",
-        OfficialChannel.Licensing => "https://app.ralsavex.example",
-        _ => "https://www.ralsavex.example",
+        OfficialChannel.TelegramBot => OfficialChannels.TelegramBotUrl,
+        OfficialChannel.TelegramChannel => OfficialChannels.TelegramChannelUrl,
+        OfficialChannel.SupportEmail => OfficialChannels.SupportEmail,
+        OfficialChannel.Licensing => OfficialChannels.LicensingUrl,
+        _ => OfficialChannels.PublicWebsiteUrl,
     };
 
     private static VerificationResult Refusal(Verdict verdict, CandidateKind kind, string? normalized, int invisible) =>
@@ -454,11 +454,8 @@ public static class ContactVerifier
     // Known owned profile hosts paired with their canonical profile segment. Kept as data
     // rather than folded into the Telegram logic.
     private static readonly (string Host, string Profile)[] OwnedSocialProfiles =
-    {
-        ("youtube.com", "@ralsavex"),
-        ("instagram.com", "ralsavex"),
-        ("facebook.com", "ralsavex"),
-    };
+        new[] { OfficialChannels.YouTubeUrl, OfficialChannels.InstagramUrl, OfficialChannels.FacebookUrl }
+            .Select(u => new Uri(u)).Select(u => (u.Host, u.AbsolutePath.Trim('/'))).ToArray();
 
     private static readonly char[] ShellChars = { '"', '\'', '(', ')', '[', ']', '<', '>', '«', '»', '.', ',', ';', ':', '!', '?', '‘', '’', '“', '”' };
 }

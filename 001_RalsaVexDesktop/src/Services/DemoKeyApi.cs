@@ -15,7 +15,7 @@ public sealed class DemoKeyApi : IDisposable
     {
         // TrimEnd keeps a single slash between the base and the path even if the base ends with
         // "/".
-        var url = $"{"https://app.ralsavex.example/api".TrimEnd('/')}/v2/user/demo-key";
+        var url = $"{UrlConfig.ApiBaseUrl.TrimEnd('/')}/v2/user/demo-key";
         // A null login is serialized as JSON null because the default options write nulls.
         var bodyObj = new { broker_account_login = brokerAccountLogin };
         var bodyJson = JsonSerializer.Serialize(bodyObj);

@@ -17,7 +17,7 @@ namespace RalsaVex.Desktop.Services;
 /// </summary>
 public sealed class DesktopPairingService : IDisposable
 {
-    private static readonly string BaseUrl = "https://app.ralsavex.example/api";
+    private static readonly string BaseUrl = UrlConfig.ApiBaseUrl;
     private readonly HttpClient _http;
 
     public DesktopPairingService()

@@ -58,7 +58,7 @@ public sealed class LiveIbApi : IDisposable
     /// borrows a caller's client.
     /// </summary>
     public LiveIbApi()
-        : this(AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30)), "https://app.vendor.example/api", ownsClient: true)
+        : this(AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30)), UrlConfig.ApiBaseUrl, ownsClient: true)
     { }
 
     public LiveIbApi(HttpClient http, string baseUrl) : this(http, baseUrl, ownsClient: false) { }

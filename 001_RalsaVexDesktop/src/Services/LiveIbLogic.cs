@@ -46,11 +46,11 @@ public static class LiveIbLogic
     /// </summary>
     public static string? ErrorText(LiveIbResultKind kind) => kind switch
     {
-        LiveIbResultKind.InvalidAccount => "Please enter the account number using digits only.",
-        LiveIbResultKind.Unauthorized => "Session expired. Please sign in again.",
-        LiveIbResultKind.RateLimited => "Too many attempts. Please wait a little and try again.",
-        LiveIbResultKind.NotEligibleProduct => "We couldn't send your request right now. Check your connection and try again.",
-        LiveIbResultKind.Network => "We couldn't send your request right now. Check your connection and try again.",
+        LiveIbResultKind.InvalidAccount => LiveIbTexts.InvalidInput,
+        LiveIbResultKind.Unauthorized => LiveIbTexts.SessionExpired,
+        LiveIbResultKind.RateLimited => LiveIbTexts.RateLimited,
+        LiveIbResultKind.NotEligibleProduct => LiveIbTexts.NetworkError,
+        LiveIbResultKind.Network => LiveIbTexts.NetworkError,
         _ => null
     };
 }

@@ -75,7 +75,7 @@ public sealed class ProductMediaApi : IDisposable
         var map = new Dictionary<string, ProductCardExtras>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var url = "https://app.marketplace.example/api".TrimEnd('/') + "/marketplace/products-media";
+            var url = UrlConfig.ApiBaseUrl.TrimEnd('/') + "/marketplace/products-media";
             using var resp = await _http.GetAsync(url, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
             {
@@ -152,7 +152,7 @@ public sealed class ProductMediaApi : IDisposable
             return url;
         }
 
-        return "https://app.marketplace.example".TrimEnd('/') + "/" + url.TrimStart('/');
+        return UrlConfig.WebBaseUrl.TrimEnd('/') + "/" + url.TrimStart('/');
     }
 
     public void Dispose() => _http.Dispose();

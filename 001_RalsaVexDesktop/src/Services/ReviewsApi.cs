@@ -20,6 +20,48 @@ public sealed class ReviewSummaryDto
     [JsonPropertyName("category_averages")] public Dictionary<string, double> CategoryAverages { get; set; } = new();
 }
 
+/// <summary>One page of reviews.</summary>
+public sealed class ReviewsListDto
+{
+    [JsonPropertyName("items")]    public List<ReviewDto> Items { get; set; } = new();
+    [JsonPropertyName("has_more")] public bool HasMore { get; set; }
+}
+
+/// <summary>One published review.</summary>
+public sealed class ReviewDto
+{
+    [JsonPropertyName("rating")]             public int     Rating            { get; set; }
+    [JsonPropertyName("title")]              public string? Title             { get; set; }
+    [JsonPropertyName("body")]               public string? Body              { get; set; }
+    [JsonPropertyName("author_display_name")] public string? AuthorDisplayName { get; set; }
+    [JsonPropertyName("author_avatar_url")]  public string? AuthorAvatarUrl   { get; set; }
+    [JsonPropertyName("reviewer_tier")]      public string? ReviewerTier      { get; set; }
+    [JsonPropertyName("published_at")]       public string? PublishedAt       { get; set; }
+    [JsonPropertyName("broker_name")]        public string? BrokerName        { get; set; }
+    [JsonPropertyName("usage_period")]       public string? UsagePeriod       { get; set; }
+    [JsonPropertyName("deposit_range")]      public string? DepositRange      { get; set; }
+    [JsonPropertyName("helpful_count")]      public int     HelpfulCount      { get; set; }
+}
+
+/// <summary>Body of a review submit.</summary>
+public sealed class ReviewCreateDto
+{
+    [JsonPropertyName("rating")]        public int     Rating       { get; set; }
+    [JsonPropertyName("title")]         public string  Title        { get; set; } = "";
+    [JsonPropertyName("body")]          public string  Body         { get; set; } = "";
+    [JsonPropertyName("broker_name")]   public string? BrokerName   { get; set; }
+    [JsonPropertyName("usage_period")]  public string? UsagePeriod  { get; set; }
+    [JsonPropertyName("deposit_range")] public string? DepositRange { get; set; }
+    [JsonPropertyName("categories")]    public List<ReviewCategoryDto> Categories { get; set; } = new();
+}
+
+/// <summary>Score (1–5) the reviewer gave one category.</summary>
+public sealed class ReviewCategoryDto
+{
+    [JsonPropertyName("category")] public string Category { get; set; } = "";
+    [JsonPropertyName("score")]    public int    Score    { get; set; }
+}
+
 /// <summary>
 /// Reviews API client for the Marketplace. Uses an authenticated <see cref="HttpClient"/> when signed in;
 /// failures are returned as null or as an error result instead of being thrown.
@@ -139,7 +181,7 @@ public sealed class ReviewsApi : IDisposable
     /// The backend URL is read on every call, and its trailing slashes are trimmed so each path
     /// starts with a single slash.
     /// </summary>
-    private static string Base => (AppConfig.BackendUrl ?? "").TrimEnd('/');
+    private static string Base => UrlConfig.ApiBaseUrl.TrimEnd('/');
 
     public void Dispose() => _http.Dispose();
 }

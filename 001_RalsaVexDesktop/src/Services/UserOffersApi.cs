@@ -195,3 +195,34 @@ public static class VersionHelper
             v.Build < 0 ? 0 : v.Build,
             v.Revision < 0 ? 0 : v.Revision);
 }
+
+/// <summary>One product of a personal offer, with its prices in cents.</summary>
+public sealed class PersonalOfferProductDto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("name")]                 public string? Name { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("slug")]                 public string? Slug { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("api_name")]             public string? ApiName { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("original_price_cents")] public int? OriginalPriceCents { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("final_cents")]          public int? FinalCents { get; set; }
+}
+
+/// <summary>One store-wide system offer (bare array item of /user/offers).</summary>
+public sealed class SystemOfferDto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("offer_name")]   public string? OfferName { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("description")]  public string? Description { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("product_name")] public string? ProductName { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("product_slug")] public string? ProductSlug { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("expires_at")]   public string? ExpiresAt { get; set; }
+}
+
+/// <summary>One individual price proposal of the user; prices in cents.</summary>
+public sealed class PricingOfferDto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("status")]              public string Status { get; set; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("product_name")]        public string? ProductName { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("product_slug")]        public string? ProductSlug { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("counter_price_cents")] public int? CounterPriceCents { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("offered_price_cents")] public int? OfferedPriceCents { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("pay_url")]             public string? PayUrl { get; set; }
+}
