@@ -58,6 +58,8 @@ public sealed class PortableInstallService
         // This flag decides the rollback path: before the swap only the staging folder is
         // discarded; after it the backup must be moved back into place.
         bool swapped = false;
+        // Set once this run stops the live terminal; only then may the rollback relaunch it.
+        bool stoppedPrevious = false;
 
         try
         {
@@ -196,6 +198,7 @@ public sealed class PortableInstallService
                 status?.Report(new InstallStatus("Switching portable instance..."));
                 // The terminal holds files in the final folder, so it is stopped and given a
                 // second to exit before the folder is renamed away.
+                stoppedPrevious = previousWasRunning;
                 StopPortableByDir(finalInstallDir);
                 await Task.Delay(1000, ct);
             }
@@ -248,9 +251,10 @@ public sealed class PortableInstallService
             else
                 registry.Remove(instanceId);
 
-            // The old terminal is relaunched only when it was known from the registry and its
-            // folder survived the restore; a relaunch error must not hide the original exception.
-            if (previousWasRunning && previous is not null && Directory.Exists(previous.InstallDir))
+            // The old terminal is relaunched only when this run stopped it, it was known from the
+            // registry and its folder survived the restore; a relaunch error must not hide the
+            // original exception.
+            if (stoppedPrevious && previous is not null && Directory.Exists(previous.InstallDir))
             {
                 try { LaunchPortable(previous); }
                 catch { }
@@ -747,20 +751,29 @@ public sealed class PortableInstallService
         }
         catch (Exception ex) { AppLogger.Instance.Warn("LaunchPortable: NewsEnable check failed for " + instance.Id + ": " + ex.Message); }   // never block a launch on this check
 
-        // /portable keeps the terminal's data inside its install folder, and the config switch
-        // points it at the generated cloud.ini.
-        var args = $"/portable /config:\"{launchIni}\"";
-
-        var psi = new ProcessStartInfo(exePath, args)
-        {
-            WorkingDirectory = instance.InstallDir,
-            UseShellExecute  = false
-        };
-        var proc = Process.Start(psi);
+        var proc = StartProcess(LaunchStartInfo(instance));
         instance.LastLaunched = DateTime.UtcNow.ToString("o");
         new PortableInstanceRegistry().Save(instance);
         // -1 means no process object was returned.
         return proc?.Id ?? -1;
+    }
+
+    /// <summary>Tests replace this to see the start info instead of starting a terminal.</summary>
+    internal static Func<ProcessStartInfo, Process?> StartProcess = Process.Start;
+
+    internal static ProcessStartInfo LaunchStartInfo(PortableInstance instance)
+    {
+        var exePath = Path.Combine(instance.InstallDir, "terminal64.exe");
+        var launchIni = Path.Combine(instance.InstallDir, "Config", "cloud.ini");
+        // /portable keeps the terminal's data inside its install folder, and the config switch
+        // points it at the generated cloud.ini.
+        var args = $"/portable /config:\"{launchIni}\"";
+
+        return new ProcessStartInfo(exePath, args)
+        {
+            WorkingDirectory = instance.InstallDir,
+            UseShellExecute  = false
+        };
     }
 
     public static bool StopPortable(PortableInstance instance)
