@@ -149,7 +149,7 @@ public sealed class AiDataApiService : IAiArchiveService
         // download from inheriting these limits (see AppHttpClient).
         using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30));
 
-        var url = $"https://app.service-host.example/api/v2/strategy-tester/{_group.EndpointSuffix}";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/strategy-tester/{_group.EndpointSuffix}";
         var resp = await http.GetAsync(url, ct);
         // Only groups that opt in treat 404 as empty; for FX a 404 falls through and throws below.
         if (_group.TreatNotFoundAsEmpty && resp.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -192,7 +192,7 @@ public sealed class AiDataApiService : IAiArchiveService
 
         // No per-file hash because the API doesn't expose one; the download
         // is size-capped and extraction below is zip-slip-safe.
-        var url = $"{"https://app.service-host.example/api"}/v2/strategy-tester/{_group.EndpointSuffix}/{archive.Name}";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/strategy-tester/{_group.EndpointSuffix}/{archive.Name}";
         // The server-supplied name is resolved under the cache folder and rejected if it leaves
         // it.
         var zipPath = ResolveUnderDirectory(CacheDir, archive.Name);

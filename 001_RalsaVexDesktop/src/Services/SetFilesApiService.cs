@@ -35,7 +35,7 @@ public sealed class SetFilesApiService
         }
 
         using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30));
-        var url = "https://app.vendor.example/api/v2/user/set-catalog/browse";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/user/set-catalog/browse";
         var resp = await http.GetAsync(url, ct);
         if (!resp.IsSuccessStatusCode)
         {
@@ -62,7 +62,7 @@ public sealed class SetFilesApiService
         int catalogId, CancellationToken ct = default)
     {
         using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30));
-        var url = $"https://app.vendor.example/api/v2/user/set-catalog/{catalogId}/download-set";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/user/set-catalog/{catalogId}/download-set";
         var resp = await http.GetAsync(url, ct);
         if (!resp.IsSuccessStatusCode)
         {

@@ -31,7 +31,7 @@ public sealed class SetsCatalogClient
         }
 
         var bytes = await _downloads.DownloadVerifiedBytesAsync(
-            sets, sets.Version, UpdateResourceKind.SetsIndex, ct);
+            sets, sets.Version, UpdateResourceKind.Index, ct);
         SetsIndex index;
         try
         {
