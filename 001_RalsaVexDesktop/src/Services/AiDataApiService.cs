@@ -119,25 +119,38 @@ public sealed class AiDataGroup
 public sealed class AiDataApiService : IAiArchiveService
 {
     private readonly AiDataGroup _group;
-    private readonly DownloadService _download = new();
+    private readonly DownloadService _download;
 
     public AiDataApiService() : this(AiDataGroup.Fx) { }
 
     public AiDataApiService(AiDataGroup group)
+        : this(group, new DownloadService(),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                @"MetaQuotes\Terminal\Common\Files\services", group.TargetDirName),
+            Path.Combine(AppPaths.AiMonthsRoot, group.MetaDirName),
+            Path.Combine(AppPaths.CacheRoot, group.CacheDirName))
+    {
+    }
+
+    /// <summary>Lets the downloader and the three folders be replaced.</summary>
+    internal AiDataApiService(AiDataGroup group, DownloadService download,
+        string targetDir, string installedMetaDir, string cacheDir)
     {
         _group = group;
+        _download = download;
+        TargetDir = targetDir;
+        InstalledMetaDir = installedMetaDir;
+        CacheDir = cacheDir;
     }
 
     /// <summary>
     /// Extracted files go under the terminal's shared Common\Files\services folder, one subfolder
     /// per group.
     /// </summary>
-    public string TargetDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            @"MetaQuotes\Terminal\Common\Files\services", _group.TargetDirName);
+    public string TargetDir { get; }
 
-    private string InstalledMetaDir => Path.Combine(AppPaths.AiMonthsRoot, _group.MetaDirName);
-    private string CacheDir => Path.Combine(AppPaths.CacheRoot, _group.CacheDirName);
+    private string InstalledMetaDir { get; }
+    private string CacheDir { get; }
 
     public async Task<List<AiDataArchive>> GetAvailableArchivesAsync(CancellationToken ct = default)
     {

@@ -58,8 +58,17 @@ public sealed class AiMonthsCatalogClient
                 manifest.ReleaseId, "ai-model-" + month.Id);
         return model;
     }
-    private readonly ManifestClient _manifestClient = new();
-    private readonly SignedArtifactDownloadService _downloads = new();
+    private readonly ManifestClient _manifestClient;
+    private readonly SignedArtifactDownloadService _downloads;
+
+    public AiMonthsCatalogClient() : this(new ManifestClient(), new SignedArtifactDownloadService()) { }
+
+    /// <summary>Lets the manifest client and the verified downloader be replaced.</summary>
+    internal AiMonthsCatalogClient(ManifestClient manifestClient, SignedArtifactDownloadService downloads)
+    {
+        _manifestClient = manifestClient;
+        _downloads = downloads;
+    }
 
     // Strict parsing: unknown members, comments and trailing commas fail closed.
     private static readonly JsonSerializerOptions JsonOptions = new()

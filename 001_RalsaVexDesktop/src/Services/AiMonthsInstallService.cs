@@ -12,10 +12,29 @@ public sealed class AiMonthsInstallService
     private const long MaxMetaBytes = 16L * 1024 * 1024;
 
     // Manifest-signed, SHA-256/size-bound monthly packages.
-    public string TargetDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            @"MetaQuotes\Terminal\Common\Files\services\easytradingai");
-    private readonly SignedArtifactDownloadService _download = new();
+    public string TargetDir { get; }
+    private readonly SignedArtifactDownloadService _download;
+    private readonly string _installedMetaDir;
+    private readonly string _cacheDir;
+
+    public AiMonthsInstallService()
+        : this(new SignedArtifactDownloadService(),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                @"MetaQuotes\Terminal\Common\Files\services\easytradingai"),
+            AppPaths.AiMonthsInstalledMetaDir,
+            AppPaths.AiMonthsCacheDir)
+    {
+    }
+
+    /// <summary>Lets the downloader, the target folder, the meta folder and the cache be replaced.</summary>
+    internal AiMonthsInstallService(SignedArtifactDownloadService download, string targetDir,
+        string installedMetaDir, string cacheDir)
+    {
+        _download = download;
+        TargetDir = targetDir;
+        _installedMetaDir = installedMetaDir;
+        _cacheDir = cacheDir;
+    }
 
     // Strict parsing: unknown members, comments and trailing commas fail closed.
     private static readonly JsonSerializerOptions MetaJsonOptions = new()
@@ -57,7 +76,7 @@ public sealed class AiMonthsInstallService
     public string GetMetaPath(string monthId)
     {
         monthId = AiMonthsIndexPolicy.ValidateMonthId(monthId);
-        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
+        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
         return SafeDestinationPath.PrepareFile(installedRoot, monthId + ".json");
     }
 
@@ -73,7 +92,7 @@ public sealed class AiMonthsInstallService
         var targetRoot = SafeDestinationPath.PrepareDirectoryRoot(TargetDir);
         var meta = ReadMeta(monthId, metaPath, targetRoot);
         var protectedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
+        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
         foreach (var otherMetaPath in Directory.EnumerateFiles(installedRoot, "*.json"))
         {
             if (string.Equals(otherMetaPath, metaPath, StringComparison.OrdinalIgnoreCase)) continue;
@@ -116,8 +135,8 @@ public sealed class AiMonthsInstallService
         var monthId = AiMonthsIndexPolicy.ValidateMonthId(month.Id);
 
         var targetRoot = SafeDestinationPath.PrepareDirectoryRoot(TargetDir);
-        var cacheDir = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsCacheDir);
-        SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
+        var cacheDir = SafeDestinationPath.PrepareDirectoryRoot(_cacheDir);
+        SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
         var descriptor = month.Artifact
             ?? throw new InvalidDataException($"AI month '{month.Id}' has no signed artifact descriptor.");
         var file = Path.GetFileName(new Uri(descriptor.Url).AbsolutePath);

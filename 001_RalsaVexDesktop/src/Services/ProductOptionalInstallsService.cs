@@ -10,10 +10,19 @@ namespace RalsaVex.Desktop.Services;
 
 public sealed class ProductOptionalInstallsService
 {
-    private readonly SetsCatalogClient _setsCatalog = new();
-    private readonly SetsPackageService2 _setsPackages = new();
+    private readonly SetsCatalogClient _setsCatalog;
+    private readonly SetsPackageService2 _setsPackages;
     private readonly ManifestClient _manifestClient = new();
     private readonly SignedAiModelInstallService _aiModelInstall = new();
+
+    public ProductOptionalInstallsService() : this(new SetsCatalogClient(), new SetsPackageService2()) { }
+
+    /// <summary>Lets the signed SET catalogue and package service be replaced.</summary>
+    internal ProductOptionalInstallsService(SetsCatalogClient setsCatalog, SetsPackageService2 setsPackages)
+    {
+        _setsCatalog = setsCatalog;
+        _setsPackages = setsPackages;
+    }
 
     /// <summary>
     /// The bot's id is matched first and its folder name second, both ignoring case, so an id match

@@ -75,8 +75,17 @@ public sealed class SetsCatalogClient
         return index;
     }
 
-    private readonly ManifestClient _manifestClient = new();
-    private readonly SignedArtifactDownloadService _downloads = new();
+    private readonly ManifestClient _manifestClient;
+    private readonly SignedArtifactDownloadService _downloads;
+
+    public SetsCatalogClient() : this(new ManifestClient(), new SignedArtifactDownloadService()) { }
+
+    /// <summary>Lets the manifest client and the verified downloader be replaced.</summary>
+    internal SetsCatalogClient(ManifestClient manifestClient, SignedArtifactDownloadService downloads)
+    {
+        _manifestClient = manifestClient;
+        _downloads = downloads;
+    }
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = false,

@@ -49,8 +49,17 @@ namespace RalsaVex.Desktop.Services
             await _installer.InstallMonthAsync(verifiedIndex, month, status: null, progress, ct);
         }
 
-        readonly AiMonthsCatalogClient _catalog = new();
-        readonly AiMonthsInstallService _installer = new();
+        readonly AiMonthsCatalogClient _catalog;
+        readonly AiMonthsInstallService _installer;
+
+        public SignedAiDataService() : this(new AiMonthsCatalogClient(), new AiMonthsInstallService()) { }
+
+        /// <summary>Lets the signed catalogue and the month installer be replaced.</summary>
+        internal SignedAiDataService(AiMonthsCatalogClient catalog, AiMonthsInstallService installer)
+        {
+            _catalog = catalog;
+            _installer = installer;
+        }
     }
 
     public sealed class SignedAiModelInstallService
