@@ -119,25 +119,38 @@ public sealed class AiDataGroup
 public sealed class AiDataApiService : IAiArchiveService
 {
     private readonly AiDataGroup _group;
-    private readonly DownloadService _download = new();
+    private readonly DownloadService _download;
 
     public AiDataApiService() : this(AiDataGroup.Fx) { }
 
     public AiDataApiService(AiDataGroup group)
+        : this(group, new DownloadService(),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                @"MetaQuotes\Terminal\Common\Files\services", group.TargetDirName),
+            Path.Combine(AppPaths.AiMonthsRoot, group.MetaDirName),
+            Path.Combine(AppPaths.CacheRoot, group.CacheDirName))
+    {
+    }
+
+    /// <summary>Lets the downloader and the three folders be replaced.</summary>
+    internal AiDataApiService(AiDataGroup group, DownloadService download,
+        string targetDir, string installedMetaDir, string cacheDir)
     {
         _group = group;
+        _download = download;
+        TargetDir = targetDir;
+        InstalledMetaDir = installedMetaDir;
+        CacheDir = cacheDir;
     }
 
     /// <summary>
     /// Extracted files go under the terminal's shared Common\Files\services folder, one subfolder
     /// per group.
     /// </summary>
-    public string TargetDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            @"MetaQuotes\Terminal\Common\Files\services", _group.TargetDirName);
+    public string TargetDir { get; }
 
-    private string InstalledMetaDir => Path.Combine(AppPaths.AiMonthsRoot, _group.MetaDirName);
-    private string CacheDir => Path.Combine(AppPaths.CacheRoot, _group.CacheDirName);
+    private string InstalledMetaDir { get; }
+    private string CacheDir { get; }
 
     public async Task<List<AiDataArchive>> GetAvailableArchivesAsync(CancellationToken ct = default)
     {
@@ -149,7 +162,7 @@ public sealed class AiDataApiService : IAiArchiveService
         // download from inheriting these limits (see AppHttpClient).
         using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(30));
 
-        var url = $"https://app.service-host.example/api/v2/strategy-tester/{_group.EndpointSuffix}";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/strategy-tester/{_group.EndpointSuffix}";
         var resp = await http.GetAsync(url, ct);
         // Only groups that opt in treat 404 as empty; for FX a 404 falls through and throws below.
         if (_group.TreatNotFoundAsEmpty && resp.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -192,7 +205,7 @@ public sealed class AiDataApiService : IAiArchiveService
 
         // No per-file hash because the API doesn't expose one; the download
         // is size-capped and extraction below is zip-slip-safe.
-        var url = $"{"https://app.service-host.example/api"}/v2/strategy-tester/{_group.EndpointSuffix}/{archive.Name}";
+        var url = $"{UrlConfig.ApiBaseUrl}/v2/strategy-tester/{_group.EndpointSuffix}/{archive.Name}";
         // The server-supplied name is resolved under the cache folder and rejected if it leaves
         // it.
         var zipPath = ResolveUnderDirectory(CacheDir, archive.Name);
