@@ -274,7 +274,7 @@ public sealed class SelfUpdateApplyService
             state.Save(_statePath);
             TryDelete(_receiptPath);
             return new SelfUpdateApplyOutcome(
-                rolledBack ? SelfUpdateApplyResult.RolledBack : SelfUpdateApplyResult.Failed,
+                rolledBack ? SelfUpdateApplyResult.RolledBack : SelfUpdateApplyResult.RollbackFailed,
                 direction, running, staged,
                 rolledBack ? "verify_failed" : "rollback_failed",
                 _time.GetUtcNow() - started);

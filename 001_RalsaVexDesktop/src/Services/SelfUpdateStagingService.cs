@@ -129,11 +129,11 @@ public sealed class SelfUpdateStagingService
             var size = installer.SizeBytes;
 
             var decision = SelfUpdatePolicy.DecideStaging(
-                state, installerSerialsInWindow: true,
+                state, processIsCanonical: true,
                 offeredSha256: sha, offeredVersion: offered,
                 runningVersion: VersionInfo.GetAppVersionString(),
-                onMeteredNetwork: SafeIsMetered(),
-                availableBytes: AvailableBytesForStaging(), installerBytes: size,
+                meteredConnection: SafeIsMetered(),
+                availableDiskBytes: AvailableBytesForStaging(), artifactSizeBytes: size,
                 now: _time.GetUtcNow());
             // The policy call may mutate the state, for example by noting a first-seen time.
             // Saving before the early return below keeps that change even when no download
@@ -157,7 +157,7 @@ public sealed class SelfUpdateStagingService
                     signedInstaller, offered, _stagedPath, expectedBytes: null, ct);
                 // The receipt is written only after the download has verified. A receipt therefore
                 // never exists for an installer that failed verification.
-                await new VerifiedCacheReceiptStore(_receiptPath, _trustedKeys, time: null)
+                await new VerifiedCacheReceiptStore(_receiptPath, _trustedKeys, timeProvider: null)
                     .SaveInstallerAsync(load.Verified, signatureBytes, ct);
                 // Success is recorded only after both the installer and its receipt are on disk.
                 state.RecordSuccess(sha, _time.GetUtcNow());
