@@ -30,6 +30,8 @@ public sealed class SelfUpdateApplyService
     private readonly string _bootstrapperLockPath;
     private readonly string _manifestCacheReceiptPath;
     private readonly string _bootstrapperReceiptPath;
+    private readonly Func<bool> _isCanonicalProcess;
+    private readonly string? _runningVersion;
 
     public SelfUpdateApplyService()
         : this(TrustedKeyStore.LoadEmbeddedDefault(), TimeProvider.System,
@@ -43,7 +45,8 @@ public sealed class SelfUpdateApplyService
 
     internal SelfUpdateApplyService(TrustedKeyStore trustedKeys, TimeProvider time,
         string canonicalPath, string stagedPath, string receiptPath, string statePath, string lockPath,
-        string bootstrapperLockPath, string manifestCacheReceiptPath, string bootstrapperReceiptPath)
+        string bootstrapperLockPath, string manifestCacheReceiptPath, string bootstrapperReceiptPath,
+        Func<bool>? isCanonicalProcess = null, string? runningVersion = null)
     {
         _trustedKeys = trustedKeys;
         _time = time;
@@ -55,6 +58,8 @@ public sealed class SelfUpdateApplyService
         _bootstrapperLockPath = bootstrapperLockPath;
         _manifestCacheReceiptPath = manifestCacheReceiptPath;
         _bootstrapperReceiptPath = bootstrapperReceiptPath;
+        _isCanonicalProcess = isCanonicalProcess ?? SelfUpdateStagingService.IsCanonicalProcess;
+        _runningVersion = runningVersion;
     }
 
     /// <summary>
@@ -121,10 +126,10 @@ public sealed class SelfUpdateApplyService
     public async Task<SelfUpdateApplyOutcome> TryApplyAsync(CancellationToken ct)
     {
         var started = _time.GetUtcNow();
-        var running = VersionInfo.GetAppVersionString();
+        var running = _runningVersion ?? VersionInfo.GetAppVersionString();
         try
         {
-            if (!SelfUpdateStagingService.IsCanonicalProcess())
+            if (!_isCanonicalProcess())
                 return Nothing(started, "not_canonical");
 
             var state = SelfUpdateState.Load(_statePath);

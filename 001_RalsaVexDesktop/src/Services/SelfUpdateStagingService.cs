@@ -25,6 +25,7 @@ public sealed class SelfUpdateStagingService
     private readonly string _receiptPath;
     private readonly string _statePath;
     private readonly string _lockPath;
+    private readonly Func<bool> _isCanonicalProcess;
 
     /// <summary>
     /// Production wiring — every collaborator is injectable so the whole
@@ -53,7 +54,8 @@ public sealed class SelfUpdateStagingService
         string stagedPath,
         string receiptPath,
         string statePath,
-        string lockPath)
+        string lockPath,
+        Func<bool>? isCanonicalProcess = null)
     {
         _loadManifest = loadManifest;
         _downloader = downloader;
@@ -64,6 +66,7 @@ public sealed class SelfUpdateStagingService
         _receiptPath = receiptPath;
         _statePath = statePath;
         _lockPath = lockPath;
+        _isCanonicalProcess = isCanonicalProcess ?? IsCanonicalProcess;
     }
 
     public async Task<SelfUpdateStagingOutcome> TryStageAsync(CancellationToken ct)
@@ -82,7 +85,7 @@ public sealed class SelfUpdateStagingService
         }
 
         // §20.3.3: staging runs ONLY in the canonical installer process.
-        if (!IsCanonicalProcess())
+        if (!_isCanonicalProcess())
         {
             // Non-canonical copies return before taking the lock, so they never contend for the
             // gate or touch the staged installer.
