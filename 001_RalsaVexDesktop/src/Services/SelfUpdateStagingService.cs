@@ -25,6 +25,7 @@ public sealed class SelfUpdateStagingService
     private readonly string _receiptPath;
     private readonly string _statePath;
     private readonly string _lockPath;
+    private readonly Func<bool> _isCanonicalProcess;
 
     /// <summary>
     /// Production wiring — every collaborator is injectable so the whole
@@ -53,7 +54,8 @@ public sealed class SelfUpdateStagingService
         string stagedPath,
         string receiptPath,
         string statePath,
-        string lockPath)
+        string lockPath,
+        Func<bool>? isCanonicalProcess = null)
     {
         _loadManifest = loadManifest;
         _downloader = downloader;
@@ -64,6 +66,7 @@ public sealed class SelfUpdateStagingService
         _receiptPath = receiptPath;
         _statePath = statePath;
         _lockPath = lockPath;
+        _isCanonicalProcess = isCanonicalProcess ?? IsCanonicalProcess;
     }
 
     public async Task<SelfUpdateStagingOutcome> TryStageAsync(CancellationToken ct)
@@ -82,7 +85,7 @@ public sealed class SelfUpdateStagingService
         }
 
         // §20.3.3: staging runs ONLY in the canonical installer process.
-        if (!IsCanonicalProcess())
+        if (!_isCanonicalProcess())
         {
             // Non-canonical copies return before taking the lock, so they never contend for the
             // gate or touch the staged installer.
@@ -129,11 +132,11 @@ public sealed class SelfUpdateStagingService
             var size = installer.SizeBytes;
 
             var decision = SelfUpdatePolicy.DecideStaging(
-                state, installerSerialsInWindow: true,
+                state, processIsCanonical: true,
                 offeredSha256: sha, offeredVersion: offered,
                 runningVersion: VersionInfo.GetAppVersionString(),
-                onMeteredNetwork: SafeIsMetered(),
-                availableBytes: AvailableBytesForStaging(), installerBytes: size,
+                meteredConnection: SafeIsMetered(),
+                availableDiskBytes: AvailableBytesForStaging(), artifactSizeBytes: size,
                 now: _time.GetUtcNow());
             // The policy call may mutate the state, for example by noting a first-seen time.
             // Saving before the early return below keeps that change even when no download
@@ -157,7 +160,7 @@ public sealed class SelfUpdateStagingService
                     signedInstaller, offered, _stagedPath, expectedBytes: null, ct);
                 // The receipt is written only after the download has verified. A receipt therefore
                 // never exists for an installer that failed verification.
-                await new VerifiedCacheReceiptStore(_receiptPath, _trustedKeys, time: null)
+                await new VerifiedCacheReceiptStore(_receiptPath, _trustedKeys, timeProvider: null)
                     .SaveInstallerAsync(load.Verified, signatureBytes, ct);
                 // Success is recorded only after both the installer and its receipt are on disk.
                 state.RecordSuccess(sha, _time.GetUtcNow());
