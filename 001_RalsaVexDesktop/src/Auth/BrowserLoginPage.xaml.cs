@@ -91,7 +91,7 @@ public partial class BrowserLoginPage : Page
             // The Google URL is only built around a login URL that BrowserLauncher accepts;
             // otherwise the plain login URL is opened, shown and encoded in the QR code.
             _openUrl = _mode == BrowserSignIn.Google && BrowserLauncher.IsAllowed(_loginUrl)
-                ? SignInFlow.GoogleSignInUrl("https://app.ralsavex.example", _loginUrl)
+                ? SignInFlow.GoogleSignInUrl(UrlConfig.WebBaseUrl, _loginUrl)
                 : _loginUrl;
 
             // A dashed placeholder is shown when the server returns no code, and copying is then
