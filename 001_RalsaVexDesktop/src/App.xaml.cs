@@ -222,6 +222,9 @@ namespace RalsaVex.Desktop
                 // verify view before the main window.
                 if (AuthState.Instance.RequiresEmailVerification)
                 {
+                    // The gate is the only window so far: closing it must not end the app.
+                    var previousMode = ShutdownMode;
+                    ShutdownMode = ShutdownMode.OnExplicitShutdown;
                     try
                     {
                         var login = new LoginWindow();
@@ -235,6 +238,7 @@ namespace RalsaVex.Desktop
                     {
                         AppLogger.Instance.Error(ex, "Email-verification gate failed at startup");
                     }
+                    finally { ShutdownMode = previousMode; }
                 }
 
                 new MainWindow().Show();
