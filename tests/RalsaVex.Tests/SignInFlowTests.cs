@@ -44,19 +44,23 @@ public class SignInFlowTests
     public void The_code_is_taken_from_pasted_text(string text, string code) =>
         Assert.Equal(code, SignInFlow.ExtractCode(text));
 
+    // A refused code request or check: the server's error body, as AuthService turns it into an
+    // AuthApiException, gives the telemetry reason and the message under the code box.
     [Theory]
-    [InlineData(400, "E_INVALID_CODE", "invalid_code", "isn't right")]
-    [InlineData(400, null, "http_400", "isn't right")]
-    [InlineData(400, "E_CODE_EXPIRED:login", "code_expired", "expired")]
-    [InlineData(410, null, "code_expired", "expired")]
-    [InlineData(403, "E_TOO_MANY_ATTEMPTS", "too_many_attempts", "Too many tries")]
-    [InlineData(429, null, "rate_limited", "Too many tries")]
-    [InlineData(503, null, "server_error", "not answering")]
-    [InlineData(422, "Please enter a valid address", "http_422", "couldn't check")]
-    [InlineData(403, "E_EMAIL_BLOCKED", "email_blocked", "couldn't check")]
-    public void Failure_reason_and_message_follow_status_and_error_code(int status, string? key, string reason, string message)
+    [InlineData(400, """{"detail":"E_INVALID_CODE"}""", "invalid_code", "isn't right")]
+    [InlineData(400, """{"detail":"Wrong code"}""", "http_400", "isn't right")]
+    [InlineData(400, """{"detail":{"code":"E_CODE_EXPIRED","detail":"Code expired"}}""", "code_expired", "expired")]
+    [InlineData(410, "", "code_expired", "expired")]
+    [InlineData(403, """{"code":"E_TOO_MANY_ATTEMPTS","detail":"Too many attempts"}""", "too_many_attempts", "Too many tries")]
+    [InlineData(429, "", "rate_limited", "Too many tries")]
+    [InlineData(503, "<html>Bad gateway</html>", "server_error", "not answering")]
+    [InlineData(422, """{"detail":"Please enter a valid address"}""", "http_422", "couldn't check")]
+    [InlineData(403, """{"detail":"E_EMAIL_BLOCKED:policy"}""", "email_blocked", "couldn't check")]
+    public void Failure_reason_and_message_follow_status_and_error_code(int status, string body, string reason, string message)
     {
-        Assert.Equal(reason, SignInFlow.CodeFailureReason(status, key));
-        Assert.Contains(message, SignInFlow.CodeError(status, key));
+        var (code, detail) = AuthErrorBody.Parse(body);
+        var ex = new AuthApiException(status, detail, code);
+        Assert.Equal(reason, SignInFlow.CodeFailureReason(ex.StatusCode, ex.ErrorKey));
+        Assert.Contains(message, SignInFlow.CodeError(ex.StatusCode, ex.ErrorKey));
     }
 }

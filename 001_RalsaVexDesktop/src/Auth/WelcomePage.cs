@@ -80,7 +80,7 @@ namespace RalsaVex.Desktop.Auth
             }
             catch (AuthApiException ex)
             {
-                TelemetryServiceV2.Instance.Track(new TelemetryEvents.Auth.LoginFailed("code_request_" + SignInFlow.CodeFailureReason(ex.StatusCode, ex.Detail)));
+                TelemetryServiceV2.Instance.Track(new TelemetryEvents.Auth.LoginFailed("code_request_" + SignInFlow.CodeFailureReason(ex.StatusCode, ex.ErrorKey)));
                 // 5xx means the server is at fault; anything else is treated as a problem with the
                 // address.
                 ShowError(ex.StatusCode >= 500
