@@ -850,7 +850,7 @@ public partial class ReviewsWindow : Window
         // Anything starting with "http", which also covers https, is used as-is. Relative paths
         // are joined to the site root with exactly one slash between them.
         if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return url;
-        return "https://app.tradebot-portal.example".TrimEnd('/') + "/" + url.TrimStart('/');
+        return UrlConfig.WebBaseUrl.TrimEnd('/') + "/" + url.TrimStart('/');
     }
 
     /// <summary>True when signed in; otherwise prompts login.</summary>

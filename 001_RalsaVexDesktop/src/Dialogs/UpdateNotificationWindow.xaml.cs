@@ -255,8 +255,8 @@ namespace RalsaVex.Desktop.Dialogs
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
             // Counts rows that have not reached a terminal kind, which includes rows still waiting
-            // at None.
-            var inProgress = _rows.Count(r => r.Kind is StatusKind.None or StatusKind.Downloading or StatusKind.Installing);
+            // at Pending.
+            var inProgress = _rows.Count(r => r.Kind is StatusKind.Pending or StatusKind.Downloading or StatusKind.Installing);
             TelemetryServiceV2.Instance.Track(new TelemetryEvents.Update.UpdateAllCancelled(inProgress));
             // Only signals the token. The running loop notices it at the next row or inside the
             // awaited update calls.

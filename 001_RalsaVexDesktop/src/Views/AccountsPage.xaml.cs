@@ -55,7 +55,7 @@ public partial class AccountsPage : Page
         {
             SetLoading(true);
 
-            var apiBase = "https://app.ralsavex.example/api".TrimEnd('/');
+            var apiBase = UrlConfig.ApiBaseUrl.TrimEnd('/');
             var url = apiBase + "/v2/user/accounts";
 
             using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(45));
@@ -395,7 +395,7 @@ public partial class AccountsPage : Page
         if (sender is not Button b || b.Tag is not int id || id <= 0)
             return;
 
-        var url = $"https://app.ralsavex.example/portal/dashboard/{id}";
+        var url = $"{UrlConfig.WebBaseUrl}/portal/dashboard/{id}";
         try
         {
             // UseShellExecute is required for a URL to open in the default browser on .NET Core
@@ -414,7 +414,7 @@ public partial class AccountsPage : Page
             return;
 
         // SET management happens in the web dashboard
-        var url = $"https://app.ralsavex.example/portal/dashboard/{id}";
+        var url = $"{UrlConfig.WebBaseUrl}/portal/dashboard/{id}";
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });

@@ -45,7 +45,7 @@ namespace RalsaVex.Desktop.Views
 
                 // Build final URL: prefer auto-login through /sso/auto-login so the
                 // customer doesn't see a login screen inside the embed.
-                var targetUrl = "https://app.ralsavex.example/community";
+                var targetUrl = UrlConfig.WebBaseUrl + "/community";
                 try
                 {
                     // A failure to get a browser token is not fatal. The page then opens the

@@ -15,7 +15,10 @@ using RalsaVex.Desktop.Dialogs;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
 using RalsaVex.Desktop.Services.Telemetry;
-using RalsaVex.Desktop.Services.Telemetry.TelemetryEvents;
+using Nav = RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Nav;
+using Sets = RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Sets;
+using AiModel = RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.AiModel;
+using Update = RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Update;
 
 namespace RalsaVex.Desktop.Views;
 
@@ -34,6 +37,8 @@ public partial class DashboardPage
     private IReadOnlyDictionary<string, ProductCardExtras> _productMedia =
         new Dictionary<string, ProductCardExtras>();
     private string _activeFilter = "all";
+    private SetsIndex? _setsIndex;
+    private bool _aiArchivesPending;
 
     private sealed record ProductExtraTag(Product Product, ProductExtraKind Kind);
 
@@ -91,7 +96,7 @@ public partial class DashboardPage
             LoadingText.Visibility = Visibility.Visible;
             ErrorText.Visibility = Visibility.Collapsed;
 
-            var manifest = await _manifestClient.LoadAsync();
+            var manifest = await _manifestClient.LoadAsync(System.Threading.CancellationToken.None);
             _manifest = manifest;
 
             // With no enabled categories, or no UI section at all, the set is empty. An empty set
@@ -137,6 +142,13 @@ public partial class DashboardPage
                 // thread responsive.
                 try { _terminals = await System.Threading.Tasks.Task.Run(() => new Mt5DiscoveryService().FindTerminals()); }
                 catch { _terminals = Array.Empty<Mt5TerminalInstance>(); }
+
+                // What the cards can offer to install besides the product: the signed sets index
+                // and whether any AI-data archive is left to install. Failures offer neither.
+                try { _setsIndex = await new SetsCatalogClient().LoadAsync(System.Threading.CancellationToken.None); }
+                catch { _setsIndex = null; }
+                try { _aiArchivesPending = (await new AiDataApiService(AiDataGroup.Fx).GetAvailableArchivesAsync()).Any(a => !a.IsInstalled); }
+                catch { _aiArchivesPending = false; }
 
                 LoadingText.Visibility = Visibility.Collapsed;
 
@@ -452,7 +464,7 @@ public partial class DashboardPage
                     // auth state already held.
                     try { await AuthState.Instance.RefreshMeAsync(); }
                     catch { /* ignore */ }
-                    var manifest = await new ManifestClient().LoadAsync();
+                    var manifest = await new ManifestClient().LoadAsync(System.Threading.CancellationToken.None);
                     // SingleOrDefault throws if the fresh manifest lists the same id twice,
                     // ignoring case, so a duplicate entry fails the update instead of picking one
                     // copy at random. The card's captured product is then replaced with the
@@ -487,10 +499,10 @@ public partial class DashboardPage
                     // install of this product. Otherwise the outcome stays Nothing, and
                     // ShowQuickUpdateResult reads that as nothing verified on the classic side.
                     if (_installRegistry.GetInstallsForProduct(product.Id).Count > 0)
-                        classicOutcome = await svc.QuickUpdateAsync(product, adminBots);
+                        classicOutcome = await svc.QuickUpdateAsync(product, adminBots, null, null, System.Threading.CancellationToken.None);
                     // Portable instances are always attempted, even with no classic installs,
                     // because they are tracked separately from the classic registry.
-                    var portableOutcome = await svc.QuickUpdatePortableAsync(product, adminBots);
+                    var portableOutcome = await svc.QuickUpdatePortableAsync(product, adminBots, null, null, System.Threading.CancellationToken.None);
 
                     ShowQuickUpdateResult(product, classicOutcome, portableOutcome,
                         ManifestPackageResolver.GetLatestModeVersion(product) ?? "", " in your MT5 terminals");
@@ -523,7 +535,7 @@ public partial class DashboardPage
                             {
                                 try { await AuthState.Instance.RefreshMeAsync(); }
                                 catch { /* ignore */ }
-                                var manifest = await new ManifestClient().LoadAsync();
+                                var manifest = await new ManifestClient().LoadAsync(System.Threading.CancellationToken.None);
                                 var found = manifest.Products.SingleOrDefault(p =>
                                     string.Equals(p.Id, product.Id, StringComparison.OrdinalIgnoreCase));
                                 if (found is null)
@@ -548,8 +560,8 @@ public partial class DashboardPage
                                 var svc = new ProductQuickUpdateService();
                                 var classicOutcome = ClassicUpdateOutcome.Nothing;
                                 if (_installRegistry.GetInstallsForProduct(product.Id).Count > 0)
-                                    classicOutcome = await svc.QuickUpdateAsync(product, adminBots);
-                                var portableOutcome = await svc.QuickUpdatePortableAsync(product, adminBots);
+                                    classicOutcome = await svc.QuickUpdateAsync(product, adminBots, null, null, System.Threading.CancellationToken.None);
+                                var portableOutcome = await svc.QuickUpdatePortableAsync(product, adminBots, null, null, System.Threading.CancellationToken.None);
 
                                 // An empty location suffix is passed here, so the retry's success
                                 // message omits the "in your MT5 terminals" wording used on the
@@ -675,6 +687,42 @@ public partial class DashboardPage
         }
 
         content.Children.Add(installPanel);
+
+        // Optional installs from the card: the product's preset files when the signed sets index
+        // lists it, and the FX AI data for strategy-tester products while archives are left to
+        // install (cryptology products use the crypto data, which the Strategy Tester page handles).
+        var extrasPanel = new UniformGrid { Columns = 2, Margin = new Thickness(0, 6, 0, 0) };
+        if (_setsIndex != null && ProductOptionalInstallsService.FindSetsBot(_setsIndex, product.Id) != null)
+        {
+            var setsBtn = new Button
+            {
+                Content = "Install set files",
+                Style = (Style)FindResource("SecondaryBtn"),
+                FontSize = 11,
+                Padding = new Thickness(6, 6, 6, 6),
+                Margin = new Thickness(0, 0, 4, 0),
+                Tag = new ProductExtraTag(product, ProductExtraKind.Sets)
+            };
+            setsBtn.Click += ProductExtra_Click;
+            extrasPanel.Children.Add(setsBtn);
+        }
+        if (_aiArchivesPending && testerMode != null
+            && !product.Id.StartsWith("cryptology", StringComparison.OrdinalIgnoreCase))
+        {
+            var aiBtn = new Button
+            {
+                Content = "Install AI data",
+                Style = (Style)FindResource("SecondaryBtn"),
+                FontSize = 11,
+                Padding = new Thickness(6, 6, 6, 6),
+                Margin = new Thickness(4, 0, 0, 0),
+                Tag = new ProductExtraTag(product, ProductExtraKind.AiModel)
+            };
+            aiBtn.Click += ProductExtra_Click;
+            extrasPanel.Children.Add(aiBtn);
+        }
+        if (extrasPanel.Children.Count > 0)
+            content.Children.Add(extrasPanel);
 
         // Separator (BorderBrush), 1px high
         content.Children.Add(new Border
@@ -904,7 +952,7 @@ public partial class DashboardPage
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = "https://www.ralsavex.com/ai-trading-robots",
+                FileName = UrlConfig.BuyFullVersionUrl,
                 UseShellExecute = true
             });
         }
@@ -1428,7 +1476,7 @@ public partial class DashboardPage
             {
                 using var http = AppHttpClient.CreateAuthenticated(TimeSpan.FromSeconds(10));
                 using var resp = await http.PostAsync(
-                    "https://app.ralsavex.com/api/v2/auth/browser-token", null);
+                    UrlConfig.ApiBaseUrl + "/v2/auth/browser-token", null);
                 if (resp.IsSuccessStatusCode)
                 {
                     using var doc = System.Text.Json.JsonDocument.Parse(
@@ -1438,7 +1486,7 @@ public partial class DashboardPage
                     var bt = doc.RootElement.GetProperty("token").GetString() ?? "";
                     // The token and next path are escaped separately, so characters in the path
                     // cannot break the query string.
-                    var url = $"https://app.ralsavex.com/auth/auto-login?t={Uri.EscapeDataString(bt)}&next={Uri.EscapeDataString(nextPath)}";
+                    var url = $"{UrlConfig.WebBaseUrl}/auth/auto-login?t={Uri.EscapeDataString(bt)}&next={Uri.EscapeDataString(nextPath)}";
                     System.Diagnostics.Process.Start(
                         new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                     return;
@@ -1454,7 +1502,7 @@ public partial class DashboardPage
         // Absolute URLs pass through. Anything else is treated as a site-relative path.
         var url = path.StartsWith("http", StringComparison.OrdinalIgnoreCase)
             ? path
-            : "https://app.ralsavex.com" + path;
+            : UrlConfig.WebBaseUrl + path;
         try
         {
             System.Diagnostics.Process.Start(
@@ -1483,6 +1531,19 @@ public partial class DashboardPage
     }
 
     private sealed record InstallTag(Product Product, ProductMode? Mode, string? ModeKey = null);
+
+    /// <summary>First element of type <typeparamref name="T"/> below <paramref name="parent"/>,
+    /// depth first; null when there is none.</summary>
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            if (FindVisualChild<T>(child) is { } nested) return nested;
+        }
+        return null;
+    }
 
     // ── Update from dashboard ─────────────────────────────────────────────────
 

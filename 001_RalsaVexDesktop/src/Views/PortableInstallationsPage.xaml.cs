@@ -723,10 +723,10 @@ namespace RalsaVex.Desktop.Views
             // built for.
             var dlg = new PortableAccountDialog(
                 title: "Reinstall from scratch",
-                message: "Re-runs this installation clean and resets every bot to its saved settings. Enter the account's trader password to continue.",
-                accountLogin: inst.BrokerLogin,
-                brokerServer: inst.BrokerServer,
-                lockAccount: true)
+                subtitle: "Re-runs this installation clean and resets every bot to its saved settings. Enter the account's trader password to continue.",
+                login: inst.BrokerLogin,
+                server: inst.BrokerServer,
+                lockLoginServer: true)
             { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true) return;
 
@@ -750,10 +750,10 @@ namespace RalsaVex.Desktop.Views
 
             var dlg = new PortableAccountDialog(
                 title: "Copy to another account",
-                message: "Installs the same bots and settings onto a different trading account. The licence keys are reused (subject to your key's account limit).",
-                accountLogin: "",
-                brokerServer: inst.BrokerServer,
-                lockAccount: false)
+                subtitle: "Installs the same bots and settings onto a different trading account. The licence keys are reused (subject to your key's account limit).",
+                login: "",
+                server: inst.BrokerServer,
+                lockLoginServer: false)
             { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true) return;
 
