@@ -10,12 +10,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using RalsaVex.Desktop.Events;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
 using RalsaVex.Desktop.Services.Telemetry;
-using RalsaVex.Desktop.Theme;
-using RalsaVex.Desktop.ViewModels;
 using MessageBox = System.Windows.MessageBox;
 using Page = System.Windows.Controls.Page;
 using Panel = System.Windows.Controls.Panel;
@@ -306,7 +303,7 @@ public partial class InstallWizardPage : Page
         if (enabled)
         {
             // Enabling from the wizard starts a sync at once, skipping the usual cooldown.
-            AutoDownloadService.Instance.RequestSync("wizard_enable", forceBypassCooldown: true);
+            AutoDownloadService.Instance.RequestSync("wizard_enable", force: true);
         }
     }
 
@@ -466,7 +463,7 @@ public partial class InstallWizardPage : Page
                     }
                 });
 
-                await api.DownloadAndInstallArchiveAsync(archive, progress);
+                await api.DownloadAndInstallArchiveAsync(archive, progress, System.Threading.CancellationToken.None);
                 TelemetryServiceV2.Instance.Track(new TelemetryEvents.StrategyTester.ArchiveDownloaded(archive.Name, archive.SizeBytes / (1024 * 1024)));
             }
 

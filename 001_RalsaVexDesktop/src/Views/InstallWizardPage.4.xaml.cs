@@ -521,7 +521,7 @@ namespace RalsaVex.Desktop.Views
                 if (matches.Count > 0)
                 {
                     TelemetryServiceV2.Instance.Track(new TelemetryEvents.Install.LicensesRefreshedAfterBuy(
-                        _product.Id, auto, waitedSec, found: true));
+                        _product.Id, auto, waitedSec, Found: true));
                     StopLicensePoll();
                     OnLicenseDetectedAfterBuy();
                 }
@@ -532,7 +532,7 @@ namespace RalsaVex.Desktop.Views
                     if (!auto)
                     {
                         TelemetryServiceV2.Instance.Track(new TelemetryEvents.Install.LicensesRefreshedAfterBuy(
-                            _product.Id, auto: false, waitedSec, found: false));
+                            _product.Id, Auto: false, waitedSec, Found: false));
                         Step1_BuyWaitingText.Text = "No license found yet. It can take a minute after payment — we'll keep checking.";
                     }
                 }

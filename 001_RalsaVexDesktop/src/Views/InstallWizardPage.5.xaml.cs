@@ -13,32 +13,6 @@ namespace RalsaVex.Desktop.Views
 {
     public partial class InstallWizardPage : Page
     {
-        private readonly Product _product;
-        private WizardStep _currentStep = WizardStep.SelectMode;
-        private bool _cameFromActivationToDemo;
-
-        // — Live-IB "waiting on approval" poll. Cooperative and bounded (see IsLiveIbStepActive):
-        // it runs ONLY while the Live-IB key-entry step is actively awaiting approval, and stops on
-        // approval / rejection / navigation away.
-        private System.Windows.Threading.DispatcherTimer? _liveIbPollTimer;
-        private DateTime _liveIbPollStartedUtc;
-        private bool _liveIbPollCapped;
-        private bool _liveIbCheckBusy;
-        private int _liveIbGeneration;   // bumped on navigation away / re-entry, so a leftover tick can't fire
-
-        // Live-IB UI state for the key-entry step (Step1_LiveIbStatusPanel + Step1_NextBtn):
-        // input → waiting → approved | rejected.
-        private LiveIbUiState _liveIbState = LiveIbUiState.Input;
-        private UserLicenseDto? _liveIbLicense;  // resolved once the partner request is approved
-
-        // — Buy-flow wizard router members (the wizard renders BuyEmptyState/FullPanel/demo on Step1 + Step2 pages).
-        private string _selectedModeId = "";
-        private string _entryChoice = "";
-        private string _demoSubChoice = "";
-        private string _buyApiSlug = "";
-        private string _liveIbAccessId = "";
-        private string _liveIbAccessKey = "";
-
         private void Step1_ManualKeys_Click(object sender, RoutedEventArgs e)
         {
             // Secondary path: the user already has Access ID + Key (from an email or a previous install). Checkpointed as its own
@@ -180,10 +154,10 @@ namespace RalsaVex.Desktop.Views
             Step1_LiveIbStatusText.Text = state switch
             {
                 LiveIbUiState.Waiting => _liveIbPollCapped
-                    ? "Still under review. You can close the app — we'll let you know when there's an update."
-                    : "Thanks — we've received your account number. We usually review requests within 24 hours. You can keep this window open or close the app: your license will appear here once it's approved, and we'll let you know.",
-                LiveIbUiState.Approved => "Your partner license is ready. We've added it to your account — click Next to continue the installation.",
-                LiveIbUiState.Rejected => "We couldn't confirm this account for the partner program. Make sure the account was opened through our partner link, or contact support with your account number and we'll take a look.",
+                    ? LiveIbTexts.LongWaitText
+                    : LiveIbTexts.WaitingText,
+                LiveIbUiState.Approved => LiveIbTexts.ApprovedText,
+                LiveIbUiState.Rejected => LiveIbTexts.RejectedText,
                 _ => "",
             };
 
@@ -216,7 +190,7 @@ namespace RalsaVex.Desktop.Views
             string raw = LiveIbAccountBox.Text ?? "";
             if (string.IsNullOrWhiteSpace(raw))
             {
-                ShowLiveIbError("Please enter your live account number.");
+                ShowLiveIbError(LiveIbTexts.EmptyInput);
                 return;
             }
             // Null means the input could not be turned into an account number. Whitespace-only
@@ -224,7 +198,7 @@ namespace RalsaVex.Desktop.Views
             string? login = LiveIbLogic.NormalizeAccountLogin(raw);
             if (login == null)
             {
-                ShowLiveIbError("Please enter the account number using digits only.");
+                ShowLiveIbError(LiveIbTexts.InvalidInput);
                 return;
             }
             var auth = AuthState.Instance;
@@ -233,7 +207,7 @@ namespace RalsaVex.Desktop.Views
                 // Showing the link again lets the user recover if the session ended after the
                 // panel was prepared.
                 Step1_LiveIbSignInLink.Visibility = Visibility.Visible; // normally unreachable (gated at entry)
-                ShowLiveIbError("Please sign in to continue.");
+                ShowLiveIbError(LiveIbTexts.NotSignedIn);
                 return;
             }
 
@@ -242,7 +216,7 @@ namespace RalsaVex.Desktop.Views
             StopLiveIbPoll();   // re-submit after a cooled-off poll → fresh budget
             int generation = _liveIbGeneration;
             Step1_NextBtn.IsEnabled = false;
-            Step1_NextBtn.Content = "Sending…";
+            Step1_NextBtn.Content = LiveIbTexts.Sending;
             LiveIbRequestResult result;
             using (var api = new LiveIbApi())
             {
@@ -330,7 +304,7 @@ namespace RalsaVex.Desktop.Views
             {
                 if (reason == LiveIbCheck.Manual)
                 {
-                    ShowLiveIbError("Please sign in to continue.");
+                    ShowLiveIbError(LiveIbTexts.NotSignedIn);
                 }
                 return;
             }
@@ -340,7 +314,7 @@ namespace RalsaVex.Desktop.Views
             if (reason == LiveIbCheck.Manual)
             {
                 Step1_LiveIbCheckAgainBtn.IsEnabled = false;
-                Step1_LiveIbCheckAgainBtn.Content = "Checking…";
+                Step1_LiveIbCheckAgainBtn.Content = LiveIbTexts.Checking;
             }
             try
             {
@@ -396,7 +370,7 @@ namespace RalsaVex.Desktop.Views
                 // The Check-again button is reset on every exit path, including stale and error
                 // returns, so it cannot stay stuck showing "Checking…".
                 Step1_LiveIbCheckAgainBtn.IsEnabled = true;
-                Step1_LiveIbCheckAgainBtn.Content = "Check again";
+                Step1_LiveIbCheckAgainBtn.Content = LiveIbTexts.CheckAgain;
             }
         }
 
@@ -454,7 +428,7 @@ namespace RalsaVex.Desktop.Views
                 // ApplyLiveIbResult from restarting the poll on a later Waiting result.
                 StopLiveIbTimer();
                 _liveIbPollCapped = true;
-                Step1_LiveIbStatusText.Text = "Still under review. You can close the app — we'll let you know when there's an update.";
+                Step1_LiveIbStatusText.Text = LiveIbTexts.LongWaitText;
                 return;
             }
             // Polling backs off from 5 to 15 seconds after two minutes and stops after ten. That

@@ -368,6 +368,7 @@ namespace RalsaVex.Desktop.Views
                 LayoutDemoPanel(),
                 LayoutLiveIbPanel(),
                 LayoutFullPanel(),
+                LayoutBuyEmptyState(),
                 Step1_TesterPanel,
                 Step1_Error,
                 LayoutRow(back, Step1_NextBtn));
@@ -385,13 +386,6 @@ namespace RalsaVex.Desktop.Views
             Step1_DemoIbSignInLink = LayoutButton("I signed in");
             Step1_DemoIbSignInLink.Click += Step1_SignIn_Click;
 
-            Step1_DemoIbPanel = new StackPanel();
-            AddAll(Step1_DemoIbPanel,
-                guideCard,
-                LayoutText("Broker account"),
-                BrokerAccountBox,
-                LayoutRow(openBroker, Step1_DemoIbSignInLink));
-
             Step1_DemoBotSelectPanel = new StackPanel();
             Step1_DemoBotsSection = new StackPanel();
             AddAll(Step1_DemoBotsSection, LayoutText("Robots"), Step1_DemoBotSelectPanel);
@@ -403,12 +397,19 @@ namespace RalsaVex.Desktop.Views
             // and expiry show together once code fills them.
             Step1_DemoKeysInfo = LayoutCard(LayoutStack(Step1_DemoAccessId, Step1_DemoAccessKey, Step1_DemoExpires));
 
-            // The whole demo panel starts hidden. Its three children, the sign-in panel, the robot
-            // section and the keys card, are left visible, so showing this panel shows all three
-            // unless code hides them separately.
+            // PrepareStep1 shows Step1_DemoIbPanel for the demo leaves and keeps Step1_DemoPanel
+            // hidden, so the two are siblings and the robots section and keys card sit in the
+            // demo IB panel, each toggled by code.
+            Step1_DemoIbPanel = new StackPanel();
+            AddAll(Step1_DemoIbPanel,
+                guideCard,
+                LayoutText("Broker account"),
+                BrokerAccountBox,
+                LayoutRow(openBroker, Step1_DemoIbSignInLink),
+                Step1_DemoBotsSection,
+                Step1_DemoKeysInfo);
             Step1_DemoPanel = new StackPanel { Visibility = Visibility.Collapsed };
-            AddAll(Step1_DemoPanel, Step1_DemoIbPanel, Step1_DemoBotsSection, Step1_DemoKeysInfo);
-            return Step1_DemoPanel;
+            return LayoutStack(Step1_DemoPanel, Step1_DemoIbPanel);
         }
 
         private StackPanel LayoutLiveIbPanel()
@@ -416,7 +417,7 @@ namespace RalsaVex.Desktop.Views
             var guideCard = LayoutCard(LayoutText("How the Live IB path works"), clickable: true);
             guideCard.MouseLeftButtonUp += OpenFreeIbGuide_Click;
 
-            Step1_LiveIbStatusTitle = LayoutText("", 16);
+            Step1_LiveIbStatusTitle = LayoutText(Services.LiveIbTexts.WaitingTitle, 16);
             Step1_LiveIbStatusText = LayoutText("");
             Step1_LiveIbCheckAgainBtn = LayoutButton("Check again");
             Step1_LiveIbCheckAgainBtn.Click += Step1_LiveIbCheckAgain_Click;
@@ -443,8 +444,7 @@ namespace RalsaVex.Desktop.Views
             Step1_LiveIbInputSection = LayoutStack(
                 inputPartner,
                 LayoutText("Account"),
-                LiveIbAccountBox,
-                Step1_LiveIbSignInLink);
+                LiveIbAccountBox);
 
             var exitSupport = LayoutButton("Contact support");
             // The support button here and rejectedSupport in the status card both use
@@ -462,16 +462,17 @@ namespace RalsaVex.Desktop.Views
                 guideCard,
                 Step1_LiveIbStatusPanel,
                 Step1_LiveIbInputSection,
+                Step1_LiveIbSignInLink,
                 Step1_LiveIbExits);
             return Step1_LiveIbPanel;
         }
 
         private StackPanel LayoutFullPanel()
         {
-            Step1_LicenseLoadingText = LayoutText("");
-            // The banner wraps the loading text block itself, so code that updates
-            // Step1_LicenseLoadingText changes the banner's message.
-            Step1_LicenseDetectedBanner = LayoutCard(Step1_LicenseLoadingText);
+            Step1_LicenseLoadingText = LayoutText("Loading your licenses...");
+            // The banner and the loading text are separate, because the banner is collapsed while
+            // the licenses load.
+            Step1_LicenseDetectedBanner = LayoutCard(LayoutText("✓ License detected"));
 
             Step1_LicenseCombo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
             // The handler is attached before the combo has any items. Filling or clearing the
@@ -524,18 +525,17 @@ namespace RalsaVex.Desktop.Views
                 Step1_BackToPackagesLink);
             Step1_ManualKeysSection.Visibility = Visibility.Collapsed;
 
-            // The full-license panel starts hidden, but the buy empty state inside it is visible
-            // by default. When the panel appears, the buy state shows together with the license
-            // combo unless it is collapsed separately.
+            // The full-license panel starts hidden. The buy empty state is its sibling, not its
+            // child: the two are shown as alternatives.
             Step1_FullPanel = new StackPanel { Visibility = Visibility.Collapsed };
             AddAll(Step1_FullPanel,
                 Step1_LicenseDetectedBanner,
+                Step1_LicenseLoadingText,
                 Step1_LicenseComboPanel,
                 Step1_BotsSection,
                 Step1_LicenseFetchHint,
                 Step1_ManualKeysToggle,
-                Step1_ManualKeysSection,
-                LayoutBuyEmptyState());
+                Step1_ManualKeysSection);
             return Step1_FullPanel;
         }
 
@@ -640,17 +640,19 @@ namespace RalsaVex.Desktop.Views
             Step1C_CreateBaseBtn = LayoutButton("Create new");
             Step1C_CreateBaseBtn.Click += Step1C_CreateBase_Click;
             Step1C_BaseHint = LayoutText("");
-            // The base picker, the create button and the hint form one section, so the whole base
-            // choice can be hidden as a unit.
-            Step1C_BaseSection = LayoutStack(LayoutText("Base"), Step1C_BaseCombo, Step1C_CreateBaseBtn, Step1C_BaseHint);
+            // Shown only while the person has no base of their own (PopulateBaseCombo).
+            Step1C_CreateBaseCard = LayoutCard(LayoutText("You have no base of your own yet. Create one to use your broker's servers."));
+            // The base picker, the create button, the hint and the card form one section, so the
+            // whole base choice can be hidden as a unit.
+            Step1C_BaseSection = LayoutStack(LayoutText("Base"), Step1C_BaseCombo, Step1C_CreateBaseBtn, Step1C_BaseHint, Step1C_CreateBaseCard);
 
-            Step1C_ServerCombo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
+            // Editable, because the portable install reads the server as typed text.
+            Step1C_ServerCombo = new ComboBox { IsEditable = true, Margin = new Thickness(0, 0, 0, 8) };
             Step1C_BrokerLoginBox = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
             Step1C_DemoAccountHint = LayoutText("");
             Step1C_PasswordBox = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
-            // The server, login and password fields for a new base sit in their own card, separate
-            // from Step1C_BaseSection.
-            Step1C_CreateBaseCard = LayoutCard(LayoutStack(
+            // The server, login and password fields stay visible whatever base is chosen.
+            var accountFields = LayoutCard(LayoutStack(
                 LayoutText("Server"),
                 Step1C_ServerCombo,
                 LayoutText("Login"),
@@ -729,7 +731,7 @@ namespace RalsaVex.Desktop.Views
             AddAll(Step1C_PortableConfig,
                 Step1C_PlanStrip,
                 Step1C_BaseSection,
-                Step1C_CreateBaseCard,
+                accountFields,
                 LayoutText("Set"),
                 Step1C_CloudSetCombo,
                 LayoutText("Depth"),

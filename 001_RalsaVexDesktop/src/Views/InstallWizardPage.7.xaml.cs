@@ -60,9 +60,9 @@ namespace RalsaVex.Desktop.Views
         #region Portable install-type step
 
         /// <summary>Install terminal-free Portable.</summary>
-        private async Task UxgaPortableInstallAsync(CancellationToken ct,
-            IProgress<InstallStatus> statusProgress,
-            IProgress<DownloadProgress> downloadProgress)
+        private async Task RunPortableInstallAsync(IProgress<InstallStatus> statusProgress,
+            IProgress<DownloadProgress> downloadProgress,
+            CancellationToken ct)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace RalsaVex.Desktop.Views
                 // When the customer has chosen their own install directory
                 // (portable-base zips), resolve the selected base and pass it
                 // through. Null = standard portable folder.
-                PortableBase customBase = null;
+                PortableBase? customBase = null;
                 if (PortableModePolicy.UsesCustomBase(_selectedModeId))
                 {
                     var comboItem = Step1C_BaseCombo.SelectedItem as ComboBoxItem;
@@ -113,7 +113,7 @@ namespace RalsaVex.Desktop.Views
 
                 // Admin bot variants per product. Null for a normal customer;
                 // the service then uses the default code.
-                Dictionary<string, AdminBotInfo> adminBots = null;
+                Dictionary<string, AdminBotInfo>? adminBots = null;
                 // Admins get a fresh manifest load even if one is cached, so the admin build list
                 // cannot come from a stale cached copy.
                 if (AuthState.Instance.IsAdmin)

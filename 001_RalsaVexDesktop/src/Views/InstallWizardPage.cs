@@ -533,29 +533,9 @@ namespace RalsaVex.Desktop.Views
             }
         }
 
+        // Slug / API-name rules (universal, trimmed, legacy "-ai") live in LicenseProductMatch.
         private static bool LicenseMatchesProduct(UserLicenseDto lic, Product product)
-        {
-            if (string.IsNullOrWhiteSpace(product.Id)) return false;
-            // Compare the license's product identifiers against the manifest product.Id.
-            string pid = product.Id.Trim();
-
-            // "Works with everything" — assignable to every bot/indicator the account holds.
-            if (lic.IsUniversal) return true;
-
-            // Slug and API name are compared after trimming and ignoring case, against the trimmed
-            // product id.
-            if (!string.IsNullOrWhiteSpace(lic.ProductSlug) && string.Equals(lic.ProductSlug.Trim(), pid, System.StringComparison.OrdinalIgnoreCase))
-                return true;
-            if (!string.IsNullOrWhiteSpace(lic.ProductApiName) && string.Equals(lic.ProductApiName.Trim(), pid, System.StringComparison.OrdinalIgnoreCase))
-                return true;
-
-            // Legacy "-ai" variants of an indicator catalog id.
-            string stripped = pid.Replace("-ai", "");
-            if (!string.IsNullOrWhiteSpace(lic.ProductSlug) && string.Equals(lic.ProductSlug.Trim(), stripped, System.StringComparison.OrdinalIgnoreCase))
-                return true;
-
-            return false;
-        }
+            => LicenseProductMatch.Matches(lic, product.Id);
 
         private void Step1_LicenseCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -640,6 +620,201 @@ namespace RalsaVex.Desktop.Views
             Step1_BotsSection.Visibility = Visibility.Visible;
             RalsaVex.Desktop.Services.TelemetryServiceV2.Instance.Track(
                 "install.key_covers_shown", new { _product.Id, covered.Count, lic.IsUniversal });
+        }
+
+        private async Task PopulateDemoBotSelectorAsync()
+        {
+            Step1_DemoBotsSection.Visibility = Visibility.Collapsed;
+            try
+            {
+                _cachedManifest ??= await new RalsaVex.Desktop.Services.ManifestClient()
+                    .LoadAsync(System.Threading.CancellationToken.None);
+            }
+            catch { return; }
+
+            // Stale completion: only while still on a demo leaf of the key step.
+            if (_currentStep != WizardStep.KeyEntry || _selectedModeId is not ("demo" or "demo-ib")) return;
+            _demoBotChecks.Clear();
+            Step1_DemoBotSelectPanel.Children.Clear();
+            // The trading bots with a demo package; a demo key is issued for the account, not per bot.
+            var demoBots = _cachedManifest.Products
+                .Where(p => !IsIndicatorProduct(p)
+                         && !string.Equals(p.Id, "easy-fortress", StringComparison.OrdinalIgnoreCase)
+                         && !string.IsNullOrWhiteSpace(p.LicenseFileName)
+                         && FindModeFor(p, "demo")?.PackageUrl is { Length: > 0 })
+                .ToList();
+            if (demoBots.Count <= 1) return;
+            AddBotSelectorRows(Step1_DemoBotSelectPanel, _demoBotChecks, demoBots);
+            Step1_DemoBotsSection.Visibility = Visibility.Visible;
+        }
+
+        private void AddBotSelectorRows(Panel panel, List<CheckBox> checks, IReadOnlyList<Product> products)
+        {
+            foreach (var p in products)
+            {
+                // The wizard's own product is always installed: its row stays ticked and locked.
+                bool primary = string.Equals(p.Id, _product.Id, StringComparison.OrdinalIgnoreCase);
+                var cb = new CheckBox
+                {
+                    Content = p.Name,
+                    Tag = p,
+                    IsChecked = primary,
+                    IsEnabled = !primary,
+                    FontSize = 13.0,
+                    Margin = new Thickness(0, 2, 0, 2),
+                };
+                checks.Add(cb);
+                panel.Children.Add(cb);
+            }
+        }
+
+        /// <summary>
+        /// Strategy-tester leaf: the account's demo keys (a universal demo key first) are used for
+        /// the licence file; without any, the tester build is installed without one.
+        /// </summary>
+        private async Task LoadTesterLicensesAsync()
+        {
+            Step1_NextBtn.IsEnabled = false;
+            UserLicenseDto? keys = null;
+            var auth = AuthState.Instance;
+            try
+            {
+                if (auth.IsAuthenticated && !string.IsNullOrWhiteSpace(auth.AccessToken))
+                {
+                    using var api = new UserLicensesApi();
+                    keys = (await api.FetchLicensesAsync(auth.AccessToken!))
+                        .Where(l => l.AllowDemo && LicenseMatchesProduct(l, _product))
+                        .OrderByDescending(l => l.IsUniversalDemo)
+                        .FirstOrDefault();
+                }
+            }
+            catch { }
+
+            // Stale completion: the person may have left the tester leaf meanwhile.
+            if (_currentStep != WizardStep.KeyEntry || _selectedModeId != "tester") return;
+            _accessId = keys?.AccessId.Trim() ?? "";
+            _accessKey = keys?.AccessKey.Trim() ?? "";
+            _needsLicense = keys != null;
+            Step1_TesterPanel.Children.Clear();
+            Step1_TesterPanel.Children.Add(LayoutText(keys != null
+                ? "Demo keys from your account: " + keys.DisplayLabel
+                : "No demo keys on your account: the tester build is installed without a licence file."));
+            Step1_NextBtn.IsEnabled = true;
+        }
+
+        private void Step1_Back_Click(object sender, RoutedEventArgs e)
+        {
+            // A demo leaf picked on the demo step returns there; a preset demo kind and the
+            // full path return to the platform step.
+            GoToStep(_entryChoice == "demo" && _demoSubChoice == "" ? WizardStep.DemoChoice : WizardStep.Platform);
+        }
+
+        private async void Step1_Next_Click(object sender, RoutedEventArgs e)
+        {
+            Step1_Error.Visibility = Visibility.Collapsed;
+            List<CheckBox> bots = new();
+            switch (_selectedModeId)
+            {
+                case "live-ib":
+                    // Until the partner request is approved, Next sends the account number.
+                    if (_liveIbState != LiveIbUiState.Approved)
+                    {
+                        await SubmitLiveIbRequestAsync();
+                        return;
+                    }
+                    _accessId = _liveIbAccessId.Trim();
+                    _accessKey = _liveIbAccessKey.Trim();
+                    break;
+                case "demo" or "demo-ib":
+                    if (!await ProvisionDemoKeysAsync()) return;
+                    bots = _demoBotChecks;
+                    break;
+                case "full":
+                    _accessId = AccessIdBox.Text.Trim();
+                    _accessKey = AccessKeyBox.Text.Trim();
+                    if (_accessId == "" || _accessKey == "")
+                    {
+                        Step1_Error.Text = "Enter your Access ID and Access Key.";
+                        Step1_Error.Visibility = Visibility.Visible;
+                        return;
+                    }
+                    // The bots ticked under a listed licence belong to it; keys typed for another
+                    // licence install this product alone.
+                    if (Step1_LicenseCombo.SelectedItem is UserLicenseDto lic && sp(lic))
+                        bots = _keyBotChecks;
+                    break;
+            }
+
+            // The wizard's product leads the plan; the other ticked bots follow it.
+            _installPlan.Clear();
+            _installPlan.AddRange(bots.Where(c => c.IsChecked == true).Select(c => (Product)c.Tag)
+                .Prepend(_product).DistinctBy(p => p.Id, StringComparer.OrdinalIgnoreCase));
+            GoToStep(_product.PortableParams == null ? WizardStep.Terminals : WizardStep.InstallType);
+        }
+
+        /// <summary>Demo leaves: the broker demo account number is exchanged for demo keys.</summary>
+        private async Task<bool> ProvisionDemoKeysAsync()
+        {
+            var auth = AuthState.Instance;
+            if (!auth.IsAuthenticated || string.IsNullOrWhiteSpace(auth.AccessToken))
+            {
+                Step1_DemoIbSignInLink.Visibility = Visibility.Visible;
+                Step1_Error.Text = "Please sign in to receive your demo keys.";
+                Step1_Error.Visibility = Visibility.Visible;
+                return false;
+            }
+            string? login = LiveIbLogic.NormalizeAccountLogin(BrokerAccountBox.Text);
+            if (login == null)
+            {
+                Step1_Error.Text = "Enter your demo account number using digits only.";
+                Step1_Error.Visibility = Visibility.Visible;
+                return false;
+            }
+
+            Step1_NextBtn.IsEnabled = false;
+            try
+            {
+                using var api = new DemoKeyApi();
+                var keys = await api.ProvisionDemoKeyAsync(auth.AccessToken!, login);
+                _accessId = keys.AccessId.Trim();
+                _accessKey = keys.AccessKey.Trim();
+                _demoKeyExpiresAt = keys.ExpiresAt;
+            }
+            catch (Exception ex)
+            {
+                Step1_Error.Text = "Could not get demo keys: " + ex.Message;
+                Step1_Error.Visibility = Visibility.Visible;
+                return false;
+            }
+            finally { Step1_NextBtn.IsEnabled = true; }
+
+            Step1_DemoAccessId.Text = "Access ID: " + _accessId;
+            Step1_DemoAccessKey.Text = "Access key: " + _accessKey;
+            Step1_DemoExpires.Text = "Expires: " + FormatExpiresAt(_demoKeyExpiresAt);
+            Step1_DemoKeysInfo.Visibility = Visibility.Visible;
+            RalsaVex.Desktop.Services.TelemetryServiceV2.Instance.Track(
+                new RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Install.DemoLicenseObtained(_product.Id));
+            // Stale completion: the person may have left the demo leaf while the keys were issued.
+            return _currentStep == WizardStep.KeyEntry && _selectedModeId is ("demo" or "demo-ib");
+        }
+
+        // ── Guide, broker and storefront links ──────────────────────────────
+
+        private static void OpenUrl(string url)
+        {
+            // No browser or no handler: nothing opens, and the wizard stays where it is.
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        }
+
+        private void OpenDemoTestGuide_Click(object sender, MouseButtonEventArgs e) => OpenUrl(UrlConfig.DemoTestPageUrl);
+        private void OpenDemoBroker_Click(object sender, RoutedEventArgs e) => Step1C_OpenDemoAccount_Click(sender, e);
+        private void OpenFreeIbGuide_Click(object sender, MouseButtonEventArgs e) => OpenUrl(UrlConfig.FreePageUrl);
+        private void OpenLiveIbPartner_Click(object sender, RoutedEventArgs e) => OpenUrl(UrlConfig.NddLiveBrokerUrl);
+
+        private void Step1_ViewPackagesWeb_Click(object sender, RoutedEventArgs e)
+        {
+            _ = CheckoutLauncher.OpenMarketplaceSignedInAsync(
+                string.IsNullOrWhiteSpace(_buyApiSlug) ? _product.Id : _buyApiSlug);
         }
     }
 }

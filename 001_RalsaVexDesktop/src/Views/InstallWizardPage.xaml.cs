@@ -15,7 +15,7 @@ using RalsaVex.Desktop;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
 using RalsaVex.Desktop.Services.Telemetry;
-using RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Install;
+using static RalsaVex.Desktop.Services.Telemetry.TelemetryEvents.Install;
 
 namespace RalsaVex.Desktop.Views;
 
@@ -38,6 +38,7 @@ public partial class InstallWizardPage : Page
     private WizardStep _currentStep;
     private ProductMode? _selectedMode;
     private readonly bool _entryPreselected;
+    // — Buy-flow wizard router members (the wizard renders BuyEmptyState/FullPanel/demo on Step1 + Step2 pages).
     private string _selectedModeId = "";
     private bool _step1cRiskPrefilled;
 
@@ -98,13 +99,18 @@ public partial class InstallWizardPage : Page
     private bool _buyInProgress;
     private bool _buyCheckBusy;
 
+    // — Live-IB "waiting on approval" poll. Cooperative and bounded (see IsLiveIbStepActive):
+    // it runs ONLY while the Live-IB key-entry step is actively awaiting approval, and stops on
+    // approval / rejection / navigation away.
     private DispatcherTimer? _liveIbPollTimer;
     private DateTime _liveIbPollStartedUtc;
     private bool _liveIbPollCapped;
     private bool _liveIbCheckBusy;
-    private int _liveIbGeneration;
-    private LiveIbUiState _liveIbState;
-    private UserLicenseDto? _liveIbLicense;
+    private int _liveIbGeneration;   // bumped on navigation away / re-entry, so a leftover tick can't fire
+    // Live-IB UI state for the key-entry step (Step1_LiveIbStatusPanel + Step1_NextBtn):
+    // input → waiting → approved | rejected.
+    private LiveIbUiState _liveIbState = LiveIbUiState.Input;
+    private UserLicenseDto? _liveIbLicense;  // resolved once the partner request is approved
 
     private bool _aiInstallRunning;
     private bool _suppressAiAutoCheckEvent;
@@ -244,7 +250,7 @@ public partial class InstallWizardPage : Page
             // Fire-and-forget. Navigation returns before the install finishes, and the install is
             // cancelled through _installCts.
             case WizardStep.Installing:
-                RunInstallAsync();
+                _ = RunInstallAsync();
                 break;
             case WizardStep.Finish:
                 PrepareStep4();

@@ -109,7 +109,7 @@ namespace RalsaVex.Desktop.Views
         /// <summary>
         /// Licence that loaded the symbol/lot catalog for this install (live account via IB, demo key, or cloud key).
         /// </summary>
-        private UserLicenseDto ResolveActiveLicense()
+        private UserLicenseDto? ResolveActiveLicense()
         {
             // The IB licence is used only in "live-ib" mode and only when its AccessId matches the
             // current one after trimming, ignoring case. Otherwise the choice goes to
@@ -126,7 +126,7 @@ namespace RalsaVex.Desktop.Views
         }
 
         /// <summary>Whether a cloud-set name (best/better/good) is unlocked by this licence. Null licence = allow all.</summary>
-        private static bool IsCloudSetAllowed(UserLicenseDto lic, string setName)
+        private static bool IsCloudSetAllowed(UserLicenseDto? lic, string setName)
         {
             // A null licence means no gate, so every cloud set is allowed.
             if (lic == null) return true;
@@ -196,7 +196,7 @@ namespace RalsaVex.Desktop.Views
                 cb.IsChecked = false;
         }
 
-        private Product FindFortressProduct()
+        private Product? FindFortressProduct()
         {
             var manifest = _cachedManifest;
             if (manifest == null) return null;
@@ -205,7 +205,7 @@ namespace RalsaVex.Desktop.Views
         }
 
         /// <summary>Find the manifest product that matches a licence in the user's account.</summary>
-        private Product MatchManifestProduct(UserLicenseDto lic)
+        private Product? MatchManifestProduct(UserLicenseDto lic)
         {
             if (_cachedManifest == null) return null;
             // The product slug is compared to the ID first, then the name to the name. Empty
@@ -556,7 +556,7 @@ namespace RalsaVex.Desktop.Views
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                    "https://secure.ndd.broker/auth/demo?ref=YOUR_REFERRAL_CODE") { UseShellExecute = true });
+                    UrlConfig.NddDemoBrokerUrl) { UseShellExecute = true });
             }
             catch { }
         }
