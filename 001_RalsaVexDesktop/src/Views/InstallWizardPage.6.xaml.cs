@@ -419,12 +419,12 @@ namespace RalsaVex.Desktop.Views
 
             Step1_LiveIbStatusTitle = LayoutText(Services.LiveIbTexts.WaitingTitle, 16);
             Step1_LiveIbStatusText = LayoutText("");
-            Step1_LiveIbCheckAgainBtn = LayoutButton("Check again");
+            Step1_LiveIbCheckAgainBtn = LayoutButton(Services.LiveIbTexts.CheckAgain);
             Step1_LiveIbCheckAgainBtn.Click += Step1_LiveIbCheckAgain_Click;
 
-            var rejectedPartner = LayoutButton("Open partner page");
+            var rejectedPartner = LayoutButton(Services.LiveIbTexts.OpenPartnerLink);
             rejectedPartner.Click += OpenLiveIbPartner_Click;
-            var rejectedSupport = LayoutButton("Contact support");
+            var rejectedSupport = LayoutButton(Services.LiveIbTexts.ContactSupport);
             rejectedSupport.Click += Step1_LiveIbSupport_Click;
             Step1_LiveIbRejectedActions = LayoutRow(rejectedPartner, rejectedSupport);
 
@@ -434,7 +434,7 @@ namespace RalsaVex.Desktop.Views
                 Step1_LiveIbCheckAgainBtn,
                 Step1_LiveIbRejectedActions));
 
-            var inputPartner = LayoutButton("Open partner page");
+            var inputPartner = LayoutButton(Services.LiveIbTexts.OpenPartnerLink);
             // The partner button here and rejectedPartner in the status card both use
             // OpenLiveIbPartner_Click.
             inputPartner.Click += OpenLiveIbPartner_Click;
@@ -446,7 +446,7 @@ namespace RalsaVex.Desktop.Views
                 LayoutText("Account"),
                 LiveIbAccountBox);
 
-            var exitSupport = LayoutButton("Contact support");
+            var exitSupport = LayoutButton(Services.LiveIbTexts.ContactSupport);
             // The support button here and rejectedSupport in the status card both use
             // Step1_LiveIbSupport_Click.
             exitSupport.Click += Step1_LiveIbSupport_Click;
