@@ -303,7 +303,7 @@ public partial class InstallWizardPage : Page
         if (enabled)
         {
             // Enabling from the wizard starts a sync at once, skipping the usual cooldown.
-            AutoDownloadService.Instance.RequestSync("wizard_enable", forceBypassCooldown: true);
+            AutoDownloadService.Instance.RequestSync("wizard_enable", force: true);
         }
     }
 
@@ -463,7 +463,7 @@ public partial class InstallWizardPage : Page
                     }
                 });
 
-                await api.DownloadAndInstallArchiveAsync(archive, progress);
+                await api.DownloadAndInstallArchiveAsync(archive, progress, System.Threading.CancellationToken.None);
                 TelemetryServiceV2.Instance.Track(new TelemetryEvents.StrategyTester.ArchiveDownloaded(archive.Name, archive.SizeBytes / (1024 * 1024)));
             }
 
