@@ -24,7 +24,7 @@ namespace RalsaVex.Tests
             new(release.Keys.Store, clock, release.Http.Client, release.Http.Client, dir.Combine("manifest.receipt.json"));
 
         private static SignedArtifactDownloadService Downloads(SignedRelease release) =>
-            new(release.Http.Client(), release.Keys.Store);
+            new(release.Http, release.Keys.Store);
 
         // ---- staging ----
 

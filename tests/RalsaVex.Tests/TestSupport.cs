@@ -6,6 +6,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using RalsaVex.UpdateContract;
 
+// The program's services share static state (the API session, the shared HTTP handler): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RalsaVex.Tests;
 
 /// <summary>A signing key made for one test, and a trust store that holds its public half.</summary>
