@@ -10,6 +10,16 @@ public sealed class PortableInstallService
 {
     private readonly GoldenMt5CacheService _goldenCache = new();
     private readonly LicenseService _licenseService     = new();
+    private readonly PackageInstallService _packages    = new();
+
+    public PortableInstallService() { }
+
+    /// <summary>Replaces the package installer and the licence destination (tests).</summary>
+    internal PortableInstallService(PackageInstallService packages, LicenseService licenseService)
+    {
+        _packages = packages;
+        _licenseService = licenseService;
+    }
 
     /// Single transaction, one MT5 launch: all bots go into one shared portable folder, each with its own
     /// Profiles/Templates/*.tpl. The folder is built in a staging directory and swapped in at the end;
@@ -91,7 +101,11 @@ public sealed class PortableInstallService
                 await ExtractGoldenMt5Async(installDir, ct);
             }
 
-            var pkgInstaller = new PackageInstallService();
+            // A base ZIP leaves MQL5 out, and the package deploy only writes into an existing MQL5
+            // root, so the staged terminal gets an empty one.
+            Directory.CreateDirectory(Path.Combine(installDir, "MQL5"));
+
+            var pkgInstaller = _packages;
             for (int i = 0; i < bots.Count; i++)
             {
                 var bot = bots[i];
