@@ -27,6 +27,7 @@ public sealed class PortableTests : IDisposable
         if (!AppPaths.LocalAppRoot.StartsWith(Path.GetTempPath(), StringComparison.Ordinal)) return;
         foreach (var dir in new[] { AppPaths.PortableRoot, AppPaths.PortableRegistryRoot, AppPaths.PortableBasesRoot, AppPaths.PortableBasesRegistryRoot })
             if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        if (File.Exists(AppPaths.GoldenMt5CachePath)) File.Delete(AppPaths.GoldenMt5CachePath);
     }
 
     private sealed class Reports<T>(Action<T> add) : IProgress<T>
@@ -133,6 +134,24 @@ public sealed class PortableTests : IDisposable
         Assert.Equal(recordBefore, registry.GetAll().Select(i => i.InstallDir));
         if (previousInstall)
             Assert.Equal("Config" + Path.DirectorySeparatorChar + "cloud.ini=Login=1001", Snapshot(liveDir));
+    }
+
+    [Fact]
+    public async Task The_golden_image_is_fetched_once_through_the_signed_path_and_again_when_the_cached_copy_is_damaged()
+    {
+        using var world = new ManifestWorld("golden-ai");
+        world.Release.Publish();
+        var golden = (await world.Client().LoadAsync()).GoldenMt5!;
+        var cache = new GoldenMt5CacheService(new SignedArtifactDownloadService(world.Release.Http, world.Keys.Store));
+        int Fetches() => world.Release.Http.Requests.Count(r => r.RequestUri!.AbsoluteUri == golden.Url);
+
+        await cache.EnsureCachedAsync(golden, null, CancellationToken.None);
+        await cache.EnsureCachedAsync(golden, null, CancellationToken.None);
+        Assert.Equal(("golden", 1), (File.ReadAllText(cache.CachePath), Fetches()));
+
+        File.WriteAllText(cache.CachePath, "damage");
+        await cache.EnsureCachedAsync(golden, null, CancellationToken.None);
+        Assert.Equal(("golden", 2), (File.ReadAllText(cache.CachePath), Fetches()));
     }
 
     [Fact]

@@ -14,35 +14,24 @@ namespace RalsaVex.Desktop.Services;
 /// </summary>
 public sealed class GoldenMt5CacheService
 {
-    private readonly SignedArtifactDownloadService _downloads = new();
+    private readonly SignedArtifactDownloadService _downloads;
+
+    public GoldenMt5CacheService() : this(new SignedArtifactDownloadService()) { }
+
+    /// <summary>Replaces the signed download (tests).</summary>
+    internal GoldenMt5CacheService(SignedArtifactDownloadService downloads) => _downloads = downloads;
 
     public string CachePath => AppPaths.GoldenMt5CachePath;
 
     public async Task EnsureCachedAsync(GoldenMt5Info info, IProgress<DownloadProgress>? progress, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(info);
-        // A cached copy is reused only when it is the signed image: same size and SHA-256 as the
+        // A cached copy is reused only when it is the signed image: the size and SHA-256 that the
         // verified manifest names.
         if (IsCached(info)) return;
 
         Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
-        var verifiedPath = CachePath + ".download-" + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            await _downloads.DownloadVerifiedFileAsync(new SignedArtifactInfo
-            {
-                Url = info.Url,
-                SizeBytes = info.SizeBytes,
-                Sha256 = info.Sha256,
-                Signature = info.Signature
-            }, info.Version, verifiedPath, progress, ct);
-            await RalsaVex.UpdateContract.VerifiedFilePromotion.PromoteAsync(
-                verifiedPath, CachePath, info.SizeBytes, info.Sha256, ct);
-        }
-        finally
-        {
-            try { File.Delete(verifiedPath); } catch { }
-        }
+        await _downloads.DownloadVerifiedFileAsync(info, info.Version, CachePath, progress, ct);
     }
 
     private bool IsCached(GoldenMt5Info info)
