@@ -126,21 +126,16 @@ public sealed class AiDataApiService : IAiArchiveService
     public AiDataApiService(AiDataGroup group)
         : this(group, new DownloadService(),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                @"MetaQuotes\Terminal\Common\Files\services", group.TargetDirName),
-            Path.Combine(AppPaths.AiMonthsRoot, group.MetaDirName),
-            Path.Combine(AppPaths.CacheRoot, group.CacheDirName))
+                @"MetaQuotes\Terminal\Common\Files\services", group.TargetDirName))
     {
     }
 
-    /// <summary>Lets the downloader and the three folders be replaced.</summary>
-    internal AiDataApiService(AiDataGroup group, DownloadService download,
-        string targetDir, string installedMetaDir, string cacheDir)
+    /// <summary>Lets the downloader and the target folder be replaced.</summary>
+    internal AiDataApiService(AiDataGroup group, DownloadService download, string targetDir)
     {
         _group = group;
         _download = download;
         TargetDir = targetDir;
-        InstalledMetaDir = installedMetaDir;
-        CacheDir = cacheDir;
     }
 
     /// <summary>
@@ -149,8 +144,8 @@ public sealed class AiDataApiService : IAiArchiveService
     /// </summary>
     public string TargetDir { get; }
 
-    private string InstalledMetaDir { get; }
-    private string CacheDir { get; }
+    private string InstalledMetaDir => Path.Combine(AppPaths.AiMonthsRoot, _group.MetaDirName);
+    private string CacheDir => Path.Combine(AppPaths.CacheRoot, _group.CacheDirName);
 
     public async Task<List<AiDataArchive>> GetAvailableArchivesAsync(CancellationToken ct = default)
     {

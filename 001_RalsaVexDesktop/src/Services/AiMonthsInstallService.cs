@@ -14,26 +14,19 @@ public sealed class AiMonthsInstallService
     // Manifest-signed, SHA-256/size-bound monthly packages.
     public string TargetDir { get; }
     private readonly SignedArtifactDownloadService _download;
-    private readonly string _installedMetaDir;
-    private readonly string _cacheDir;
 
     public AiMonthsInstallService()
         : this(new SignedArtifactDownloadService(),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                @"MetaQuotes\Terminal\Common\Files\services\easytradingai"),
-            AppPaths.AiMonthsInstalledMetaDir,
-            AppPaths.AiMonthsCacheDir)
+                @"MetaQuotes\Terminal\Common\Files\services\easytradingai"))
     {
     }
 
-    /// <summary>Lets the downloader, the target folder, the meta folder and the cache be replaced.</summary>
-    internal AiMonthsInstallService(SignedArtifactDownloadService download, string targetDir,
-        string installedMetaDir, string cacheDir)
+    /// <summary>Lets the downloader and the target folder be replaced.</summary>
+    internal AiMonthsInstallService(SignedArtifactDownloadService download, string targetDir)
     {
         _download = download;
         TargetDir = targetDir;
-        _installedMetaDir = installedMetaDir;
-        _cacheDir = cacheDir;
     }
 
     // Strict parsing: unknown members, comments and trailing commas fail closed.
@@ -76,7 +69,7 @@ public sealed class AiMonthsInstallService
     public string GetMetaPath(string monthId)
     {
         monthId = AiMonthsIndexPolicy.ValidateMonthId(monthId);
-        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
+        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
         return SafeDestinationPath.PrepareFile(installedRoot, monthId + ".json");
     }
 
@@ -92,7 +85,7 @@ public sealed class AiMonthsInstallService
         var targetRoot = SafeDestinationPath.PrepareDirectoryRoot(TargetDir);
         var meta = ReadMeta(monthId, metaPath, targetRoot);
         var protectedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
+        var installedRoot = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
         foreach (var otherMetaPath in Directory.EnumerateFiles(installedRoot, "*.json"))
         {
             if (string.Equals(otherMetaPath, metaPath, StringComparison.OrdinalIgnoreCase)) continue;
@@ -135,8 +128,8 @@ public sealed class AiMonthsInstallService
         var monthId = AiMonthsIndexPolicy.ValidateMonthId(month.Id);
 
         var targetRoot = SafeDestinationPath.PrepareDirectoryRoot(TargetDir);
-        var cacheDir = SafeDestinationPath.PrepareDirectoryRoot(_cacheDir);
-        SafeDestinationPath.PrepareDirectoryRoot(_installedMetaDir);
+        var cacheDir = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsCacheDir);
+        SafeDestinationPath.PrepareDirectoryRoot(AppPaths.AiMonthsInstalledMetaDir);
         var descriptor = month.Artifact
             ?? throw new InvalidDataException($"AI month '{month.Id}' has no signed artifact descriptor.");
         var file = Path.GetFileName(new Uri(descriptor.Url).AbsolutePath);

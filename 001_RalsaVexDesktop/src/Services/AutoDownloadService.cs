@@ -31,7 +31,7 @@ namespace RalsaVex.Desktop.Services
         /// <summary>Fires (on a background thread) after a tick installed new AI-data days.</summary>
         public event Action<int /*days*/, long /*bytes*/> SyncCompleted;
 
-        private AutoDownloadService() { }
+        internal AutoDownloadService() { }
 
         /// <summary>Start the 30-minute background cadence (first tick after 30 s).</summary>
         public void Start()
@@ -58,7 +58,7 @@ namespace RalsaVex.Desktop.Services
         public void RequestSync(string reason, bool force = false)
             => System.Threading.Tasks.Task.Run(() => RunSyncAsync(reason, force));
 
-        private async Task RunSyncAsync(string reason, bool force)
+        internal async Task RunSyncAsync(string reason, bool force)
         {
             // Only one sync runs at a time; overlapping timer and manual requests are dropped, not
             // queued.

@@ -13,7 +13,7 @@ namespace RalsaVex.Desktop.Services
         {
             // Any I/O or access failure while probing counts as not ready, so callers fall back to
             // downloading again rather than seeing an exception.
-            try { return Directory.Exists(_extractDir) && Directory.EnumerateFiles(_extractDir, "*.set", SearchOption.AllDirectories).Any(); }
+            try { return Directory.Exists(AppPaths.SetsExtractDir) && Directory.EnumerateFiles(AppPaths.SetsExtractDir, "*.set", SearchOption.AllDirectories).Any(); }
             catch { return false; }
         }
 
@@ -25,19 +25,13 @@ namespace RalsaVex.Desktop.Services
         const long MaxExpandedSetBytes = 4L * 1024 * 1024 * 1024;
 
         readonly SignedArtifactDownloadService _download;
-        readonly string _cacheRoot;
-        readonly string _zipPath;
-        readonly string _extractDir;
 
-        public SetsPackageService2() : this(new SignedArtifactDownloadService(), AppPaths.SetsCacheRoot, AppPaths.SetsZipPath, AppPaths.SetsExtractDir) { }
+        public SetsPackageService2() : this(new SignedArtifactDownloadService()) { }
 
-        /// <summary>Lets the verified downloader and the cache paths be replaced.</summary>
-        internal SetsPackageService2(SignedArtifactDownloadService download, string cacheRoot, string zipPath, string extractDir)
+        /// <summary>Lets the verified downloader be replaced.</summary>
+        internal SetsPackageService2(SignedArtifactDownloadService download)
         {
             _download = download;
-            _cacheRoot = cacheRoot;
-            _zipPath = zipPath;
-            _extractDir = extractDir;
         }
 
         public async System.Threading.Tasks.Task EnsureDownloadedAndExtractedAsync(
@@ -48,18 +42,18 @@ namespace RalsaVex.Desktop.Services
             CancellationToken ct)
         {
             ArgumentNullException.ThrowIfNull(package);
-            string cacheRoot = SafeDestinationPath.PrepareDirectoryRoot(_cacheRoot);
+            string cacheRoot = SafeDestinationPath.PrepareDirectoryRoot(AppPaths.SetsCacheRoot);
             string safeZipPath = SafeDestinationPath.PrepareFile(cacheRoot, "sets.zip");
             // The sanitised cache path must match the configured zip path exactly, otherwise the
             // extractor would read a file other than the one that was just downloaded and
             // verified.
-            if (!string.Equals(safeZipPath, Path.GetFullPath(_zipPath), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(safeZipPath, Path.GetFullPath(AppPaths.SetsZipPath), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("SET cache path is inconsistent.");
             status?.Report(new InstallStatus("Downloading presets package..."));
             await _download.DownloadVerifiedFileAsync(package, packageVersion, safeZipPath, downloadProgress, ct);
 
             status?.Report(new InstallStatus("Extracting presets package..."));
-            ExtractSetPackageTransactionally(safeZipPath, _extractDir);
+            ExtractSetPackageTransactionally(safeZipPath, AppPaths.SetsExtractDir);
             status?.Report(new InstallStatus("Presets ready."));
         }
 
@@ -162,7 +156,7 @@ namespace RalsaVex.Desktop.Services
         public IReadOnlyList<SetFileInfo2> EnumerateSetsForBotFolder(string botFolderName)
         {
             botFolderName = SetsIndexPolicy.ValidateFolderName(botFolderName);
-            string setsExtractRoot = Path.GetFullPath(_extractDir);
+            string setsExtractRoot = Path.GetFullPath(AppPaths.SetsExtractDir);
             if (!Directory.Exists(setsExtractRoot))
                 return Array.Empty<SetFileInfo2>();
             SafeDestinationPath.AssertExistingChainIsNonReparse(setsExtractRoot);
@@ -218,7 +212,7 @@ namespace RalsaVex.Desktop.Services
             botKey = SetsIndexPolicy.ValidateBotKey(botKey);
             string terminalRoot = SafeDestinationPath.PrepareDirectoryRoot(terminalDataDir);
             string targetRoot = SafeDestinationPath.PrepareDirectoryRoot(SafeDestinationPath.ResolveUnderRoot(terminalRoot, Path.Combine("MQL5", "Presets", "RalsaVex", botKey)));
-            string sourceRoot = Path.GetFullPath(_extractDir);
+            string sourceRoot = Path.GetFullPath(AppPaths.SetsExtractDir);
             SafeDestinationPath.AssertExistingChainIsNonReparse(sourceRoot);
             foreach (var f in files)
             {

@@ -12,8 +12,7 @@ public sealed class StrategyTesterSettings
     public bool AutoDownloadEnabled { get; set; }
     public DateTime? LastCheckUtc { get; set; }
 
-    internal static string? PathOverride { get; set; }
-    private static string FilePath => PathOverride ?? Path.Combine(AppPaths.LocalAppRoot, "strategy-tester.json");
+    private static string FilePath => Path.Combine(AppPaths.LocalAppRoot, "strategy-tester.json");
 
     /// <summary>A missing or unreadable file gives the defaults (automatic download off).</summary>
     public static StrategyTesterSettings Load()
