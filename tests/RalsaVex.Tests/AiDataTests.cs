@@ -187,7 +187,13 @@ public sealed class AiDataTests(ApiSession session) : IAsyncLifetime, IDisposabl
 
     private sealed class SignedMonths(TestKeys keys, FakeHttp http, TempDir temp)
     {
-        public SignedRelease Release { get; } = new(keys, http);
+        public SignedRelease Release { get; } = WithProduct(new(keys, http));
+
+        private static SignedRelease WithProduct(SignedRelease release)
+        {
+            release.AddProduct("scalperology", "Scalperology AI", "1.0.0", Zip(("MQL5/Experts/bot.ex5", "bot")));
+            return release;
+        }
 
         public JsonObject Month(string id, byte[] zip) => new()
         {
@@ -263,10 +269,10 @@ public sealed class AiDataTests(ApiSession session) : IAsyncLifetime, IDisposabl
     }
 
     [Theory]
-    [InlineData("absent")]   // a month the verified index does not list
-    [InlineData("copy")]     // the listed month, but not the verified index's own row
-    [InlineData("unsigned")] // an archive from the API listing
-    public async Task AnArchiveNotFromTheVerifiedIndexIsRefused(string kind)
+    [InlineData("absent", typeof(InvalidOperationException))] // a month the verified index does not list
+    [InlineData("copy", typeof(InvalidDataException))]        // the listed month, but not the verified index's own row
+    [InlineData("unsigned", typeof(InvalidDataException))]    // an archive from the API listing
+    public async Task AnArchiveNotFromTheVerifiedIndexIsRefused(string kind, Type error)
     {
         using var keys = new TestKeys();
         var http = session.Http();
@@ -283,8 +289,8 @@ public sealed class AiDataTests(ApiSession session) : IAsyncLifetime, IDisposabl
             _ => new AiDataArchive { Name = listed.Name, Date = listed.Date },
         };
 
-        await Assert.ThrowsAnyAsync<Exception>(() =>
-            signed.DownloadAndInstallArchiveAsync(archive, new Progress<DownloadProgress>(), CancellationToken.None));
+        Assert.IsType(error, await Assert.ThrowsAnyAsync<Exception>(() =>
+            signed.DownloadAndInstallArchiveAsync(archive, new Progress<DownloadProgress>(), CancellationToken.None)));
         Assert.DoesNotContain(http.Requests, r => r.RequestUri!.AbsolutePath.EndsWith(".zip"));
         Assert.False(Directory.Exists(signed.TargetDir) && Directory.EnumerateFileSystemEntries(signed.TargetDir).Any());
     }

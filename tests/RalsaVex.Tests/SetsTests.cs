@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
+using RalsaVex.UpdateContract;
 
 namespace RalsaVex.Tests;
 
@@ -88,6 +89,7 @@ public sealed class SetsTests(ApiSession session) : IAsyncLifetime, IDisposable
     /// <summary>Publishes a release whose SET index lists one bot and points at <paramref name="package"/>.</summary>
     private static void PublishSets(SignedRelease release, byte[] package, Action<JsonObject>? edit = null)
     {
+        release.AddProduct("scalperology", "Scalperology AI", "1.0.0", Zip(("MQL5/Experts/bot.ex5", "bot")));
         var seq = release.Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var index = new JsonObject
         {
@@ -138,10 +140,10 @@ public sealed class SetsTests(ApiSession session) : IAsyncLifetime, IDisposable
     }
 
     [Theory]
-    [InlineData("tampered")]  // the package bytes differ from the signed ones
-    [InlineData("unbound")]   // the index names another release
-    [InlineData("no-bot")]    // the product has no presets in the index
-    public async Task ASetsPackageThatFailsItsChecksIsRefusedAndNothingIsWritten(string fault)
+    [InlineData("tampered", typeof(UpdateSecurityException))]  // the package bytes differ from the signed ones
+    [InlineData("unbound", typeof(InvalidDataException))]      // the index names another release
+    [InlineData("no-bot", typeof(InvalidOperationException))]  // the product has no presets in the index
+    public async Task ASetsPackageThatFailsItsChecksIsRefusedAndNothingIsWritten(string fault, Type error)
     {
         using var keys = new TestKeys();
         var release = new SignedRelease(keys);
@@ -149,7 +151,11 @@ public sealed class SetsTests(ApiSession session) : IAsyncLifetime, IDisposable
         PublishSets(release, package, index =>
         {
             if (fault == "unbound") index["releaseId"] = "r0";
-            if (fault == "no-bot") index["bots"]![0]!["id"] = "breakopedia";
+            if (fault == "no-bot")
+            {
+                index["bots"]![0]!["id"] = "breakopedia";
+                index["bots"]![0]!["folderName"] = "Breakopedia";
+            }
             if (fault == "tampered")
             {
                 var tampered = (byte[])package.Clone();
@@ -159,9 +165,8 @@ public sealed class SetsTests(ApiSession session) : IAsyncLifetime, IDisposable
         });
         var terminal = Terminal("FFFF");
 
-        await Assert.ThrowsAnyAsync<Exception>(() =>
-            Installs(keys, release.Http).InstallSetsForProductAsync(Scalperology, new[] { terminal }, null, null, CancellationToken.None));
-
+        Assert.IsType(error, await Assert.ThrowsAnyAsync<Exception>(() =>
+            Installs(keys, release.Http).InstallSetsForProductAsync(Scalperology, new[] { terminal }, null, null, CancellationToken.None)));
         Assert.False(Directory.Exists(Path.Combine(terminal.DataDirectory, "MQL5", "Presets")));
     }
 
