@@ -15,7 +15,7 @@ public partial class StrategyTesterPage : Page
     /// The crypto service is kept as the concrete type because PruneArchivesMissingFromIndex is
     /// called on it; the FX service is used only through IAiArchiveService.
     /// </summary>
-    private readonly IAiArchiveService _aiSvc = new AiDataApiService(AiDataGroup.Fx);
+    private readonly IAiArchiveService _aiSvc = new FxAiArchiveService();
     private readonly AiDataApiService _cryptoSvc = new AiDataApiService(AiDataGroup.Crypto);
     private readonly SetFilesApiService _setSvc = new SetFilesApiService();
     private readonly Mt5DiscoveryService _discovery = new();
