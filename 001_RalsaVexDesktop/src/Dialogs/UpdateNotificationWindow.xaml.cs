@@ -145,14 +145,14 @@ namespace RalsaVex.Desktop.Dialogs
                     // resolve this by retrying blind — name the cause.
                     row.MarkSkipped(ExceptionDisplay.ForUser(ex));
                     TelemetryServiceV2.Instance.Track(new TelemetryEvents.Update.ProductFailed(row.Update.ProductId ?? "",
-                        "mt5_lock", "classic", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
+                        TelemetryEvents.Update.FailureReason.Mt5Lock, "classic", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
                     AppLogger.Instance.Warn($"[update-all] {row.Update.ProductId} classic: file lock survived auto-kill");
                 }
                 catch (Exception ex)
                 {
                     row.MarkFailed("Failed: " + ExceptionDisplay.ForUser(ex));
                     TelemetryServiceV2.Instance.Track(new TelemetryEvents.Update.ProductFailed(row.Update.ProductId ?? "",
-                        "other", "classic", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
+                        TelemetryEvents.Update.FailureReason.Other, "classic", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
                     AppLogger.Instance.Error(ex, $"[update-all] {row.Update.ProductId} classic failed");
                 }
 
@@ -179,7 +179,7 @@ namespace RalsaVex.Desktop.Dialogs
                     {
                         row.MarkFailed("Failed: " + ExceptionDisplay.ForUser(ex));
                         TelemetryServiceV2.Instance.Track(new TelemetryEvents.Update.ProductFailed(row.Update.ProductId ?? "",
-                            "other", "portable", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
+                            TelemetryEvents.Update.FailureReason.Other, "portable", fromVer, toVer, ExceptionDisplay.TypeName(ex), ExceptionDisplay.Detail(ex, 300)));
                     }
                 }
 
@@ -217,8 +217,8 @@ namespace RalsaVex.Desktop.Dialogs
                         row.MarkSkipped(reason);
 
                         var failBranch = classic.AnyFailed
-                            ? (portable.AnyFailed ? "partial_both" : "classic_unverified")
-                            : "portable_partial";
+                            ? (portable.AnyFailed ? TelemetryEvents.Update.FailureReason.PartialBoth : TelemetryEvents.Update.FailureReason.ClassicUnverified)
+                            : TelemetryEvents.Update.FailureReason.PortablePartial;
                         TelemetryServiceV2.Instance.Track(new TelemetryEvents.Update.ProductFailed(row.Update.ProductId ?? "",
                             failBranch, "verify", fromVer, toVer, null, null));
                         AppLogger.Instance.Warn(

@@ -1557,7 +1557,7 @@ public partial class DashboardPage
             TelemetryServiceV2.Instance.Track(
                 new Update.ProductFailed(
                     product.Id ?? "",
-                    PackageInstallService.IsFileLockedException(ex) ? "mt5_lock" : "other",
+                    PackageInstallService.IsFileLockedException(ex) ? Update.FailureReason.Mt5Lock : Update.FailureReason.Other,
                     "product_card",
                     "",
                     ManifestPackageResolver.GetLatestModeVersion(product) ?? "",
