@@ -4,6 +4,8 @@ using RalsaVex.UpdateContract;
 
 namespace RalsaVex.Tests
 {
+    /// <summary>Staging and logging write under AppPaths, which the API session moves to a temp folder.</summary>
+    [Collection(ApiSessionCollection.Name)]
     public class SelfUpdateTests
     {
         private static readonly byte[] OldImage = Encoding.UTF8.GetBytes("old build");
@@ -18,6 +20,13 @@ namespace RalsaVex.Tests
         {
             public void Create(string path, string targetPath) =>
                 File.WriteAllText(path, "shell link -> " + targetPath);
+        }
+
+        private static SignedRelease Release(TestKeys keys)
+        {
+            var release = new SignedRelease(keys);
+            release.AddProduct("alpha", "Alpha", "1.0.0", Encoding.UTF8.GetBytes("package"));
+            return release;
         }
 
         private static ManifestClient Manifests(SignedRelease release, TimeProvider clock, TempDir dir) =>
@@ -56,7 +65,7 @@ namespace RalsaVex.Tests
             using var keys = new TestKeys();
             using var dir = new TempDir();
             var clock = new FixedClock(DateTimeOffset.UtcNow);
-            var release = new SignedRelease(keys);
+            var release = Release(keys);
             var sha = PublishInstaller(release, clock, dir);
 
             var outcome = await Staging(release, clock, dir).TryStageAsync(CancellationToken.None);
@@ -77,7 +86,7 @@ namespace RalsaVex.Tests
             using var otherKeys = new TestKeys();
             using var dir = new TempDir();
             var clock = new FixedClock(DateTimeOffset.UtcNow);
-            var release = new SignedRelease(keys);
+            var release = Release(keys);
             PublishInstaller(release, clock, dir, sidecarSigner: otherKeys);
 
             var outcome = await Staging(release, clock, dir).TryStageAsync(CancellationToken.None);
@@ -136,7 +145,7 @@ namespace RalsaVex.Tests
             File.WriteAllBytes(layout.Canonical, OldImage);
             File.WriteAllBytes(layout.Staged, NewImage);
 
-            var release = new SignedRelease(keys);
+            var release = Release(keys);
             release.Extra["installer"] = release.Artifact("installer", "2.0.0", NewImage, "setup.exe", serve: false);
             var manifest = release.ManifestBytes();
             var verified = SignedManifestVerifier.Verify(manifest, keys.Envelope(manifest), keys.Store, clock);
@@ -231,7 +240,7 @@ namespace RalsaVex.Tests
         {
             using var keys = new TestKeys();
             using var dir = new TempDir();
-            var release = new SignedRelease(keys);
+            var release = Release(keys);
             var launcher = Encoding.UTF8.GetBytes("bootstrapper 1.3.0");
             release.Extra["bootstrapper"] = release.Artifact("bootstrapper", "1.3.0", launcher, "RalsaVexSetup.exe");
             release.Extra["minBootstrapperVersion"] = "1.3.0";
@@ -249,7 +258,7 @@ namespace RalsaVex.Tests
         {
             using var keys = new TestKeys();
             using var dir = new TempDir();
-            var release = new SignedRelease(keys);
+            var release = Release(keys);
             release.Extra["bootstrapper"] = release.Artifact("bootstrapper", "1.2.9", Encoding.UTF8.GetBytes("old"), "RalsaVexSetup.exe");
             release.Publish();
 
