@@ -269,15 +269,3 @@ namespace RalsaVex.Tests
         }
     }
 }
-
-namespace RalsaVex.Desktop
-{
-    /// <summary>
-    /// SelfUpdateScheduler, linked into the tests, waits on the WPF App's launcher migration; the
-    /// App is not compiled here, so this stands in for it with no migration running.
-    /// </summary>
-    internal static class App
-    {
-        internal static Task? BootstrapperMigration => null;
-    }
-}
