@@ -135,10 +135,10 @@ public static class VersionInfo
             }
 
             var asm = System.Reflection.Assembly.GetExecutingAssembly();
-            // The informational version may carry a suffix such as "+hash", which
-            // VersionHelper.TryParse will reject.
+            // The informational version may carry build metadata such as "+hash"; it is cut off
+            // so that VersionHelper.TryParse accepts the version.
             var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-            if (!string.IsNullOrWhiteSpace(info)) return info;
+            if (!string.IsNullOrWhiteSpace(info)) return info.Split('+')[0];
             return asm.GetName().Version?.ToString() ?? "unknown";
         }
         catch
