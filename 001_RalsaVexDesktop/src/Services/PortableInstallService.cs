@@ -765,7 +765,16 @@ public sealed class PortableInstallService
         }
         catch (Exception ex) { AppLogger.Instance.Warn("LaunchPortable: NewsEnable check failed for " + instance.Id + ": " + ex.Message); }   // never block a launch on this check
 
-        var proc = StartProcess(LaunchStartInfo(instance));
+        // /portable keeps the terminal's data inside its install folder, and the config switch
+        // points it at the generated cloud.ini.
+        var args = $"/portable /config:\"{launchIni}\"";
+
+        var psi = new ProcessStartInfo(exePath, args)
+        {
+            WorkingDirectory = instance.InstallDir,
+            UseShellExecute  = false
+        };
+        var proc = StartProcess(psi);
         instance.LastLaunched = DateTime.UtcNow.ToString("o");
         new PortableInstanceRegistry().Save(instance);
         // -1 means no process object was returned.
@@ -774,21 +783,6 @@ public sealed class PortableInstallService
 
     /// <summary>Tests replace this to see the start info instead of starting a terminal.</summary>
     internal static Func<ProcessStartInfo, Process?> StartProcess = Process.Start;
-
-    internal static ProcessStartInfo LaunchStartInfo(PortableInstance instance)
-    {
-        var exePath = Path.Combine(instance.InstallDir, "terminal64.exe");
-        var launchIni = Path.Combine(instance.InstallDir, "Config", "cloud.ini");
-        // /portable keeps the terminal's data inside its install folder, and the config switch
-        // points it at the generated cloud.ini.
-        var args = $"/portable /config:\"{launchIni}\"";
-
-        return new ProcessStartInfo(exePath, args)
-        {
-            WorkingDirectory = instance.InstallDir,
-            UseShellExecute  = false
-        };
-    }
 
     public static bool StopPortable(PortableInstance instance)
         => StopPortableByDir(instance.InstallDir);
