@@ -8,6 +8,8 @@ using System.Text.Json.Nodes;
 using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
 
+using static RalsaVex.Tests.TestZip;
+
 namespace RalsaVex.Tests;
 
 /// <summary>
@@ -26,18 +28,6 @@ public sealed class AiDataTests(ApiSession session) : IAsyncLifetime, IDisposabl
     public Task DisposeAsync() => AuthState.Instance.LogoutAsync();
 
     public void Dispose() => _temp.Dispose();
-
-    private static byte[] Zip(params (string Name, string Text)[] entries)
-    {
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
-            foreach (var (name, text) in entries)
-            {
-                using var stream = zip.CreateEntry(name).Open();
-                stream.Write(Encoding.UTF8.GetBytes(text));
-            }
-        return buffer.ToArray();
-    }
 
     private AiDataApiService ApiService(AiDataGroup group, FakeHttp http) =>
         new(group, new DownloadService(http), _temp.Combine("common", group.TargetDirName));

@@ -8,6 +8,8 @@ using RalsaVex.Desktop.Models;
 using RalsaVex.Desktop.Services;
 using RalsaVex.UpdateContract;
 
+using static RalsaVex.Tests.TestZip;
+
 namespace RalsaVex.Tests;
 
 /// <summary>
@@ -73,18 +75,6 @@ public sealed class SetsTests(ApiSession session) : IAsyncLifetime, IDisposable
     }
 
     // ── Signed sets package ───────────────────────────────────────────
-
-    private static byte[] Zip(params (string Name, string Text)[] entries)
-    {
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
-            foreach (var (name, text) in entries)
-            {
-                using var stream = zip.CreateEntry(name).Open();
-                stream.Write(Encoding.UTF8.GetBytes(text));
-            }
-        return buffer.ToArray();
-    }
 
     /// <summary>Publishes a release whose SET index lists one bot and points at <paramref name="package"/>.</summary>
     private static void PublishSets(SignedRelease release, byte[] package, Action<JsonObject>? edit = null)
