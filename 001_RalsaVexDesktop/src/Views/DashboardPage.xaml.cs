@@ -123,6 +123,10 @@ public partial class DashboardPage
                 // The media request starts before the license fetch and is awaited afterwards, so
                 // the two network calls overlap.
                 var mediaTask = media.FetchAsync();
+                // What the cards can offer to install besides the product (the signed sets index,
+                // and whether any AI-data archive is left to install) loads alongside as well.
+                var setsTask = new SetsCatalogClient().LoadAsync(System.Threading.CancellationToken.None);
+                var aiArchivesTask = new AiDataApiService(AiDataGroup.Fx).GetAvailableArchivesAsync();
                 if (AuthState.Instance.IsAuthenticated)
                 {
                     try
@@ -143,11 +147,10 @@ public partial class DashboardPage
                 try { _terminals = await System.Threading.Tasks.Task.Run(() => new Mt5DiscoveryService().FindTerminals()); }
                 catch { _terminals = Array.Empty<Mt5TerminalInstance>(); }
 
-                // What the cards can offer to install besides the product: the signed sets index
-                // and whether any AI-data archive is left to install. Failures offer neither.
-                try { _setsIndex = await new SetsCatalogClient().LoadAsync(System.Threading.CancellationToken.None); }
+                // A failed sets or AI-data lookup offers neither install on the cards.
+                try { _setsIndex = await setsTask; }
                 catch { _setsIndex = null; }
-                try { _aiArchivesPending = (await new AiDataApiService(AiDataGroup.Fx).GetAvailableArchivesAsync()).Any(a => !a.IsInstalled); }
+                try { _aiArchivesPending = (await aiArchivesTask).Any(a => !a.IsInstalled); }
                 catch { _aiArchivesPending = false; }
 
                 LoadingText.Visibility = Visibility.Collapsed;
@@ -692,35 +695,25 @@ public partial class DashboardPage
         // lists it, and the FX AI data for strategy-tester products while archives are left to
         // install (cryptology products use the crypto data, which the Strategy Tester page handles).
         var extrasPanel = new UniformGrid { Columns = 2, Margin = new Thickness(0, 6, 0, 0) };
-        if (_setsIndex != null && ProductOptionalInstallsService.FindSetsBot(_setsIndex, product.Id) != null)
+        void AddExtraButton(string label, ProductExtraKind kind, Thickness margin)
         {
-            var setsBtn = new Button
+            var button = new Button
             {
-                Content = "Install set files",
+                Content = label,
                 Style = (Style)FindResource("SecondaryBtn"),
                 FontSize = 11,
                 Padding = new Thickness(6, 6, 6, 6),
-                Margin = new Thickness(0, 0, 4, 0),
-                Tag = new ProductExtraTag(product, ProductExtraKind.Sets)
+                Margin = margin,
+                Tag = new ProductExtraTag(product, kind)
             };
-            setsBtn.Click += ProductExtra_Click;
-            extrasPanel.Children.Add(setsBtn);
+            button.Click += ProductExtra_Click;
+            extrasPanel.Children.Add(button);
         }
+        if (_setsIndex != null && ProductOptionalInstallsService.FindSetsBot(_setsIndex, product.Id) != null)
+            AddExtraButton("Install set files", ProductExtraKind.Sets, new Thickness(0, 0, 4, 0));
         if (_aiArchivesPending && testerMode != null
             && !product.Id.StartsWith("cryptology", StringComparison.OrdinalIgnoreCase))
-        {
-            var aiBtn = new Button
-            {
-                Content = "Install AI data",
-                Style = (Style)FindResource("SecondaryBtn"),
-                FontSize = 11,
-                Padding = new Thickness(6, 6, 6, 6),
-                Margin = new Thickness(4, 0, 0, 0),
-                Tag = new ProductExtraTag(product, ProductExtraKind.AiModel)
-            };
-            aiBtn.Click += ProductExtra_Click;
-            extrasPanel.Children.Add(aiBtn);
-        }
+            AddExtraButton("Install AI data", ProductExtraKind.AiModel, new Thickness(4, 0, 0, 0));
         if (extrasPanel.Children.Count > 0)
             content.Children.Add(extrasPanel);
 
