@@ -28,7 +28,7 @@ public partial class FraudProtectionPage : Page
         BuildAdvice();
         ShowInstallerFingerprint();
 
-        ReportEmailBtn.Content = "Email support@quantpilot.example";
+        ReportEmailBtn.Content = $"Email {OfficialChannels.SupportEmail}";
         ContactInput.Focus();
     }
 
@@ -40,13 +40,13 @@ public partial class FraudProtectionPage : Page
         // Clearing first keeps the rows from doubling if Loaded fires again, for example when the
         // page is navigated back to.
         ChannelRows.Children.Clear();
-        AddChannelRow("Telegram bot",   "@quantpilot_help_bot", "https://t.me/quantpilot_help_bot",
+        AddChannelRow("Telegram bot",   $"@{OfficialChannels.TelegramBotHandle}", OfficialChannels.TelegramBotUrl,
                       "Support and licence questions.");
-        AddChannelRow("Telegram channel", "@quantpilot_news", "https://t.me/quantpilot_news",
+        AddChannelRow("Telegram channel", $"@{OfficialChannels.TelegramChannelHandle}", OfficialChannels.TelegramChannelUrl,
                       "Announcements only. Nobody sells anything here.");
         // The email row passes no note, so only the value is shown under its label.
-        AddChannelRow("Email",          "support@quantpilot.example", "mailto:support@quantpilot.example", null);
-        AddChannelRow("Licences and payment", "app.quantpilot.example", "https://app.quantpilot.example",
+        AddChannelRow("Email",          OfficialChannels.SupportEmail, OfficialChannels.SupportMailto, null);
+        AddChannelRow("Licences and payment", OfficialChannels.LicensingHost, OfficialChannels.LicensingUrl,
                       "The only place a licence is issued or paid for.");
     }
 
@@ -135,9 +135,9 @@ public partial class FraudProtectionPage : Page
     {
         (string head, string rest)[] steps =
         {
-            ("Type app.quantpilot.example into your browser yourself.",
+            ($"Type {OfficialChannels.LicensingHost} into your browser yourself.",
              " Do not follow a link someone sent you, even if it looks right."),
-            ("Check the address bar", " says exactly app.quantpilot.example before you type anything into the page."),
+            ("Check the address bar", $" says exactly {OfficialChannels.LicensingHost} before you type anything into the page."),
             ("Pay only on that page.",
              " We never accept payment to a personal card, a crypto wallet, a bank transfer, or inside a messenger. If someone asks for that, it is not us."),
             ("Your licence appears here,",
@@ -353,12 +353,12 @@ public partial class FraudProtectionPage : Page
             case Verdict.Ours:
                 yield return "One thing: we still never message you first. " +
                              "If this account opened the conversation, treat it as suspicious and " +
-                             "write to us at support@quantpilot.example before you do anything else.";
+                             $"write to us at {OfficialChannels.SupportEmail} before you do anything else.";
                 break;
 
             case Verdict.OursNotForBusiness:
                 yield return "But we do not sell anything there and we do not message customers from it. " +
-                             "Licences are issued only at app.quantpilot.example.";
+                             $"Licences are issued only at {OfficialChannels.LicensingHost}.";
                 break;
 
             case Verdict.Impersonation:
@@ -366,12 +366,12 @@ public partial class FraudProtectionPage : Page
                 {
                     yield return $"“{result.Normalized}” used to be one of our names and is not any more. " +
                                  "Anyone can have taken it since. Our only Telegram accounts are " +
-                                 "@quantpilot_help_bot and @quantpilot_news, exactly as written.";
+                                 $"@{OfficialChannels.TelegramBotHandle} and @{OfficialChannels.TelegramChannelHandle}, exactly as written.";
                     yield return "Do not pay this account and do not send it your licence key.";
                 }
                 else if (result.SameDomainDifferentMailbox)
                 {
-                    yield return $"“{result.Normalized}” is on our domain, but support@quantpilot.example is the only mailbox we publish and " +
+                    yield return $"“{result.Normalized}” is on our domain, but {OfficialChannels.SupportEmail} is the only mailbox we publish and " +
                                  "the only one we write from. Nobody should be emailing you from any other one.";
                 }
                 else
@@ -448,7 +448,7 @@ public partial class FraudProtectionPage : Page
         try
         {
             Process.Start(new ProcessStartInfo(
-                $"mailto:support@quantpilot.example?subject={subject}&body={body}")
+                $"{OfficialChannels.SupportMailto}?subject={subject}&body={body}")
             { UseShellExecute = true });
         }
         catch
@@ -456,7 +456,7 @@ public partial class FraudProtectionPage : Page
             // Shown only when no mail handler starts. The address is repeated so the user can
             // still write to it by hand.
             MessageBox.Show("Could not open your email application. " +
-                            "Please write to support@quantpilot.example directly.",
+                            $"Please write to {OfficialChannels.SupportEmail} directly.",
                             "Report an impersonator", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }

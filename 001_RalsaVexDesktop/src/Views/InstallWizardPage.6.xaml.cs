@@ -674,7 +674,7 @@ namespace RalsaVex.Desktop.Views
             // Only Checked is hooked here, not Unchecked. In a two-radio group every switch checks
             // one radio, so a single event per change is enough.
             Step1C_MmOwnRadio.Checked += Step1C_MmSource_Changed;
-            Step1C_MmCombo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
+            Step1C_MmCombo = LayoutCombo(("FixedLot", "0"), ("FixedRisk", "1"), ("Margin %", "2"), ("Optimized", "3"));
             Step1C_MmCombo.SelectionChanged += Step1C_MmCombo_Changed;
             Step1C_LotLabel = LayoutText("Lot");
             Step1C_LotBox = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
@@ -705,9 +705,9 @@ namespace RalsaVex.Desktop.Views
             // the server and account-type combos have no change handler.
             Step1C_BrokerCompanyCombo.SelectionChanged += Step1C_BrokerCompanyCombo_Changed;
             Step1C_BrokerServerCombo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
-            Step1C_AccountTypeCombo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
+            Step1C_AccountTypeCombo = LayoutCombo(("(auto)", ""), ("Demo", "demo"), ("Real", "real"));
             Step1C_ScreenshotsEnable = new CheckBox { Content = "Screenshots", Margin = new Thickness(0, 0, 0, 8) };
-            Step1C_ScreenshotsMode = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
+            Step1C_ScreenshotsMode = LayoutCombo(("Mode 1", "1"), ("Mode 2", "2"));
             // The broker, server, account-type and screenshot controls are grouped in one stack so
             // they can be shown or hidden together.
             Step1C_AdminSection = LayoutStack(
@@ -1007,6 +1007,17 @@ namespace RalsaVex.Desktop.Views
                 Background = Brushes.Transparent,
                 Cursor = clickable ? Cursors.Hand : null
             };
+
+        /// <summary>
+        /// Each item is a ComboBoxItem whose Tag is the string the wizard reads back.
+        /// </summary>
+        private static ComboBox LayoutCombo(params (string Label, string Tag)[] items)
+        {
+            var combo = new ComboBox { Margin = new Thickness(0, 0, 0, 8) };
+            foreach (var (label, tag) in items)
+                combo.Items.Add(new ComboBoxItem { Content = label, Tag = tag });
+            return combo;
+        }
 
         /// <summary>
         /// Items are stacked vertically in argument order with no margin of their own; spacing
