@@ -45,6 +45,7 @@ namespace RalsaVex.Desktop
             // token.
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
             SelfUpdateApplyWindow? window = null;
+            bool decided = false;
             // Show the progress window only when the apply takes longer than 400 ms.
             var reveal = new Timer(_ =>
             {
@@ -52,7 +53,7 @@ namespace RalsaVex.Desktop
                 {
                     // The timer can fire after the apply has finished or been cancelled; this
                     // check keeps a window from appearing once the decision is already made.
-                    if (window == null && !cts.IsCancellationRequested)
+                    if (window == null && !decided && !cts.IsCancellationRequested)
                     {
                         window = new SelfUpdateApplyWindow(cts);
                         window.Show();
@@ -68,10 +69,12 @@ namespace RalsaVex.Desktop
             catch (Exception ex)
             {
                 AppLogger.Instance.Error(ex, "[self-update] apply threw; starting the old build");
+                decided = true;
                 return RestoreAndContinue(reveal, window, previousMode);
             }
             // Disposing the timer here stops a late reveal. A callback that has already been
             // queued can still run, which is why the check inside it exists.
+            decided = true;
             reveal.Dispose();
 
             switch (outcome.Result)
