@@ -40,7 +40,7 @@ public partial class BrowserLoginPage : Page
             SubtitleText.Text = "Your browser opens RalsaVex. Sign in there, or create an account, then confirm that the site shows this code:";
     }
 
-    private readonly DesktopPairingService _svc = new();
+    private DesktopPairingService _svc = new();
     private string _pairingCode = "";
     private string _loginUrl = "";
     private string _openUrl = "";
@@ -61,6 +61,7 @@ public partial class BrowserLoginPage : Page
         _cts?.Cancel();
         _countdown?.Stop();
         _svc.Dispose();
+        _svc = new();
     }
 
     private async Task StartSessionAsync(CancellationToken ct)
