@@ -120,12 +120,12 @@ public partial class EditPortableParamsDialog : Window
         var mmOverr = MmOverrideCheck.IsChecked == true;
 
         if (!double.TryParse(LotBox.Text.Trim(),
-            System.Globalization.NumberStyles.Any,
+            System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var lot))
         { ShowError("Lot must be a valid number (use a dot as decimal separator)."); return; }
 
         if (!double.TryParse(RiskBox.Text.Trim(),
-            System.Globalization.NumberStyles.Any,
+            System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var risk))
         { ShowError("Risk must be a valid number (use a dot as decimal separator)."); return; }
 
