@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -173,6 +174,12 @@ namespace RalsaVex.Desktop.Services
                 // because no refresh timer has been scheduled yet.
                 fresh = await svc.RefreshAsync(tokens.RefreshToken, ct);
             }
+            catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException
+                                       || ex is AuthApiException { StatusCode: >= 500 })
+            {
+                // таймаут, нет сети или сбой сервера — сохранённую сессию не трогаем
+                return false;
+            }
             catch
             {
                 // refresh-токен мёртв — забываем сессию, просим новый логин
@@ -225,9 +232,18 @@ namespace RalsaVex.Desktop.Services
             StopRefreshTimer();
             // The refresh token is captured before Clear, which nulls _tokens, so it can still be
             // sent to the server for revocation.
-            var rt = _tokens?.RefreshToken;
-            Clear();
-            TokenStorage.Clear();
+            string? rt;
+            await RefreshLock.WaitAsync();
+            try
+            {
+                rt = _tokens?.RefreshToken;
+                Clear();
+                TokenStorage.Clear();
+            }
+            finally
+            {
+                RefreshLock.Release();
+            }
             if (!string.IsNullOrWhiteSpace(rt))
             {
                 try
@@ -303,9 +319,22 @@ namespace RalsaVex.Desktop.Services
                 using var svc = new AuthService();
                 var fresh = await svc.RefreshAsync(current.RefreshToken, ct);
                 AuthMe? me = null;
-                // The profile is optional here; without it, Apply falls back to the username and
-                // role carried in the tokens.
-                try { me = await svc.GetMeAsync(fresh.AccessToken, ct); } catch { }
+                // The profile is optional here; without it, the profile already held is kept.
+                try { me = await svc.GetMeAsync(fresh.AccessToken, ct); }
+                catch
+                {
+                    me = new AuthMe
+                    {
+                        UserId         = _userId,
+                        Username       = _username,
+                        Email          = _email,
+                        DisplayName    = _displayName,
+                        Role           = _role,
+                        AvatarUrl      = _avatarUrl,
+                        TelegramLinked = _telegramLinked,
+                        EmailVerified  = _emailVerified,
+                    };
+                }
                 Apply(fresh, me);
                 TokenStorage.Save(fresh, me);
                 return true;
