@@ -215,7 +215,7 @@ public static class ConfusableFolder
         var folded = new StringBuilder(normalised.Length);
         foreach (var c in normalised)
         {
-            if (Map.TryGetValue(c, out var sub))
+            if (Map.TryGetValue(c, out var sub) || Map.TryGetValue(char.ToLowerInvariant(c), out sub))
             {
                 // Index is the position in the folded output, not in the caller's input, since
                 // trimming and removed invisibles shift positions; each mapped char adds exactly
@@ -228,9 +228,8 @@ public static class ConfusableFolder
         }
         substitutions = subs;
 
-        // Lowercasing comes after the map lookup, so a capital glyph missing from the table passes
-        // through; Cyrillic "А" survives folding and only then becomes Cyrillic "а", never Latin
-        // "a".
+        // A capital glyph missing from the table is looked up by its lowercase form, so Cyrillic
+        // "А" folds to Latin "a"; whatever remains is lowercased here.
         return folded.ToString().ToLowerInvariant();
     }
 
