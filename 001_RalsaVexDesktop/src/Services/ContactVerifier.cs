@@ -402,7 +402,7 @@ public static class ContactVerifier
     }
 
     /// <summary>
-    /// Removes every format and control character (zero-width characters, the bidi controls,
+    /// Removes every format and non-whitespace control character (zero-width characters, the bidi controls,
     /// U+FEFF and the like). Returns the count so the caller can say so rather than silently
     /// sanitising it away.
     /// </summary>
@@ -413,8 +413,10 @@ public static class ContactVerifier
         foreach (var c in value)
         {
             var category = char.GetUnicodeCategory(c);
-            // Control covers tabs and newlines, so those are counted as invisible too.
-            if (category is System.Globalization.UnicodeCategory.Format or System.Globalization.UnicodeCategory.Control)
+            // Tabs and newlines are kept as whitespace: the later Trim removes them at the edges,
+            // and inside the text they still prevent a match.
+            if ((category is System.Globalization.UnicodeCategory.Format or System.Globalization.UnicodeCategory.Control)
+                && !char.IsWhiteSpace(c))
             {
                 removed++;
                 continue;
