@@ -288,6 +288,8 @@ namespace RalsaVex.Desktop.Services
                     manifest.Products.RemoveAll(p => string.Equals(p.Id, product.Id, StringComparison.OrdinalIgnoreCase));
                     manifest.Products.Add(product);
                 }
+                // Merged private products get the same verified local image handling as public ones.
+                await HydrateVerifiedProductImagesAsync(manifest, allowDownload: true, ct).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
