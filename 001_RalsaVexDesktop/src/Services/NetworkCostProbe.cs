@@ -13,8 +13,8 @@ internal static class NetworkCostProbe
     private const uint CostUnknown = 0x00000000;
     private const uint CostFixed = 0x00000002;
     private const uint CostVariable = 0x00000004;
-    private const uint CostApproachingDataLimit = 0x00010000;
-    private const uint CostOverDataLimit = 0x00020000;
+    private const uint CostApproachingDataLimit = 0x00080000;
+    private const uint CostOverDataLimit = 0x00010000;
     private const uint CostRoaming = 0x00040000;
     private const uint AnyMeteredFlag =
         CostFixed | CostVariable | CostApproachingDataLimit
