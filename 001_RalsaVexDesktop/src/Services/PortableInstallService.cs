@@ -791,7 +791,7 @@ public sealed class PortableInstallService
     private static bool StopPortableByDir(string installDir)
         => ProcessPathHelper.StopPortableTerminal(installDir);
 
-    /// One-shot, idempotent migration for installed terminals whose cloud_ea.tpl still has InpApiHostMode=1.
+    /// One-shot, idempotent migration for installed terminals whose EA templates still have InpApiHostMode=1.
     /// Regenerates the EA templates (which now write InpApiHostMode=0) and relaunches a terminal that was running.
     /// Rewritten templates no longer match, so the next call is a no-op.
     public static int MigrateApiHostModeIfNeeded(IEnumerable<(PortableInstance Instance, Product Product)> all)
@@ -801,12 +801,20 @@ public sealed class PortableInstallService
         {
             try
             {
-                var tplPath = Path.Combine(inst.InstallDir, "MQL5", "Profiles", "Templates", "cloud_ea.tpl");
-                if (!File.Exists(tplPath)) continue;
+                var tplDir = Path.Combine(inst.InstallDir, "MQL5", "Profiles", "Templates");
+                var tplNames = inst.Bots is { Count: > 0 }
+                    ? inst.Bots.Where(b => !b.IsIndicator)
+                               .Select(b => string.IsNullOrWhiteSpace(b.TemplateName) ? "cloud_ea.tpl" : b.TemplateName)
+                    : new[] { "cloud_ea.tpl" };
 
                 // Only templates that still carry the old value are rewritten, so a second run
                 // finds nothing to do.
-                if (!File.ReadAllText(tplPath, System.Text.Encoding.ASCII).Contains("InpApiHostMode=1")) continue;
+                if (!tplNames.Any(n =>
+                    {
+                        var tplPath = Path.Combine(tplDir, n);
+                        return File.Exists(tplPath)
+                            && File.ReadAllText(tplPath, System.Text.Encoding.ASCII).Contains("InpApiHostMode=1");
+                    })) continue;
 
                 AppLogger.Instance.Info("[ApiHostMigration] Rewriting " + inst.Id + " (was InpApiHostMode=1).");
 
