@@ -82,6 +82,7 @@ public sealed class SelfUpdateState
         if (!string.Equals(LatchedForSha256, sha256, StringComparison.OrdinalIgnoreCase))
         {
             ConsecutiveFailures = 0; // a different identity resets the counter
+            LatchedUntilUtc = null;
         }
         LatchedForSha256 = sha256;
         ConsecutiveFailures++;
