@@ -66,7 +66,7 @@ public static class UrlConfig
             : productId;
         // The product id and tab are inserted unescaped, so ids containing '/', '#' or '?' change
         // the path or the fragment.
-        return $"{ApiBaseUrl}/guides/{baseProductId}#{tab}";
+        return $"{WebBaseUrl}/guides/{baseProductId}#{tab}";
     }
 
     /// <summary>URL to the full version storefront (product list/purchase page).</summary>
