@@ -61,6 +61,12 @@ public partial class DashboardPage
         // The handler is detached on Unload so the AuthState singleton does not keep this page
         // alive or reload it after it has left the window.
         Unloaded += (_, _) => AuthState.Instance.PropertyChanged -= OnAuthChanged;
+        // Reattached when the page is shown again; the removal first avoids a double subscription.
+        Loaded += (_, _) =>
+        {
+            AuthState.Instance.PropertyChanged -= OnAuthChanged;
+            AuthState.Instance.PropertyChanged += OnAuthChanged;
+        };
     }
 
     private void OnAuthChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
