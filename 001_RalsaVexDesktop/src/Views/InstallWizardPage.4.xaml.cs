@@ -61,17 +61,17 @@ namespace RalsaVex.Desktop.Views
             double risk = ProductMmDefaults.DefaultRiskPercent(_product.Id);
             if (mmOverride)
             {
-                // The invariant culture means a comma such as "0,5" either fails or parses
-                // differently, hence the hint about a dot. Valid lot range is 0.01 to 100
+                // The invariant culture means a comma such as "0,5" fails, hence the hint about
+                // a dot. Valid lot range is 0.01 to 100
                 // inclusive, for example 0.01 passes and 0.005 fails.
-                if (!double.TryParse(Step1C_LotBox.Text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lot) || lot < 0.01 || lot > 100)
+                if (!double.TryParse(Step1C_LotBox.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out lot) || lot < 0.01 || lot > 100)
                 {
                     Step1C_Error.Text = "Lot size must be a number between 0.01 and 100 (use a dot as decimal separator).";
                     Step1C_Error.Visibility = Visibility.Visible;
                     return;
                 }
                 // Risk must lie in (0, 10], so 0 is rejected and 10 is accepted.
-                if (!double.TryParse(Step1C_RiskBox.Text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out risk) || risk <= 0 || risk > 10)
+                if (!double.TryParse(Step1C_RiskBox.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out risk) || risk <= 0 || risk > 10)
                 {
                     Step1C_Error.Text = "Risk % must be greater than 0 and at most 10 (use a dot as decimal separator).";
                     Step1C_Error.Visibility = Visibility.Visible;
