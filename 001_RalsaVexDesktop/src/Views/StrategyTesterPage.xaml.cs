@@ -216,7 +216,7 @@ public partial class StrategyTesterPage : Page
             // ── Month checkbox — only this is checked/selected when user clicks it ──
             var monthCb = new CheckBox
             {
-                IsThreeState = true,
+                IsThreeState = false,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0)
             };
