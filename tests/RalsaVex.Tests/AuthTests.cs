@@ -177,6 +177,35 @@ namespace RalsaVex.Tests
             Assert.Equal(refreshWorks ? "at-2" : "at-1", sends[^1].r.Headers.Authorization?.Parameter);
         }
 
+        [Theory]
+        [InlineData(HttpStatusCode.ServiceUnavailable, true)]
+        [InlineData(HttpStatusCode.Unauthorized, false)]
+        public async Task TheStartUpForgetsTheStoredSessionOnlyWhenItsTokenIsRefused(HttpStatusCode status, bool kept)
+        {
+            var http = session.Http();
+            await session.SignInAsync(http);
+            http.Add(Api + "/auth/refresh", """{"detail":"E_TOKEN_EXPIRED"}""", status);
+
+            Assert.False(await AuthState.Instance.InitAsync());
+
+            Assert.Equal(kept, TokenStorage.Load().tokens != null);
+        }
+
+        [Fact]
+        public async Task ARefreshWithoutTheProfileKeepsTheOneHeld()
+        {
+            var http = session.Http();
+            await session.SignInAsync(http);
+            http.Add(Api + "/auth/refresh", ApiSession.Tokens("at-2", "rt-2"))
+                .Add(Api + "/auth/me", "{}", HttpStatusCode.BadGateway);
+
+            Assert.True(await AuthState.Instance.TryRefreshTokenAsync());
+
+            Assert.Equal(("at-2", 42, "ann@mail.example", true),
+                (AuthState.Instance.AccessToken, AuthState.Instance.UserId, AuthState.Instance.Email, AuthState.Instance.EmailVerified));
+            Assert.Equal("ann@mail.example", TokenStorage.Load().me?.Email);
+        }
+
         [Fact]
         public async Task A401WhileSignedOutIsReturnedAsIs()
         {
@@ -235,6 +264,8 @@ namespace RalsaVex.Tests
         [InlineData(OfficialChannels.TelegramChannelUrl, OfficialChannel.TelegramChannel)]
         [InlineData("mailto:" + OfficialChannels.SupportEmail, OfficialChannel.SupportEmail)]
         [InlineData("(" + OfficialChannels.LicensingUrl + "/login).", OfficialChannel.Licensing)]
+        // Copied with the line break that ends it.
+        [InlineData(OfficialChannels.TelegramBotUrl + "\r\n", OfficialChannel.TelegramBot)]
         public void OfficialChannelsAreConfirmed(string candidate, OfficialChannel channel)
         {
             var result = ContactVerifier.Verify(candidate);
@@ -245,6 +276,8 @@ namespace RalsaVex.Tests
         [Theory]
         // Cyrillic "а" inside the official handle.
         [InlineData("@ex\u0430mplebr\u0430ndbot", OfficialChannels.TelegramBotHandle)]
+        // Capital Cyrillic letters in place of "E", "X", "A", "M", "P" and "A".
+        [InlineData("@\u0415\u0425\u0410\u041C\u0420LEBR\u0410ND", OfficialChannels.TelegramChannelHandle)]
         // One letter dropped.
         [InlineData("t.me/examplebrndbot", OfficialChannels.TelegramBotHandle)]
         // The official handle on a look-alike host.

@@ -240,6 +240,13 @@ public sealed class PortableTests : IDisposable
         Assert.True(File.Exists(Path.Combine(old.InstallDir, "MQL5", "Files", "cloud_result.json")));
         Assert.Equal(currentFiles, Snapshot(current.InstallDir));
         Assert.Equal(0, PortableInstallService.MigrateApiHostModeIfNeeded([(old, product)]));
+
+        // Several bots in one terminal each have a template of their own name.
+        var multi = Instance("3_Multi", "", "");
+        multi.Bots = [new BotConfig { ProductName = "Alpha", TemplateName = "cloud_ea_0.tpl" }];
+        var botTpl = Write(multi.InstallDir, "MQL5/Profiles/Templates/cloud_ea_0.tpl", "InpApiHostMode=1");
+        Assert.Equal(1, PortableInstallService.MigrateApiHostModeIfNeeded([(multi, product)]));
+        Assert.Contains("InpApiHostMode=0\r\n", File.ReadAllText(botTpl));
     }
 
     [Fact]

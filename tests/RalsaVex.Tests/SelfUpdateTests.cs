@@ -120,6 +120,24 @@ namespace RalsaVex.Tests
             Assert.Equal(expected, decision);
         }
 
+        [Fact]
+        public void ThreeFailuresLatchOnlyTheirOwnInstaller()
+        {
+            var now = DateTimeOffset.UtcNow;
+            string first = new('a', 64), next = new('b', 64);
+            var state = new SelfUpdateState { CohortSeed = "seed" };
+            state.NoteFirstSeen(first, now.AddHours(-100));
+            state.NoteFirstSeen(next, now.AddHours(-100));
+            SelfUpdateDecision Decide(string sha) => SelfUpdatePolicy.DecideStaging(state, true, sha, "2.0.0", "1.0.0",
+                false, 300, artifactSizeBytes: 100, now);
+
+            for (var i = 0; i < 3; i++) state.RecordFailure(first, now);
+            Assert.Equal(SelfUpdateDecision.Latched, Decide(first));
+            state.RecordFailure(next, now);
+
+            Assert.Equal(SelfUpdateDecision.WillDownload, Decide(next));
+        }
+
         // ---- apply ----
 
         private sealed class ApplyLayout(TempDir dir)
