@@ -372,11 +372,11 @@ public sealed class AiDataApiService : IAiArchiveService
 
     private static List<string> ExtractZipRecording(string zipPath, string targetDir)
     {
-        // RSP-11 safe extraction (see SafeZipExtractor): validated paths,
+        // Safe extraction (see SafeZipExtractor): validated paths,
         // file count / uncompressed & ratio caps. Returns the
         // targetDir-relative paths actually extracted (slip candidates are
         // skipped), so the caller records exactly those for cleanup.
-        // HAL-04: enforce the 100k file cap explicitly at this call site.
+        // Enforce the 100k file cap explicitly at this call site.
         return SafeZipExtractor.Extract(zipPath, targetDir, overwrite: true,
             maxFiles: 100_000).ToList();
     }

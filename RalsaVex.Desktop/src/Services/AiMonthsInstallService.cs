@@ -146,10 +146,10 @@ public sealed class AiMonthsInstallService
             monthId, zipPath, downloadProgress, ct);
 
         status?.Report(new InstallStatus($"Extracting {month.Id}..."));
-        // RSP-11 safe extraction; record exactly what was actually written
+        // Safe extraction; record exactly what was actually written
         // (slip-rejected candidates are skipped) so uninstall deletes only
         // real targets and never anything outside the tester folder.
-        // HAL-04: enforce the 100k pathological-archive cap at THIS call site.
+        // Enforce the 100k pathological-archive cap at THIS call site.
         var extractedRelative = ExtractZipToTargetRecording(zipPath, targetRoot);
 
         // Record metadata only after complete verified extraction.
@@ -166,10 +166,10 @@ public sealed class AiMonthsInstallService
     }
 
     // Zip-slip-safe extraction. Delegates to the shared SafeZipExtractor
-    // (RSP-11), and returns only the paths actually extracted.
+    // and returns only the paths actually extracted.
     private static List<string> ExtractZipToTargetRecording(string zipPath, string targetDir)
     {
-        // HAL-04: 100_000 entry cap — see AiDataApiService.ExtractZipRecording.
+        // 100_000 entry cap — see AiDataApiService.ExtractZipRecording.
         // It is the pathological-archive backstop (DoS), not a real-data limit.
         return SafeZipExtractor.Extract(zipPath, targetDir, overwrite: true,
             maxFiles: MaxMetaFiles).ToList();

@@ -21,21 +21,20 @@ public sealed class LicenseWriteContext
     public HashSet<string> ReplaceConfirmed { get; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Plan §6-6.3 Lisans + §21-H.2-8553. Lokal imza veya Supabase verify-token YOK —
-/// plan acik: "CLIENTTEN CIKAR builti kontrolu, zorunlu key listesi, local license key
+/// <summary>Lokal imza veya Supabase verify-token YOK —
+/// "CLIENTTEN CIKAR builti kontrolu, zorunlu key listesi, local license key
 /// dolulugu, platform kontrolu, Common Files lisans dosyalari var mi kontrolu".</summary>
 public sealed class LicenseService
 {
     /// <summary>Kurulum sihirbazinin her satirda kullandigi baglam; ornek/kit training akislarinda bos kalir.</summary>
     public static LicenseWriteContext? Context { get; set; }
 
-    /// <summary>MT5 Common Files yolu. Plan §H.2-8562 RoaLicenseDestination.ts ile AYNI olmali:
+    /// <summary>MT5 Common Files yolu. RoaLicenseDestination.ts ile AYNI olmali:
     /// %APPDATA%\MetaQuotes\Terminal\Common\Files (Common Data). LOCALAPPDATA DEGIL.</summary>
     public string CommonFilesDir { get; }
 
     public LicenseService()
     {
-        // Plan §H.2-8562 ile AYNI.
         string appData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "MetaQuotes", "Terminal");

@@ -43,7 +43,7 @@ public sealed class LiveIbRequestResult
     public static LiveIbRequestResult Of(LiveIbResultKind kind) => new() { Kind = kind };
 }
 
-/// <summary>Client for the Live IB access request endpoint (docs/LICENSE-SERVER-IB-ONAY-SISTEMI-PLANI.md).
+/// <summary>Client for the Live IB access request endpoint.
 /// submit and status are a single endpoint: while the latest request is pending, a new POST refreshes
 /// created_at and returns the same state without counting against the credit or the hourly limit, so
 /// POST doubles as the poll.</summary>

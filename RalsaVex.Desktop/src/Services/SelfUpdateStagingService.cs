@@ -8,7 +8,7 @@ using RalsaVex.UpdateContract;
 namespace RalsaVex.Desktop.Services;
 
 /// <summary>
-/// Carries out the §20.3 self-update decision (pure:
+/// Carries out the self-update decision (pure:
 /// <see cref="SelfUpdatePolicy"/>) off the UI thread: load the verified
 /// manifest inside the lock, download + verify the installer into the
 /// staging path, and record the outcome. Failure is never surfaced to the
@@ -84,7 +84,7 @@ public sealed class SelfUpdateStagingService
             state.Save(_statePath);
         }
 
-        // §20.3.3: staging runs ONLY in the canonical installer process.
+        // Staging runs ONLY in the canonical installer process.
         if (!_isCanonicalProcess())
         {
             // Non-canonical copies return before taking the lock, so they never contend for the
@@ -199,7 +199,7 @@ public sealed class SelfUpdateStagingService
 
     /// <summary>
     /// True when this process IS the managed installation's executable (the
-    /// canonical instance; §7). A test-runner/devhost/portable/AV-scanner
+    /// canonical instance). A test-runner/devhost/portable/AV-scanner
     /// copy is a different path and never passes.
     /// </summary>
     internal static bool IsCanonicalProcess()

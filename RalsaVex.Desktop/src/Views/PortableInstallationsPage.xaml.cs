@@ -526,7 +526,7 @@ namespace RalsaVex.Desktop.Views
             if (sender is not System.Windows.Controls.Button btn) return;
             if (btn.Tag is not PortableBase entry) return;
 
-            // Unknown-base installations (built before Phase A) might have come
+            // Unknown-base installations (built before installations recorded their base) might have come
             // from this base — warn rather than silently offering to break them.
             var users = _registry.GetByBase(entry.Id);
             // Every installation without a recorded base counts here, whatever base it really
@@ -866,7 +866,7 @@ namespace RalsaVex.Desktop.Views
             }
         }
 
-        // ── Phase A: reinstall/copy must know which MT5 base an installation came
+        // ── Reinstall/copy must know which MT5 base an installation came
         // from, or a custom-base installation gets rebuilt from the wrong thing ──
 
         /// <summary>
@@ -920,7 +920,7 @@ namespace RalsaVex.Desktop.Views
                 return TryPickBase(verb, out customBase);
             }
 
-            // ── Not recorded (made before Phase A) — ask, and let them own a mistake ──
+            // ── Not recorded (made before installations recorded their base) — ask, and let them own a mistake ──
             var answer = System.Windows.MessageBox.Show(
                 "This installation was made before the app recorded which MT5 base it was built from.\n\n" +
                 "Yes — pick the saved base it came from.\n" +
