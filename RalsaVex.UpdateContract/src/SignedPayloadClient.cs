@@ -38,7 +38,7 @@ public sealed class SignedPayloadClient
             // allows for the payload.
             var envelope = await _downloader.DownloadBytesAsync(
                 signatureEnvelopeUri,
-                16384,
+                DetachedSignatureVerifier.MaxSignatureEnvelopeBytes,
                 cancellationToken).ConfigureAwait(false);
 
             try

@@ -80,11 +80,11 @@ public sealed class VerifiedCacheReceiptStore
         // The limits are 4 MiB for the manifest and 16 KiB for each signature part; the whole
         // receipt is capped at 8 MiB in ReadReceiptAsync.
         var manifestBytes = DecodeBoundedBase64(
-            receipt.ExactManifestBase64, 4194304, "manifest");
+            receipt.ExactManifestBase64, SignedManifestVerifier.MaxManifestBytes, "manifest");
         var envelopeBytes = DecodeBoundedBase64(
-            receipt.ExactManifestSignatureEnvelopeBase64, 16384, "manifest signature envelope");
+            receipt.ExactManifestSignatureEnvelopeBase64, DetachedSignatureVerifier.MaxSignatureEnvelopeBytes, "manifest signature envelope");
         var artifactSignatureBytes = DecodeBoundedBase64(
-            receipt.ArtifactSignatureBase64, 16384, "artifact signature");
+            receipt.ArtifactSignatureBase64, ArtifactVerifier.MaxDetachedArtifactSignatureBytes, "artifact signature");
 
         var verifiedManifest = SignedManifestVerifier.Verify(
             manifestBytes,
@@ -118,9 +118,9 @@ public sealed class VerifiedCacheReceiptStore
 
         var receipt = await ReadReceiptAsync(cancellationToken).ConfigureAwait(false);
         var manifestBytes = DecodeBoundedBase64(
-            receipt.ExactManifestBase64, 4194304, "manifest");
+            receipt.ExactManifestBase64, SignedManifestVerifier.MaxManifestBytes, "manifest");
         var envelopeBytes = DecodeBoundedBase64(
-            receipt.ExactManifestSignatureEnvelopeBase64, 16384, "manifest signature envelope");
+            receipt.ExactManifestSignatureEnvelopeBase64, DetachedSignatureVerifier.MaxSignatureEnvelopeBytes, "manifest signature envelope");
         var verifiedManifest = SignedManifestVerifier.Verify(
             manifestBytes,
             envelopeBytes,

@@ -58,9 +58,9 @@ public sealed class VerifiedManifestCacheStore
     {
         var document = await ReadAsync(cancellationToken).ConfigureAwait(false);
         var manifestBytes = Decode(
-            document.ExactManifestBase64, 4194304, "manifest");
+            document.ExactManifestBase64, SignedManifestVerifier.MaxManifestBytes, "manifest");
         var envelopeBytes = Decode(
-            document.ExactSignatureEnvelopeBase64, 16384, "signature envelope");
+            document.ExactSignatureEnvelopeBase64, DetachedSignatureVerifier.MaxSignatureEnvelopeBytes, "signature envelope");
 
         return SignedManifestVerifier.Verify(
             manifestBytes,

@@ -43,10 +43,10 @@ public sealed class PortableEaParams
     /// Matches ProductMmDefaults.StandardLot and StandardRiskPercent; keep them in step.
     /// </summary>
     [JsonPropertyName("lot")]
-    public double Lot { get; set; } = 0.01;
+    public double Lot { get; set; } = ProductMmDefaults.StandardLot;
 
     [JsonPropertyName("riskPercent")]
-    public double RiskPercent { get; set; } = 1.0;
+    public double RiskPercent { get; set; } = ProductMmDefaults.StandardRiskPercent;
 
     [JsonPropertyName("mmOverride")]
     public bool MmOverride { get; set; }

@@ -14,5 +14,5 @@ public static class ProductMmDefaults
     /// one, gets 1.0.
     /// </summary>
     public static double DefaultRiskPercent(string productId) =>
-        string.Equals(productId, "newsflow-ai", StringComparison.OrdinalIgnoreCase) ? 0.5 : 1.0;
+        string.Equals(productId, "newsflow-ai", StringComparison.OrdinalIgnoreCase) ? 0.5 : StandardRiskPercent;
 }

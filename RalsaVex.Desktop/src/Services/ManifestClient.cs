@@ -230,7 +230,7 @@ namespace RalsaVex.Desktop.Services
                         PrivateManifestUri,
                         PrivateManifestSignatureUri,
                         _trustedKeys,
-                        maxPayloadBytes: 4L * 1024L * 1024L,
+                        maxPayloadBytes: SignedManifestVerifier.MaxManifestBytes,
                         pairRetryCount: 1,
                         cancellationToken: ct).ConfigureAwait(false);
 
@@ -395,7 +395,7 @@ namespace RalsaVex.Desktop.Services
                         PrivateAdminManifestUri,
                         PrivateAdminManifestSignatureUri,
                         _trustedKeys,
-                        maxPayloadBytes: 4L * 1024L * 1024L,
+                        maxPayloadBytes: SignedManifestVerifier.MaxManifestBytes,
                         pairRetryCount: 1,
                         cancellationToken: ct).ConfigureAwait(false);
 

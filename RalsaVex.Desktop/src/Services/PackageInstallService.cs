@@ -242,7 +242,7 @@ public sealed class PackageInstallService
                 downloadBearer,
                 candidate => packageDownloadPolicy(candidate)
                     && candidate == signatureUri,
-                maximumBytes: 16_384).ConfigureAwait(false);
+                maximumBytes: ArtifactVerifier.MaxDetachedArtifactSignatureBytes).ConfigureAwait(false);
 
             status?.Report(new InstallStatus("Verifying package signature..."));
             await _signatureVerifier.VerifyAsync(

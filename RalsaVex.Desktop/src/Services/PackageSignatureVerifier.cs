@@ -77,7 +77,7 @@ internal sealed class PackageSignatureVerifier
         if (
             !signatureInfo.Exists
             || signatureInfo.Length <= 0
-            || signatureInfo.Length > 16 * 1024)
+            || signatureInfo.Length > ArtifactVerifier.MaxDetachedArtifactSignatureBytes)
         {
             throw new InvalidDataException(
                 "Detached package signature has an invalid size.");

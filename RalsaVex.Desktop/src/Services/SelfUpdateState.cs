@@ -88,9 +88,9 @@ public sealed class SelfUpdateState
         ConsecutiveFailures++;
         // Failures three and later each push the latch to now + 24h. A fourth failure at 12:00
         // latches until 12:00 the next day.
-        if (ConsecutiveFailures >= 3)
+        if (ConsecutiveFailures >= SelfUpdatePolicy.MaxConsecutiveFailures)
         {
-            LatchedUntilUtc = now.AddHours(24);
+            LatchedUntilUtc = now.AddHours(SelfUpdatePolicy.LatchHours);
         }
     }
 

@@ -57,7 +57,7 @@ namespace RalsaVex.Desktop.Views
             bool mmOverride = Step1C_MmOwnRadio.IsChecked == true;
             // Without the own-values radio these defaults are stored as they are and the lot and
             // risk boxes are ignored.
-            double lot = 0.01;
+            double lot = ProductMmDefaults.StandardLot;
             double risk = ProductMmDefaults.DefaultRiskPercent(_product.Id);
             if (mmOverride)
             {
