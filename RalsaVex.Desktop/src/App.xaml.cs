@@ -273,10 +273,10 @@ namespace RalsaVex.Desktop
                 // can't pin a background thread forever.
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(30));
                 var svc = new BootstrapperMigrationService();
-                var cur = await svc.EnsureInstalledAsync(cts.Token);
+                var migration = await svc.EnsureInstalledAsync(cts.Token);
                 AppLogger.Instance.Info(
-                    $"BootstrapperMigration: v{cur.Version}; " +
-                    $"launcherUpdated={cur.LauncherUpdated}; shortcut updated.");
+                    $"BootstrapperMigration: v{migration.Version}; " +
+                    $"launcherUpdated={migration.LauncherUpdated}; shortcut updated.");
             }
             catch (Exception ex)
             {
@@ -336,11 +336,11 @@ namespace RalsaVex.Desktop
             var marker = Path.Combine(AppPaths.LocalAppRoot, ".api_host_migrated_v241");
             if (File.Exists(marker))
                 return;
-            var mapping = new PortableInstanceRegistry();
+            var registry = new PortableInstanceRegistry();
             // The marker is written right away when no portables exist. With portables present it
             // waits until the manifest loads with a non-empty product list; a timeout or an empty
             // list means a retry next launch.
-            var instances = mapping.GetAll();
+            var instances = registry.GetAll();
             if (instances.Count == 0)
             {
                 File.WriteAllText(marker, DateTime.UtcNow.ToString("o"));

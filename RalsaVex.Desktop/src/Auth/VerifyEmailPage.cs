@@ -191,7 +191,7 @@ namespace RalsaVex.Desktop.Auth
             {
                 // Inside the login window, setting DialogResult closes it and returns the result;
                 // other hosts are closed directly.
-                if (window.GetType() == typeof(LoginWindow) || window is LoginWindow lw)
+                if (window is LoginWindow)
                 {
                     window.DialogResult = result;
                 }
@@ -212,8 +212,8 @@ namespace RalsaVex.Desktop.Auth
         /// </summary>
         private static string MapErrorDetail(AuthApiException ex)
         {
-            var d = ex.Detail ?? "";
-            return d switch
+            var detail = ex.Detail ?? "";
+            return detail switch
             {
                 "E_EMAIL_VERIFY_EXPIRED" => "This code has expired. Tap Resend to request a new one.",
                 "E_TOO_MANY_ATTEMPTS" => "Too many wrong attempts. Request a fresh code.",
@@ -224,7 +224,7 @@ namespace RalsaVex.Desktop.Auth
                 {
                     400 => "Wrong code. Double-check the email and try again.",
                     410 => "This code has expired. Tap Resend to request a new one.",
-                    _ => d.Length > 0 ? d : ex.Message,
+                    _ => detail.Length > 0 ? detail : ex.Message,
                 },
             };
         }

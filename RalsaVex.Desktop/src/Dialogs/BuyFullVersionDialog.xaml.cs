@@ -52,9 +52,9 @@ public partial class BuyFullVersionDialog : Window
         TelemetryServiceV2.Instance.Track(new TeleEvents.Nav.PageClicked($"dashboard.buy.packages.{_product.Id}"));
         // The owner is taken before Close so the pricing window stays centred on the original
         // parent; without an Owner it falls back to this closing dialog.
-        var wizard = new PricingWindow(_product) { Owner = Owner ?? this };
+        var pricingWindow = new PricingWindow(_product) { Owner = Owner ?? this };
         Close();
-        wizard.ShowDialog();
+        pricingWindow.ShowDialog();
     }
 
     private void OpenProductPage_Click(object sender, RoutedEventArgs e)

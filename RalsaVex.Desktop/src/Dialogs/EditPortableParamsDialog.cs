@@ -117,7 +117,7 @@ public partial class EditPortableParamsDialog : Window
             return;
         }
 
-        var mmOverr = MmOverrideCheck.IsChecked == true;
+        var mmOverride = MmOverrideCheck.IsChecked == true;
 
         if (!double.TryParse(LotBox.Text.Trim(),
             System.Globalization.NumberStyles.Float,
@@ -129,8 +129,8 @@ public partial class EditPortableParamsDialog : Window
             System.Globalization.CultureInfo.InvariantCulture, out var risk))
         { ShowError("Risk must be a valid number (use a dot as decimal separator)."); return; }
 
-        if (mmOverr && (lot < 0.01 || lot > 100)) { ShowError("Lot size must be between 0.01 and 100."); return; }
-        if (mmOverr && (risk <= 0 || risk > 10))  { ShowError("Risk % must be greater than 0 and at most 10."); return; }
+        if (mmOverride && (lot < 0.01 || lot > 100)) { ShowError("Lot size must be between 0.01 and 100."); return; }
+        if (mmOverride && (risk <= 0 || risk > 10))  { ShowError("Risk % must be greater than 0 and at most 10."); return; }
 
         var confirm = MessageBox.Show(
             "MT5 will be restarted to apply the new parameters.\n\nContinue?",
@@ -146,22 +146,22 @@ public partial class EditPortableParamsDialog : Window
         newParams.MmMode       = ComboValue(MmModeCombo, 1);
         newParams.Lot          = lot;
         newParams.RiskPercent  = risk;
-        newParams.MmOverride   = mmOverr;
+        newParams.MmOverride   = mmOverride;
 
         // Admin connection fields — only update if Admin section was visible
         if (AuthState.Instance.IsAdmin)
         {
-            if (BrokerCompanyCombo.SelectedItem is ComboBoxItem selCoItem &&
-                selCoItem.Tag is BrokerCompanyItem selCo)
+            if (BrokerCompanyCombo.SelectedItem is ComboBoxItem companyItem &&
+                companyItem.Tag is BrokerCompanyItem company)
             {
-                newParams.AccountCompanyOverride = selCo.DisplayName;
+                newParams.AccountCompanyOverride = company.DisplayName;
                 newParams.AccountServerOverride  = BrokerServerCombo.SelectedItem as string ?? "";
             }
 
-            if (AccountTypeCombo.SelectedItem is ComboBoxItem selAtItem &&
-                selAtItem.Tag is string selAt)
+            if (AccountTypeCombo.SelectedItem is ComboBoxItem accountTypeItem &&
+                accountTypeItem.Tag is string accountType)
             {
-                newParams.AccountTypeOverride = selAt;
+                newParams.AccountTypeOverride = accountType;
             }
 
             newParams.ScreenshotsOverride = true;

@@ -336,7 +336,7 @@ public partial class ReviewsWindow : Window
         // Category ratings (wrapping row of star pickers).
         _categoryValues.Clear();
         WritePanel.Children.Add(FieldLabel("Rate specific aspects (optional)"));
-        var catGrid = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        var categoryPanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         foreach (var cat in Categories)
         {
             var cell = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 6), VerticalAlignment = VerticalAlignment.Center };
@@ -352,9 +352,9 @@ public partial class ReviewsWindow : Window
             // key.
             string key = cat;
             cell.Children.Add(BuildStarPicker(0, 15, v => _categoryValues[key] = v));
-            catGrid.Children.Add(cell);
+            categoryPanel.Children.Add(cell);
         }
-        WritePanel.Children.Add(catGrid);
+        WritePanel.Children.Add(categoryPanel);
 
         _submitBtn = new Button
         {
@@ -698,11 +698,11 @@ public partial class ReviewsWindow : Window
 
         if (!string.IsNullOrWhiteSpace(url))
         {
-            var u = Absolutize(url!);
+            var absoluteUrl = Absolutize(url!);
             var img = new Image { Stretch = System.Windows.Media.Stretch.UniformToFill };
             // Fire-and-forget. The initials stay until the image loads, and on a null result or an
             // error they remain.
-            _ = LoadAvatarAsync(img, ring, u);
+            _ = LoadAvatarAsync(img, ring, absoluteUrl);
         }
         return ring;
     }

@@ -308,7 +308,7 @@ public sealed class AiDataApiService : IAiArchiveService
             StringComparer.OrdinalIgnoreCase);
         // A trailing separator stops a sibling folder with the same name prefix from passing the
         // StartsWith check.
-        var metaDirFull = Path.GetFullPath(TargetDir) + Path.DirectorySeparatorChar;
+        var targetDirFull = Path.GetFullPath(TargetDir) + Path.DirectorySeparatorChar;
         int removed = 0;
 
         // The listing is snapshotted with ToList because meta files are deleted during the loop.
@@ -329,7 +329,7 @@ public sealed class AiDataApiService : IAiArchiveService
                         var full = Path.GetFullPath(Path.Combine(TargetDir, rel));
                         // Recorded paths that resolve outside the target folder are skipped, never
                         // deleted.
-                        if (!full.StartsWith(metaDirFull, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!full.StartsWith(targetDirFull, StringComparison.OrdinalIgnoreCase)) continue;
                         if (!File.Exists(full)) continue;
                         // Clears read-only so Delete does not fail on such files.
                         try { File.SetAttributes(full, FileAttributes.Normal); } catch { }

@@ -98,8 +98,8 @@ public sealed class AppLogger
                 {
                     // Uses creation time, not the date in the name; a copied or restored log
                     // counts as new.
-                    var fi = File.GetCreationTime(file);
-                    if (fi < cutoff)
+                    var created = File.GetCreationTime(file);
+                    if (created < cutoff)
                         File.Delete(file);
                 }
                 catch

@@ -30,19 +30,19 @@ public static class AuthErrorBody
             // {"detail": "..."}, {"detail": {"code","detail"}} или {"code","detail"} напрямую.
             if (root.TryGetProperty("code", out var directCode) && directCode.ValueKind == JsonValueKind.String)
                 code = directCode.GetString();
-            if (root.TryGetProperty("detail", out var det))
+            if (root.TryGetProperty("detail", out var detailElement))
             {
-                if (det.ValueKind == JsonValueKind.String) detail = det.GetString();
-                else if (det.ValueKind == JsonValueKind.Object)
+                if (detailElement.ValueKind == JsonValueKind.String) detail = detailElement.GetString();
+                else if (detailElement.ValueKind == JsonValueKind.Object)
                 {
                     // A top-level code wins over a nested one.
-                    if (code == null && det.TryGetProperty("code", out var c1) && c1.ValueKind == JsonValueKind.String)
-                        code = c1.GetString();
+                    if (code == null && detailElement.TryGetProperty("code", out var nestedCode) && nestedCode.ValueKind == JsonValueKind.String)
+                        code = nestedCode.GetString();
                     // A nested object without a string detail is kept whole as raw JSON text.
-                    detail = det.TryGetProperty("detail", out var d1) && d1.ValueKind == JsonValueKind.String
-                        ? d1.GetString() : det.ToString();
+                    detail = detailElement.TryGetProperty("detail", out var nestedDetail) && nestedDetail.ValueKind == JsonValueKind.String
+                        ? nestedDetail.GetString() : detailElement.ToString();
                 }
-                else detail = det.ToString();
+                else detail = detailElement.ToString();
             }
         }
         catch (JsonException)

@@ -108,7 +108,7 @@ public static class BotVersionMarker
     {
         // Counts both deleted stray copies and rewritten chart files, so the result is a number of
         // changes made, not a number of files moved.
-        int moved = 0;
+        int changes = 0;
         string experts = Path.Combine(dataDir, "MQL5", "Experts");
         string fileName = productName + ".ex5";
         string canonicalDir = Path.Combine(dataDir, "MQL5", CanonicalExpertFolder);
@@ -129,7 +129,7 @@ public static class BotVersionMarker
                     if (string.Equals(dir, Path.GetFullPath(testerDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) continue;
                     // Clearing attributes first lets File.Delete remove a read-only copy.
                     try { File.SetAttributes(stray, FileAttributes.Normal); } catch { }
-                    try { File.Delete(stray); moved++; } catch { }
+                    try { File.Delete(stray); changes++; } catch { }
                     // The marker is deleted even when the expert delete failed, so a leftover
                     // expert can lose its marker.
                     try { string stale = stray + ".version"; if (File.Exists(stale)) File.Delete(stale); } catch { }
@@ -165,7 +165,7 @@ public static class BotVersionMarker
                         {
                             // MT5 chart profiles are UTF-16 LE.
                             File.WriteAllText(chart, rewritten, Encoding.Unicode);
-                            moved++;
+                            changes++;
                         }
                     }
                     catch { }
@@ -174,7 +174,7 @@ public static class BotVersionMarker
         }
         catch { }
 
-        return moved;
+        return changes;
     }
 
     internal static bool IsTesterMode(string? modeId)

@@ -82,15 +82,15 @@ public static class ContactVerifier
         // Checked BEFORE the scheme / bare-domain tests, because an address also looks
         // domain-shaped. A URI (has "/") is never split on its own "@", and a candidate whose
         // local part still contains "@" is ambiguous and falls through to the branches below.
-        var mention = candidate.LastIndexOf('@');
-        if (mention > 0 && mention < candidate.Length - 1 && !candidate.Contains('/'))
+        var atIndex = candidate.LastIndexOf('@');
+        if (atIndex > 0 && atIndex < candidate.Length - 1 && !candidate.Contains('/'))
         {
-            var local = candidate[..mention];
-            var boundary = candidate[(mention + 1)..];
-            // A boundary with no dot, such as "user@host", is not treated as an address and may
+            var local = candidate[..atIndex];
+            var domain = candidate[(atIndex + 1)..];
+            // A domain with no dot, such as "user@host", is not treated as an address and may
             // still match as a handle below.
-            if (boundary.Contains('.') && !local.Contains('@'))
-                return JudgeEmail(local, boundary, candidate, invisible);
+            if (domain.Contains('.') && !local.Contains('@'))
+                return JudgeEmail(local, domain, candidate, invisible);
         }
 
         // Only a scheme followed by "://" counts here. A bare "mailto"-like text with no slashes

@@ -143,15 +143,15 @@ public sealed class PortableInstallService
                     allowIndicators: true);
 
                 // Admin override: replace this bot's installed expert with an internal test build.
-                if (adminBots is not null && adminBots.TryGetValue(bot.ProductId, out var fileOk)
-                    && !string.IsNullOrWhiteSpace(fileOk.Url))
+                if (adminBots is not null && adminBots.TryGetValue(bot.ProductId, out var adminBot)
+                    && !string.IsNullOrWhiteSpace(adminBot.Url))
                 {
                     // Without an explicit expert path the default location under "EASY Bots" is
                     // assumed, matching the path used for templates.
                     var relExpert = string.IsNullOrWhiteSpace(bot.ExpertPath)
                         ? "Experts\\EASY Bots\\" + bot.ProductName + ".ex5" : bot.ExpertPath;
                     await AdminBotInstaller.DownloadAndReplaceAsync(
-                        Path.Combine(installDir, "MQL5", relExpert), fileOk, ct);
+                        Path.Combine(installDir, "MQL5", relExpert), adminBot, ct);
                 }
 
                 if (!string.IsNullOrWhiteSpace(bot.LicenseFileName))
@@ -887,22 +887,22 @@ public sealed class PortableInstallService
         if (instance.Bots is { Count: > 0 })
         {
             // Marks whether the first EA bot has been seen yet, skipping indicators.
-            bool first = false;
-            var arr = instance.Bots;
-            for (int i = 0; i < arr.Count; i++)
+            bool seenFirstEa = false;
+            var bots = instance.Bots;
+            for (int i = 0; i < bots.Count; i++)
             {
-                if (arr[i].IsIndicator) continue;
+                if (bots[i].IsIndicator) continue;
                 // Each bot gets its own copy, so the later changes to one bot's params do not leak
                 // into another's.
-                var pm = newParams.Clone();
-                if (!first) { first = true; if (newSymbols is not null) arr[i].Symbols = newSymbols; }
+                var botParams = newParams.Clone();
+                if (!seenFirstEa) { seenFirstEa = true; if (newSymbols is not null) bots[i].Symbols = newSymbols; }
                 else
                 {
-                    pm.MmOverride     = false;
-                    pm.SymbolSuffix   = arr[i].EaParams?.SymbolSuffix ?? "";
+                    botParams.MmOverride     = false;
+                    botParams.SymbolSuffix   = bots[i].EaParams?.SymbolSuffix ?? "";
                 }
-                arr[i].EaParams = pm;
-                GenerateEaTemplateForBot(instance.InstallDir, arr[i]);
+                bots[i].EaParams = botParams;
+                GenerateEaTemplateForBot(instance.InstallDir, bots[i]);
             }
             GenerateCloudSetupJsonV2(instance.InstallDir, instance.Bots);
         }

@@ -435,25 +435,25 @@ public sealed class ProductQuickUpdateService
             status?.Report(new InstallStatus("Updating shared library (admin variant)..."));
             // The library's file name comes from the last segment of the URL path, and it is
             // written under MQL5\Libraries with that name.
-            var botName = Path.GetFileName(new Uri(dllInfo.Url).AbsolutePath);
-            TelemetryServiceV2.Instance.Track(new AdminBotSwapStarted(botName));
+            var dllName = Path.GetFileName(new Uri(dllInfo.Url).AbsolutePath);
+            TelemetryServiceV2.Instance.Track(new AdminBotSwapStarted(dllName));
             try
             {
                 foreach (var terminal in targets)
                 {
-                    var dllFile = Path.Combine(terminal.DataDirectory, "MQL5", "Libraries", botName);
+                    var dllFile = Path.Combine(terminal.DataDirectory, "MQL5", "Libraries", dllName);
                     await AdminBotInstaller.DownloadAndReplaceAsync(dllFile, dllInfo, ct);
                 }
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapSucceeded(botName));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapSucceeded(dllName));
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("SHA-256"))
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: true));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(dllName, HashMismatch: true));
                 throw;
             }
             catch
             {
-                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(botName, HashMismatch: false));
+                TelemetryServiceV2.Instance.Track(new AdminBotSwapFailed(dllName, HashMismatch: false));
                 throw;
             }
         }
@@ -477,8 +477,8 @@ public sealed class ProductQuickUpdateService
         if (adminBots.TryGetValue("dll", out var dllInfo) && !string.IsNullOrWhiteSpace(dllInfo.Url))
         {
             status?.Report(new InstallStatus("Updating shared library (admin variant, portable)..."));
-            var botName = Path.GetFileName(new Uri(dllInfo.Url).AbsolutePath);
-            var dllFile = Path.Combine(instance.InstallDir, "MQL5", "Libraries", botName);
+            var dllName = Path.GetFileName(new Uri(dllInfo.Url).AbsolutePath);
+            var dllFile = Path.Combine(instance.InstallDir, "MQL5", "Libraries", dllName);
             await AdminBotInstaller.DownloadAndReplaceAsync(dllFile, dllInfo, ct);
         }
     }

@@ -1482,10 +1482,10 @@ public partial class DashboardPage
                         await resp.Content.ReadAsStringAsync());
                     // A missing "token" property throws and is swallowed. The plain page is then
                     // opened instead.
-                    var bt = doc.RootElement.GetProperty("token").GetString() ?? "";
+                    var browserToken = doc.RootElement.GetProperty("token").GetString() ?? "";
                     // The token and next path are escaped separately, so characters in the path
                     // cannot break the query string.
-                    var url = $"{UrlConfig.WebBaseUrl}/auth/auto-login?t={Uri.EscapeDataString(bt)}&next={Uri.EscapeDataString(nextPath)}";
+                    var url = $"{UrlConfig.WebBaseUrl}/auth/auto-login?t={Uri.EscapeDataString(browserToken)}&next={Uri.EscapeDataString(nextPath)}";
                     System.Diagnostics.Process.Start(
                         new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                     return;

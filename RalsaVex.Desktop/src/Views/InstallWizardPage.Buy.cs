@@ -373,14 +373,14 @@ namespace RalsaVex.Desktop.Views
             bool matches(string candidate)
             {
                 if (string.IsNullOrWhiteSpace(candidate)) return false;
-                var s1 = _product.Id.Trim();
-                var s2 = candidate.Trim();
+                var productId = _product.Id.Trim();
+                var name = candidate.Trim();
                 // Ignoring case and surrounding spaces, the match is exact or differs only by
                 // "-ai". For example a product id of "alpha-ai" matches "alpha". Note that Replace
                 // removes every "-ai" in the id, not only a trailing one.
-                return string.Equals(s2, s1, StringComparison.OrdinalIgnoreCase) ||
-                       string.Equals(s2, s1.Replace("-ai", ""), StringComparison.OrdinalIgnoreCase) ||
-                       string.Equals(s2 + "-ai", s1, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(name, productId, StringComparison.OrdinalIgnoreCase) ||
+                       string.Equals(name, productId.Replace("-ai", ""), StringComparison.OrdinalIgnoreCase) ||
+                       string.Equals(name + "-ai", productId, StringComparison.OrdinalIgnoreCase);
             }
 
             if (matches(slugOrApiName)) return true;

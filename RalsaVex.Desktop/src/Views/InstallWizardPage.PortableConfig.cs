@@ -288,7 +288,7 @@ namespace RalsaVex.Desktop.Views
                 }
                 catch { }
 
-                var usedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var listedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var seenProducts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 var activeLicense = ActiveLicenseOrSynthetic();
@@ -304,7 +304,7 @@ namespace RalsaVex.Desktop.Views
                     // different account IDs can be listed twice, but one pair never appears twice.
                     // Planned extras all use the active licence's AccessId here.
                     var dedupKey = $"{step.Id}|{activeLicense.AccessId}";
-                    if (!usedIds.Add(dedupKey)) continue;
+                    if (!listedKeys.Add(dedupKey)) continue;
                     var cb = new CheckBox
                     {
                         Content = $"{step.Name} — selected on the key step",
@@ -338,7 +338,7 @@ namespace RalsaVex.Desktop.Views
                     // AccessId. Only licences for unplanned products add rows.
                     if (seenProducts.Contains(prod.Id)) continue;   // already in the plan — no need to list it again
                     var dedupKey = $"{prod.Id}|{lic.AccessId}";
-                    if (!usedIds.Add(dedupKey)) continue;
+                    if (!listedKeys.Add(dedupKey)) continue;
                     var cb = new CheckBox
                     {
                         Content = $"{prod.Name} — {lic.AccessId}",
@@ -530,11 +530,11 @@ namespace RalsaVex.Desktop.Views
         {
             var item = Step1C_MmCombo.SelectedItem as ComboBoxItem;
             if (item == null) return;
-            // Tag "0" is the dynamic money-management choice. In that mode the risk field is
+            // Tag "0" is the fixed-lot money-management choice. In that mode the risk field is
             // labelled unused.
-            bool isDynamic = item.Tag?.ToString() == "0";
-            Step1C_LotLabel.Text = isDynamic ? "Lot Size" : "Lot Size";
-            Step1C_RiskLabel.Text = isDynamic ? "Risk % (unused)" : "Risk %";
+            bool isFixedLot = item.Tag?.ToString() == "0";
+            Step1C_LotLabel.Text = isFixedLot ? "Lot Size" : "Lot Size";
+            Step1C_RiskLabel.Text = isFixedLot ? "Risk % (unused)" : "Risk %";
         }
 
         private void Step1C_MmSource_Changed(object sender, RoutedEventArgs e)

@@ -17,12 +17,12 @@ namespace RalsaVex.Desktop.Views
 {
     public partial class InstallWizardPage : Page
     {
-        private bool sp(UserLicenseDto l)
+        private bool EnteredKeysMatch(UserLicenseDto license)
         {
             // The access id match ignores case and the key match is exact; both sides are trimmed
             // on the license side only.
-            return string.Equals(l.AccessId?.Trim(), _accessId, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(l.AccessKey?.Trim(), _accessKey, StringComparison.Ordinal);
+            return string.Equals(license.AccessId?.Trim(), _accessId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(license.AccessKey?.Trim(), _accessKey, StringComparison.Ordinal);
         }
 
         /// <summary>

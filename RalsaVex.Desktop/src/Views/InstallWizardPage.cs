@@ -740,7 +740,7 @@ namespace RalsaVex.Desktop.Views
                     }
                     // The bots ticked under a listed licence belong to it; keys typed for another
                     // licence install this product alone.
-                    if (Step1_LicenseCombo.SelectedItem is UserLicenseDto lic && sp(lic))
+                    if (Step1_LicenseCombo.SelectedItem is UserLicenseDto lic && EnteredKeysMatch(lic))
                         bots = _keyBotChecks;
                     break;
             }

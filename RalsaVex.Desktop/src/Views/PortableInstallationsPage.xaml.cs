@@ -219,7 +219,7 @@ namespace RalsaVex.Desktop.Views
             }
             // An empty or null diagnostic hides the line completely rather than leaving a blank
             // gap.
-            var diagText2 = new System.Windows.Controls.TextBlock
+            var diagLine = new System.Windows.Controls.TextBlock
             {
                 Text = diagText,
                 FontSize = 11,
@@ -374,7 +374,7 @@ namespace RalsaVex.Desktop.Views
             outer.Children.Add(headerRow);
             outer.Children.Add(metaText);
             outer.Children.Add(botsPanel);
-            outer.Children.Add(diagText2);
+            outer.Children.Add(diagLine);
             outer.Children.Add(paramSummary);
             outer.Children.Add(actions);
 
@@ -401,8 +401,8 @@ namespace RalsaVex.Desktop.Views
             }
             BasesEmptyState.Visibility = Visibility.Collapsed;
 
-            foreach (var base_ in all)
-                BasesList.Children.Add(BuildBaseCard(base_));
+            foreach (var portableBase in all)
+                BasesList.Children.Add(BuildBaseCard(portableBase));
         }
 
         /// <summary>
@@ -998,13 +998,13 @@ namespace RalsaVex.Desktop.Views
                 using var doc = JsonDocument.Parse(File.ReadAllText(resultPath));
                 // A missing, non-integer or out-of-range "opened" counts as 0, which reports the
                 // setup as an error.
-                var opened = doc.RootElement.TryGetProperty("opened", out var oEl) && oEl.TryGetInt32(out var o) ? o : 0;
+                var opened = doc.RootElement.TryGetProperty("opened", out var openedEl) && openedEl.TryGetInt32(out var openedCount) ? openedCount : 0;
                 var missing = new List<string>();
                 // Non-array "missing" values are ignored, and null or empty entries in the array
                 // are skipped.
-                if (doc.RootElement.TryGetProperty("missing", out var mEl) && mEl.ValueKind == JsonValueKind.Array)
+                if (doc.RootElement.TryGetProperty("missing", out var missingEl) && missingEl.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var m in mEl.EnumerateArray())
+                    foreach (var m in missingEl.EnumerateArray())
                     {
                         var s = m.GetString();
                         if (!string.IsNullOrEmpty(s)) missing.Add(s);
