@@ -100,8 +100,7 @@ internal static class SafeAtomicFile
             digest = hash.GetHashAndReset();
         }
 
-        var expected = Convert.FromHexString(expectedSha256);
-        if (bytes != expectedBytes || !CryptographicOperations.FixedTimeEquals(digest, expected))
+        if (bytes != expectedBytes || !CryptographicOperations.FixedTimeEquals(digest, Convert.FromHexString(expectedSha256)))
             throw new UpdateSecurityException("The verified file changed before promotion.");
 
         await writer.CommitAsync(bytes, digest, cancellationToken).ConfigureAwait(false);

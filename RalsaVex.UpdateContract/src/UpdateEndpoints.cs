@@ -124,8 +124,7 @@ public static class UpdateEndpoints
             return false;
         }
 
-        var extension = Path.GetExtension(parts[5]);
-        return ReleaseExtensions.Contains(extension);
+        return ReleaseExtensions.Contains(Path.GetExtension(parts[5]));
     }
 
     /// <summary>

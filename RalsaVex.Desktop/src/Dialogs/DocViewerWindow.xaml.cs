@@ -101,7 +101,7 @@ public partial class DocViewerWindow : Window
             // status stays 0 if reading HttpStatusCode throws. A 0 never reaches the >= 400
             // branch, so such a page counts as loaded once IsSuccess is true.
             int status = 0;
-            try { status = (int)e.HttpStatusCode; } catch { }
+            try { status = e.HttpStatusCode; } catch { }
 
             if (!e.IsSuccess)
             {

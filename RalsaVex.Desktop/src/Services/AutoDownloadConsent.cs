@@ -31,9 +31,7 @@ namespace RalsaVex.Desktop.Services
                     MessageBoxButton.YesNo, MessageBoxImage.Question)
                 : MessageBox.Show(msg, "Automatic AI-data download",
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
-            var answer = result == MessageBoxResult.Yes;
-
-            return answer;
+            return result == MessageBoxResult.Yes;
         }
     }
 }

@@ -109,8 +109,7 @@ public sealed class Mt5DiscoveryService
 
     public IReadOnlyList<Mt5TerminalInstance> FindNddTerminals()
     {
-        var all = FindTerminals();
-        return all.Where(t => IsNddTerminal(t)).ToList();
+        return FindTerminals().Where(t => IsNddTerminal(t)).ToList();
     }
 
     /// <summary>

@@ -105,7 +105,6 @@ public sealed class PortableInstallService
             // root, so the staged terminal gets an empty one.
             Directory.CreateDirectory(Path.Combine(installDir, "MQL5"));
 
-            var pkgInstaller = _packages;
             for (int i = 0; i < bots.Count; i++)
             {
                 var bot = bots[i];
@@ -127,7 +126,7 @@ public sealed class PortableInstallService
 
                 // Each package is downloaded, checked against the manifest hash and size and must
                 // carry a valid signature before its files land in the staging folder.
-                await pkgInstaller.InstallProductFilesAsync(
+                await _packages.InstallProductFilesAsync(
                     metadata.PackageUrl,
                     [target],
                     status,
@@ -378,8 +377,7 @@ public sealed class PortableInstallService
     private static string MakeInstanceId(string login, string server)
     {
         string raw  = login + "_" + server;
-        char[] bad  = Path.GetInvalidFileNameChars();
-        foreach (char c in bad)
+        foreach (char c in Path.GetInvalidFileNameChars())
             raw = raw.Replace(c, '_');
         return raw;
     }
@@ -914,8 +912,7 @@ public sealed class PortableInstallService
         // The account display file follows the new params as given, not any other bot's overrides.
         GenerateAccountDisplayJson(instance.InstallDir, newParams);
 
-        var registry = new PortableInstanceRegistry();
-        registry.Save(instance);
+        new PortableInstanceRegistry().Save(instance);
 
         LaunchPortable(instance);
     }

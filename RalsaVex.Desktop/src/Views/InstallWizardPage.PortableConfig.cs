@@ -70,8 +70,7 @@ namespace RalsaVex.Desktop.Views
             {
                 var dialog = new CreateBaseDialog();
                 dialog.Owner = Window.GetWindow(this);
-                var result = dialog.ShowDialog();
-                if (result == true) PopulateBaseCombo();
+                if (dialog.ShowDialog() == true) PopulateBaseCombo();
             }
             catch (Exception ex)
             {

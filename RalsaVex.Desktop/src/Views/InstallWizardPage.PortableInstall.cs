@@ -75,9 +75,7 @@ namespace RalsaVex.Desktop.Views
                 PortableBase? customBase = null;
                 if (PortableModePolicy.UsesCustomBase(_selectedModeId))
                 {
-                    var comboItem = Step1C_BaseCombo.SelectedItem as ComboBoxItem;
-                    var baseTag = comboItem?.Tag;
-                    customBase = baseTag as PortableBase;
+                    customBase = (Step1C_BaseCombo.SelectedItem as ComboBoxItem)?.Tag as PortableBase;
                     // A base entry with no zip path is treated as no selection, so the standard
                     // golden package is used rather than installing from an empty path.
                     if (string.IsNullOrWhiteSpace(customBase?.ZipPath)) customBase = null; // safety

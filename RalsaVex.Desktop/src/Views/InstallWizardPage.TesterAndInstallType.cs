@@ -320,12 +320,10 @@ public partial class InstallWizardPage : Page
             : _product.Name;
         // Only the directory part of ExpertPath is used here. An empty or missing ExpertPath
         // leaves it empty, so it falls through to the "EASY Bots" default below.
-        string full = string.IsNullOrWhiteSpace(_product.ExpertPath)
+        // Relative to the Experts folder (never an absolute path).
+        string baseFolder = string.IsNullOrWhiteSpace(_product.ExpertPath)
             ? ""
             : Path.GetDirectoryName(_product.ExpertPath) ?? "";
-
-        // Relative to the Experts folder (never an absolute path).
-        string baseFolder = full;
         if (baseFolder.StartsWith("Experts\\", StringComparison.OrdinalIgnoreCase))
         {
             // Drops the leading "Experts\" (8 characters) so the path is relative to the Experts
@@ -546,9 +544,8 @@ public partial class InstallWizardPage : Page
     private void PreparePortableConfig()
     {
         bool hasBaseSection = PortableModePolicy.UsesCustomBase(_selectedModeId);
-        string sel = _selectedModeId;
         // The demo hint is shown only for these two exact mode ids (case-sensitive).
-        bool isDemo = sel == "demo" || sel == "demo-ib";
+        bool isDemo = _selectedModeId == "demo" || _selectedModeId == "demo-ib";
         Step1C_BaseSection.Visibility = hasBaseSection ? Visibility.Visible : Visibility.Collapsed;
         Step1C_DemoAccountHint.Visibility = isDemo ? Visibility.Visible : Visibility.Collapsed;
         if (hasBaseSection)
@@ -670,7 +667,7 @@ public partial class InstallWizardPage : Page
         Step1C_BrokerCompanyCombo.Items.Clear();
         // A "(none)" entry with a null Tag comes first. Selecting it loads no servers in the
         // change handler.
-        Step1C_BrokerCompanyCombo.Items.Add(new ComboBoxItem { Content = "(none)", Tag = null as BrokerCompanyItem });
+        Step1C_BrokerCompanyCombo.Items.Add(new ComboBoxItem { Content = "(none)", Tag = null });
         try
         {
             using var api = new BrokerProfilesApi();

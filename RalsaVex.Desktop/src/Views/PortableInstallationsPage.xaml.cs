@@ -87,8 +87,7 @@ namespace RalsaVex.Desktop.Views
 
             foreach (var inst in all)
             {
-                var card = BuildInstanceCard(inst);
-                InstanceList.Children.Add(card);
+                InstanceList.Children.Add(BuildInstanceCard(inst));
             }
         }
 
@@ -807,8 +806,7 @@ namespace RalsaVex.Desktop.Views
         {
             try
             {
-                var manifestClient = new ManifestClient();
-                var manifest = await manifestClient.LoadAsync(CancellationToken.None);
+                var manifest = await new ManifestClient().LoadAsync(CancellationToken.None);
 
                 var goldenInfo = manifest.GoldenMt5;
                 // The golden package is only required when there is no custom base; with a custom

@@ -20,7 +20,7 @@ public static partial class TelemetryEvents
         /// </summary>
         public static class FailureReason
         {
-            /// <summary><c>MT5Terminal64.exe</c> is running and the install dir is read-only.</summary>
+            /// <summary><c>terminal64.exe</c> is running and the install dir is read-only.</summary>
             public const string Mt5Lock = "mt5_lock";
 
             /// <summary>Anything not classified above (exception type, pre-launch I/O failure, etc.).</summary>
