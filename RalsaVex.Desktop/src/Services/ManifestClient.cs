@@ -288,8 +288,9 @@ namespace RalsaVex.Desktop.Services
                     manifest.Products.RemoveAll(p => string.Equals(p.Id, product.Id, StringComparison.OrdinalIgnoreCase));
                     manifest.Products.Add(product);
                 }
-                // Merged private products get the same verified local image handling as public ones.
-                await HydrateVerifiedProductImagesAsync(manifest, allowDownload: true, ct).ConfigureAwait(false);
+                // Merged private products get the same verified local image handling as public ones;
+                // the public ones were handled before the merge.
+                await HydrateVerifiedProductImagesAsync(privateManifest, allowDownload: true, ct).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
