@@ -9,7 +9,7 @@ public partial class PortableAccountDialog : Window
     /// All three values are trimmed, so whitespace-only input counts as empty in the checks below.
     /// </summary>
     public string AccountLogin => LoginBox.Text.Trim();
-    public string TraderPassword => PasswordBox.Text.Trim();
+    public string TraderPassword => PasswordBox.Password.Trim();
     public string BrokerServer => ServerBox.Text.Trim();
 
     public PortableAccountDialog(string title, string subtitle, string login, string server, bool lockLoginServer)

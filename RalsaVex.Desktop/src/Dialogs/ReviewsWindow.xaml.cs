@@ -414,14 +414,13 @@ public partial class ReviewsWindow : Window
             var res = await api.SubmitReviewAsync(Slug, dto);
             if (res.Success)
             {
-                // Replace the form with a thank-you, and refresh the list + summary.
+                // Refresh the list + summary, then replace the form the reload rebuilt with a
+                // thank-you.
+                await LoadAllAsync();
                 WritePanel.Children.Clear();
                 WritePanel.Children.Add(SectionHeader("Thank you!"));
                 WritePanel.Children.Add(MutedText(
                     "Your review was submitted and will appear after a quick moderation check. It's already visible to you in the list below."));
-                // The reload rebuilds the write panel from the server tier, which replaces the
-                // thank-you text just added.
-                await LoadAllAsync();
             }
             else
             {

@@ -24,7 +24,7 @@ namespace RalsaVex.Desktop.Views
         private void Step1C_Next_Click(object sender, RoutedEventArgs e)
         {
             Step1C_Error.Visibility = Visibility.Collapsed;
-            _brokerPassword = Step1C_PasswordBox.Text.Trim();
+            _brokerPassword = Step1C_PasswordBox.Password.Trim();
             if (string.IsNullOrWhiteSpace(_brokerPassword))
             {
                 Step1C_Error.Text = "Trader password is required.";

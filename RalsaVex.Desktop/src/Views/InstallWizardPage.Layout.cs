@@ -110,7 +110,7 @@ namespace RalsaVex.Desktop.Views
         internal ComboBox Step1C_ServerCombo;
         internal TextBox Step1C_BrokerLoginBox;
         internal TextBlock Step1C_DemoAccountHint;
-        internal TextBox Step1C_PasswordBox;
+        internal PasswordBox Step1C_PasswordBox;
         internal ComboBox Step1C_CloudSetCombo;
         internal ComboBox Step1C_DepthCombo;
         internal RadioButton Step1C_MmAutoRadio;
@@ -650,7 +650,7 @@ namespace RalsaVex.Desktop.Views
             Step1C_ServerCombo = new ComboBox { IsEditable = true, Margin = new Thickness(0, 0, 0, 8) };
             Step1C_BrokerLoginBox = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
             Step1C_DemoAccountHint = LayoutText("");
-            Step1C_PasswordBox = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
+            Step1C_PasswordBox = new PasswordBox { Margin = new Thickness(0, 0, 0, 8) };
             // The server, login and password fields stay visible whatever base is chosen.
             var accountFields = LayoutCard(LayoutStack(
                 LayoutText("Server"),
